@@ -1,0 +1,89 @@
+using System.Runtime.InteropServices;
+using System.Text;
+using AlbeNor.Core.Abstractions;
+
+namespace AlbeNor.Windows.Paths;
+
+/// <summary>Физические пути и канал выпуска: данные в %LocalAppData%\AlbeNor, резервные копии по умолчанию в Documents; упакованный запуск определяется по имени пакета.</summary>
+public sealed class AppPaths : IAppPaths
+{
+    private const int AppModelErrorNoPackage = 15700;
+
+    public AppPaths(string? dataRootOverride = null, string? backupRootOverride = null)
+    {
+        IsPackaged = DetectPackaged();
+        // Переменная ALBENOR_DATA_DIRECTORY переносит область данных; явный параметр её перекрывает. Папка резервных копий по умолчанию переезжает вместе с областью данных.
+        var redirect = Environment.GetEnvironmentVariable("ALBENOR_DATA_DIRECTORY");
+        // Precedence: explicit parameter, then the environment variable (made absolute), then
+        // %LocalAppData%\AlbeNor.
+        DataRoot = dataRootOverride
+            ?? (string.IsNullOrWhiteSpace(redirect)
+                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlbeNor")
+                : Path.GetFullPath(redirect));
+        // A data root passed in by parameter also counts as redirected, which keeps the license
+        // out of the registry.
+        IsRedirected = dataRootOverride is not null || !string.IsNullOrWhiteSpace(redirect);
+        DefaultBackupDirectory = backupRootOverride
+            ?? (string.IsNullOrWhiteSpace(redirect)
+                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "AlbeNor Backups")
+                : Path.Combine(DataRoot, "BackupsExternal"));
+    }
+
+    public AppChannel Channel => IsPackaged ? AppChannel.Store : AppChannel.Sideload;
+
+    public bool IsPackaged { get; }
+
+    public string DataRoot { get; }
+
+    public string DatabaseFile => Path.Combine(DataRoot, "albenor.db");
+
+    public string LogsDirectory => Path.Combine(DataRoot, "Logs");
+
+    /// <summary>Область данных перенесена параметром или переменной ALBENOR_DATA_DIRECTORY.</summary>
+    public bool IsRedirected { get; }
+
+    public string LicenseDirectory => Path.Combine(DataRoot, "license");
+
+    public string AnalyticsFile => Path.Combine(DataRoot, "analytics.json");
+
+    /// <summary>Режим аналитики из переменной окружения ALBENOR_ANALYTICS_MODE.</summary>
+    public string? AnalyticsModeSetting => Environment.GetEnvironmentVariable("ALBENOR_ANALYTICS_MODE");
+
+    /// <summary>Адрес аналитики из переменной окружения ALBENOR_ANALYTICS_ENDPOINT.</summary>
+    public string? AnalyticsEndpointOverride => Environment.GetEnvironmentVariable("ALBENOR_ANALYTICS_ENDPOINT");
+
+    public string SettingsFile => Path.Combine(DataRoot, "settings.json");
+
+    public string TempDirectory => Path.Combine(DataRoot, "Temp");
+
+    /// <summary>Файл отложенного восстановления <c>restore-pending.db</c>.</summary>
+    public string PendingRestoreFile => Path.Combine(DataRoot, "restore-pending.db");
+
+    /// <summary>Папка страховочных резервных копий внутри области данных.</summary>
+    public string SafetyBackupDirectory => Path.Combine(DataRoot, "Backups");
+
+    /// <summary>Папка резервных копий по умолчанию: Documents или, при перенесённой области данных, папка внутри неё.</summary>
+    public string DefaultBackupDirectory { get; }
+
+    public string Describe() => $"channel={Channel}; packaged={IsPackaged}; data={DataRoot}; backups={DefaultBackupDirectory}";
+
+    /// <summary>Упакованный запуск — по наличию полного имени пакета текущего процесса (без загрузки Windows.ApplicationModel).</summary>
+    private static bool DetectPackaged()
+    {
+        try
+        {
+            uint length = 0;
+            // With a zero length and null buffer the call only probes; any result other than "no
+            // package" (for example buffer-too-small) means the process is packaged.
+            return GetCurrentPackageFullName(ref length, null) != AppModelErrorNoPackage;
+        }
+        catch (EntryPointNotFoundException)
+        {
+            // Older Windows without this export is treated as unpackaged.
+            return false;
+        }
+    }
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    private static extern int GetCurrentPackageFullName(ref uint packageFullNameLength, StringBuilder? packageFullName);
+}

@@ -1,0 +1,22 @@
+using AlbeNor.Core.Abstractions;
+
+namespace AlbeNor.Windows.Shell;
+
+/// <summary>Тип цели на диске: файл, папка или неизвестно.</summary>
+public sealed class WindowsPathKindProbe : IPathKindProbe
+{
+    public PathKind GetKind(string path)
+    {
+        try
+        {
+            var attributes = File.GetAttributes(path);
+            // Any existing non-directory, including devices, is reported as File; Unknown means
+            // the attributes could not be read.
+            return attributes.HasFlag(FileAttributes.Directory) ? PathKind.Folder : PathKind.File;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return PathKind.Unknown;
+        }
+    }
+}
