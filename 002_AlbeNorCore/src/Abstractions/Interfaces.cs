@@ -155,7 +155,7 @@ public interface ISpaceStore
     /// <summary>Persists the supplied Space identifiers in order.</summary>
     void SetSpaceOrder(IReadOnlyList<Guid> orderedIds);
 
-    Space GetSpace(Guid id);
+    Space? GetSpace(Guid id);
 
     IReadOnlyList<SpaceSummary> ListActiveSpaces();
 
@@ -181,13 +181,13 @@ public interface ISpaceStore
     IReadOnlyList<Snippet> ListSnippets(Guid spaceId);
 
     /// <summary>Adds a text Snippet to a Space.</summary>
-    Snippet AddSnippet(Guid spaceId, string title, string label, string body, bool isCode = false);
+    Snippet AddSnippet(Guid spaceId, string? title, string? label, string body, bool isCode = false);
 
     /// <summary>Changes a Snippet's title, label, body and code flag.</summary>
-    bool UpdateSnippet(Guid snippetId, string title, string label, string body, bool isCode = false);
+    bool UpdateSnippet(Guid snippetId, string? title, string? label, string body, bool isCode = false);
 
     /// <summary>Removes a Snippet from its Space, returning it so the removal can be undone.</summary>
-    Snippet RemoveSnippet(Guid snippetId);
+    Snippet? RemoveSnippet(Guid snippetId);
 
     /// <summary>Puts a removed Snippet back in its original place.</summary>
     void RestoreSnippet(Snippet snippet);
@@ -197,11 +197,11 @@ public interface ISpaceStore
 
     IReadOnlyList<SpaceItem> ListItems(Guid spaceId);
 
-    Resource GetResource(Guid id);
+    Resource? GetResource(Guid id);
 
     AddOutcome AddIdentityResource(Guid spaceId, NewResource resource);
 
-    AddOutcome AddUrl(Guid spaceId, string url, string urlKey, string? title);
+    AddOutcome AddUrl(Guid spaceId, string url, string urlKey, string title);
 
     void AddExistingToSpace(Guid spaceId, Guid resourceId);
 
@@ -210,7 +210,7 @@ public interface ISpaceStore
     /// <summary>
     /// Returns a snapshot so UndoRemove can put the item back exactly as it was.
     /// </summary>
-    RemovedItemSnapshot RemoveFromSpace(Guid spaceId, Guid resourceId);
+    RemovedItemSnapshot? RemoveFromSpace(Guid spaceId, Guid resourceId);
 
     void UndoRemove(RemovedItemSnapshot snapshot);
 
@@ -218,7 +218,7 @@ public interface ISpaceStore
 
     void SetContext(Guid resourceId, string? text);
 
-    void RenameLink(Guid resourceId, string? title);
+    void RenameLink(Guid resourceId, string title);
 
     void SetItemOrder(Guid spaceId, IReadOnlyList<Guid> orderedResourceIds);
 

@@ -37,7 +37,7 @@ namespace AlbeNor.Core.Domain
     public sealed record SpaceItem(
         Guid SpaceId,
         Resource Resource,
-        string Label,
+        string? Label,
         int SortOrder,
         DateTimeOffset AddedUtc,
         int SpaceCount);

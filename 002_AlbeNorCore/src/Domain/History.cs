@@ -15,11 +15,3 @@ public enum ResourceHistoryKind
     /// <summary>The recorded status changed without an item moving.</summary>
     State
 }
-
-/// <summary>One place it has been, with when and why.</summary>
-public sealed record ResourceHistoryEntry(
-    long Id,
-    ResourceHistoryKind Kind,
-    string Path,
-    string Reason,
-    DateTimeOffset At);

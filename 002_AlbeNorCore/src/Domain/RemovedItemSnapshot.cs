@@ -6,7 +6,7 @@ namespace AlbeNor.Core.Domain;
 public sealed record RemovedItemSnapshot(
     Guid SpaceId,
     Resource Resource,
-    string Label,
+    string? Label,
     int SortOrder,
     DateTimeOffset AddedUtc,
     bool ResourceWasDeleted);

@@ -1,12 +1,5 @@
 namespace AlbeNor.Core.Domain;
 
-public enum SearchEntityKind
-{
-    Snippet,
-    FileItem,
-    Link,
-}
-
 /// <summary>
 /// Snippet holds preview text; ResourceId and SnippetId identify the clicked item depending on
 /// Kind.

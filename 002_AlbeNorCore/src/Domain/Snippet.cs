@@ -4,8 +4,8 @@ namespace AlbeNor.Core.Domain;
 public sealed record Snippet(
     Guid Id,
     Guid SpaceId,
-    string Title,
-    string Label,
+    string? Title,
+    string? Label,
     string Body,
     int SortOrder,
     DateTimeOffset CreatedUtc,

@@ -3,8 +3,8 @@ namespace AlbeNor.Core.Domain;
 public sealed record Space(
     Guid Id,
     string Name,
-    string Color,
-    string Icon,
+    string? Color,
+    string? Icon,
     int SortOrder,
     DateTimeOffset CreatedUtc,
     DateTimeOffset UpdatedUtc,

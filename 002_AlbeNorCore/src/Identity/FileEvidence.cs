@@ -2,14 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace AlbeNor.Core.Identity;
 
-public enum FileEvidenceState
-{
-    Present,
-    Unavailable,
-    Unsupported,
-    Failed
-}
-
 /// <summary>
 /// Either holds a value (Present) or a state with optional detail and native error code, never
 /// both.

@@ -72,7 +72,7 @@ public static class FileIdentityCandidateEvaluator
                     ? FileIdentityCandidateSetClassification.ContradictoryJustifiedCandidates
                     : FileIdentityCandidateSetClassification.NoJustifiedCandidate,
                 contradictory ? FileIdentityEvidenceStrength.Conflicting : FileIdentityEvidenceStrength.Unavailable,
-                contradictory ? FileIdentityPolicyGuidance.ConflictInvestigationRequired : FileIdentityPolicyGuidance.NoSelection,
+                contradictory ? FileIdentityPolicyGuidance.RefuseAutomaticResolution : FileIdentityPolicyGuidance.LocateOrRelinkRequired,
                 null,
                 null,
                 candidates.Length,
@@ -116,15 +116,15 @@ public static class FileIdentityCandidateEvaluator
     }
 
     /// <summary>
-    /// RecognitionConsistentWithoutLocatorMatch counts as justified, so recognition-only evidence
-    /// can still yield a unique candidate.
+    /// Only the continuity classifications count as justified; recognition-only evidence never
+    /// yields a candidate.
     /// </summary>
     private static bool IsJustified(FileIdentityPolicyResult result) => result.Classification is
-        FileIdentityPolicyClassification.ConclusivelySameObject or
-        FileIdentityPolicyClassification.StronglySupportedSameObject or
-        FileIdentityPolicyClassification.ProbablySameObject or
-        FileIdentityPolicyClassification.TentativelySupportedSameObject or
-        FileIdentityPolicyClassification.RecognitionConsistentWithoutLocatorMatch;
+        FileIdentityPolicyClassification.StrongContinuity or
+        FileIdentityPolicyClassification.ConditionalAtomicSaveContinuity or
+        FileIdentityPolicyClassification.NativeIdentityContinuityWithPathChange or
+        FileIdentityPolicyClassification.PathOnlyContinuity or
+        FileIdentityPolicyClassification.NativeIdentityOnlyContinuity;
 
     /// <summary>
     /// Explicit ranking because the enum's declared order carries no meaning; unknown values throw

@@ -5,33 +5,6 @@ using System.Linq;
 namespace AlbeNor.Core.Identity;
 
 /// <summary>
-/// Typed comparison states for cross-DTO file-identity evidence.
-/// </summary>
-public enum FileEvidenceComparisonState
-{
-    Match,
-    Different,
-    Unavailable,
-}
-
-/// <summary>
-/// Source-specific comparison states for optional recognition metadata.
-/// Recognition contradictions remain visible even when locator facts match.
-/// </summary>
-public sealed record FileRecognitionComparison(
-    FileEvidenceComparisonState FileName,
-    FileEvidenceComparisonState SizeBytes,
-    FileEvidenceComparisonState LastWriteTimeUtc)
-{
-    /// <summary>
-    /// True when at least one recognition fact was present on both sides, whether it matched or
-    /// differed.
-    /// </summary>
-    public bool HasComparableEvidence =>
-        new[] { FileName, SizeBytes, LastWriteTimeUtc }.Any(state => state != FileEvidenceComparisonState.Unavailable);
-}
-
-/// <summary>
 /// Factual comparison of same-source evidence between two immutable file-identity snapshots.
 /// This type never ranks candidates or recommends an identity-resolution result.
 /// </summary>

@@ -84,3 +84,23 @@ public enum FileIdentityPolicyGuidance
     RetryWhenLocationIsAvailable,
     RefuseAutomaticResolution
 }
+
+/// <summary>One compared or limited field behind a policy result.</summary>
+public sealed record FileIdentityPolicyEvidenceFact(
+    FileIdentityPolicyEvidenceField Field,
+    FileIdentityPolicyEvidenceRole Role,
+    FileEvidenceComparisonState? Comparison,
+    FileEvidenceState? StoredState,
+    FileEvidenceState? ObservedState,
+    string Description);
+
+/// <summary>What the policy decided about a stored snapshot against a current one, and why.</summary>
+public sealed record FileIdentityPolicyResult(
+    FileIdentityPolicyClassification Classification,
+    FileIdentityEvidenceStrength EvidenceStrength,
+    FileIdentityPolicyGuidance Guidance,
+    FileIdentityEvidenceComparison Comparison,
+    IReadOnlyList<FileIdentityPolicyEvidenceFact> SupportingEvidence,
+    IReadOnlyList<FileIdentityPolicyEvidenceFact> ConflictingEvidence,
+    IReadOnlyList<FileIdentityPolicyEvidenceFact> RecognitionEvidence,
+    IReadOnlyList<FileIdentityPolicyEvidenceFact> AvailabilityEvidence);

@@ -412,7 +412,7 @@ public static class FileIdentityPolicyEvaluator
 
             recognition.Add(new FileIdentityPolicyEvidenceFact(
                 field,
-                FileIdentityPolicyEvidenceRole.Recognition,
+                FileIdentityPolicyEvidenceRole.RecognitionOnly,
                 comparison,
                 leftState,
                 rightState,
@@ -457,9 +457,9 @@ public static class FileIdentityPolicyEvaluator
 
         private static void AddEvidenceState(List<FileIdentityPolicyEvidenceFact> availability, FileIdentityPolicyEvidenceField field, FileEvidenceState left, FileEvidenceState right)
         {
-            // A field is reported only when at least one side is not Available. This includes
+            // A field is reported only when at least one side is not Present. This includes
             // Failed, Unsupported and any other state.
-            if (left == FileEvidenceState.Available && right == FileEvidenceState.Available)
+            if (left == FileEvidenceState.Present && right == FileEvidenceState.Present)
             {
                 return;
             }

@@ -345,17 +345,17 @@ public sealed class RecoveryCoordinator : IDisposable
             // Only record an identity we don't already have: confirming the same item again must
             // not rewrite (and look like a change to) the stored fingerprint.
             ResolutionKind.Verified => WithIdentityIfFirst(before, result,
-                new ResolutionApplication(ResourceState.Available, LastVerified: true)),
+                new ResolutionApplication(ResourceState.Available, MarkVerified: true)),
             ResolutionKind.Followed => WithIdentity(result, new ResolutionApplication(
                 ResourceState.Available,
-                LastVerified: true,
+                MarkVerified: true,
                 NewPath: result.NewPath,
                 NewName: NameOf(result.NewPath!),
-                HistoryKind: ResourceHistoryKind.Followed)),
+                History: ResourceHistoryKind.Followed)),
             ResolutionKind.Adopted => WithIdentity(result, new ResolutionApplication(
                 ResourceState.Available,
-                LastVerified: true,
-                HistoryKind: ResourceHistoryKind.Confirmed)),
+                MarkVerified: true,
+                History: ResourceHistoryKind.Confirmed)),
             _ => new ResolutionApplication(result.State, result.Reason)
         };
 

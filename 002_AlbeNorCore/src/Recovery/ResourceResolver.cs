@@ -34,7 +34,7 @@ public sealed class ResourceResolver(
         {
             if (!volumes.IsMounted(volumeId))
             {
-                return new ResolutionResult(ResolutionKind.Unavailable, Detail: "drive_offline");
+                return new ResolutionResult(ResolutionKind.Unavailable, Reason: "drive_offline");
             }
         }
         else if (!volumes.IsRootReachable(tracked.Path))
@@ -42,7 +42,7 @@ public sealed class ResourceResolver(
             // A path starting with two backslashes is a network share, so an unreachable one
             // reports "network" rather than an offline drive.
             var offline = tracked.Path.StartsWith(@"\\", StringComparison.Ordinal) ? "network" : "drive_offline";
-            return new ResolutionResult(ResolutionKind.Unavailable, Detail: offline);
+            return new ResolutionResult(ResolutionKind.Unavailable, Reason: offline);
         }
 
         // In the recycle bin counts as not found, unless the identity is confirmed elsewhere.
@@ -50,7 +50,7 @@ public sealed class ResourceResolver(
         {
             // A recycle-bin path is never verified in place; only a confirmed identity elsewhere
             // can rescue it.
-            return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Detail: "not_found");
+            return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Reason: "not_found");
         }
 
         var obs = acquire.Acquire(tracked.Path);
@@ -67,33 +67,33 @@ public sealed class ResourceResolver(
     private ResolutionResult ResolveExisting(
         TrackedLocation tracked, FileIdentitySnapshot? stored, FileIdentitySnapshot obs)
     {
-        var wantFolder = tracked.Kind == ResourceKind.Folder ? PathKind.Folder : PathKind.File;
+        var wantFolder = tracked.Kind == ResourceKind.Folder ? PathKind.Directory : PathKind.File;
         var actualKind = kinds.GetKind(tracked.Path);
         // A folder replaced by a file, or the reverse, is treated as a different item even if
         // identity evidence would match.
         if (actualKind != wantFolder)
         {
-            return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Detail: "kind_changed");
+            return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Reason: "kind_changed");
         }
 
         // With no stored snapshot there is nothing to compare, so an existing item of the right
         // kind is accepted.
         if (stored is null)
         {
-            return new ResolutionResult(ResolutionKind.Verified, Observed: obs);
+            return new ResolutionResult(ResolutionKind.Verified, NewSnapshot: obs);
         }
 
         var policy = FileIdentityPolicyEvaluator.Evaluate(stored, obs);
         switch (policy.Classification)
         {
             case FileIdentityPolicyClassification.StrongContinuity:
-                return new ResolutionResult(ResolutionKind.Verified, Observed: obs);
+                return new ResolutionResult(ResolutionKind.Verified, NewSnapshot: obs);
 
             case FileIdentityPolicyClassification.PathOnlyContinuity:
                 // The native ID is not recorded, so there is nothing to contradict: this is the same file.
                 return stored.Identity.NativeFileId.IsPresent
-                    ? new ResolutionResult(ResolutionKind.Changed, Detail: "id_changed")
-                    : new ResolutionResult(ResolutionKind.Verified, Observed: obs);
+                    ? new ResolutionResult(ResolutionKind.Changed, Reason: "id_changed")
+                    : new ResolutionResult(ResolutionKind.Verified, NewSnapshot: obs);
 
             case FileIdentityPolicyClassification.ConditionalAtomicSaveContinuity:
             case FileIdentityPolicyClassification.UnresolvedPathReplacementConflict:
@@ -106,24 +106,24 @@ public sealed class ResourceResolver(
                 }
                 // Trust the original path when asked to. Otherwise it really is a changed file.
                 return tracked.TrustPath
-                    ? new ResolutionResult(ResolutionKind.Adopted, Observed: obs)
-                    : new ResolutionResult(ResolutionKind.Changed, Detail: "id_changed");
+                    ? new ResolutionResult(ResolutionKind.Adopted, NewSnapshot: obs)
+                    : new ResolutionResult(ResolutionKind.Changed, Reason: "id_changed");
 
             case FileIdentityPolicyClassification.ConflictingStrongEvidence:
                 // Another volume may still hold the original: look there.
-                return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Detail: "volume_conflict");
+                return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Reason: "volume_conflict");
 
             case FileIdentityPolicyClassification.EvidenceUnavailable:
             case FileIdentityPolicyClassification.EvidenceUnsupported:
             case FileIdentityPolicyClassification.EvidenceAcquisitionFailed:
                 // All three evidence failures are reported as "access_denied", whatever the actual
                 // cause.
-                return new ResolutionResult(ResolutionKind.Unavailable, Detail: "access_denied");
+                return new ResolutionResult(ResolutionKind.Unavailable, Reason: "access_denied");
 
             // Unlisted classifications fall back to following the old identity, else a changed
             // file.
             default:
-                return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.Changed, Detail: "id_changed");
+                return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.Changed, Reason: "id_changed");
         }
     }
 
@@ -134,7 +134,7 @@ public sealed class ResourceResolver(
             // Native error 5 maps to "access_denied"; every other error code is reported as
             // "network".
             var detail = obs.Acquisition.Existence.NativeErrorCode == 5 ? "access_denied" : "network";
-            return new ResolutionResult(ResolutionKind.Unavailable, Detail: detail);
+            return new ResolutionResult(ResolutionKind.Unavailable, Reason: detail);
         }
 
         var followed = TryFollow(stored);
@@ -147,10 +147,10 @@ public sealed class ResourceResolver(
         if ((stored is null || !stored.Identity.NativeFileId.IsPresent) &&
             obs.Acquisition.Capabilities.LocationReachability == FileCapabilityState.Unavailable)
         {
-            return new ResolutionResult(ResolutionKind.Unavailable, Detail: "drive_offline");
+            return new ResolutionResult(ResolutionKind.Unavailable, Reason: "drive_offline");
         }
 
-        return new ResolutionResult(ResolutionKind.NeedsFind, Detail: "not_found");
+        return new ResolutionResult(ResolutionKind.NeedsFind, Reason: "not_found");
     }
 
     /// <summary>

@@ -46,7 +46,7 @@ public sealed class ResourceService
         }
 
         var kind = kinds.GetKind(fullPath);
-        if (kind == PathKind.NotFound)
+        if (kind == PathKind.None)
         {
             return new AddPathResult(fullPath, null, AddPathError.NotFound);
         }
@@ -63,16 +63,12 @@ public sealed class ResourceService
 
         var newResource = new NewResource(
             Kind: kind == PathKind.Directory ? ResourceKind.Folder : ResourceKind.File,
-            DisplayName: DisplayName(displayPath),
+            Name: DisplayName(displayPath),
             Path: displayPath,
-            StrongIdentity: id.StrongIdentity,
-            WeakIdentity: id.WeakIdentity,
-            WeakCreationFileTimeMs: id.WeakCreationFileTimeMs,
-            FolderMembershipToken: id.FolderMembershipToken,
-            TrustPath: null,
-            FileSize: null,
-            State: ResourceState.Available,
-            LastResolvedPath: null);
+            VolumeId: id.VolumeId,
+            NativeId: id.NativeId,
+            IdentityVersion: id.IdentityVersion,
+            IdentityJson: id.IdentityJson);
 
         // The store decides whether this identity already has a row, so adding the same file twice
         // goes through its outcome rather than always inserting.
@@ -98,7 +94,7 @@ public sealed class ResourceService
         // A null from the normalizer marks unusable text, and the store is never called for it.
         if (normalized == null)
         {
-            return new AddUrlResult(text, null, UrlInvalid: true);   // nothing saved
+            return new AddUrlResult(text, null, Invalid: true);   // nothing saved
         }
 
         // Schemeless input is opened over https.
@@ -113,11 +109,11 @@ public sealed class ResourceService
             : title.Trim();
 
         var outcome = store.AddUrl(spaceId, openAt, normalized, displayName);
-        return new AddUrlResult(text, outcome, UrlInvalid: false);
+        return new AddUrlResult(text, outcome, Invalid: false);
     }
 
     /// <summary>Story 4 §3.7.2 remove from the space, returning the snapshot for undo.</summary>
-    public RemovedItemSnapshot Remove(Guid spaceId, Guid resourceId) =>
+    public RemovedItemSnapshot? Remove(Guid spaceId, Guid resourceId) =>
         store.RemoveFromSpace(spaceId, resourceId);
 
     /// <summary>Story 4 §3.7.3.4 undo the remove via the snapshot.</summary>
@@ -140,10 +136,10 @@ public sealed class ResourceService
 
         var id = IdentityFields.From(acquire.Acquire(r.Path), codec);
         var ok = store.ApplyResolution(resourceId, new ResolutionApplication(
-            ResourceState.Available, null, HadStablePath: true, null, null,
-            id.StrongIdentity, id.WeakIdentity, id.WeakCreationFileTimeMs,
-            id.FolderMembershipToken,
-            HistoryEntry: ResourceHistoryKind.Confirmed));
+            ResourceState.Available, MarkVerified: true,
+            NewVolumeId: id.VolumeId, NewNativeId: id.NativeId,
+            NewIdentityVersion: id.IdentityVersion, NewIdentityJson: id.IdentityJson,
+            History: ResourceHistoryKind.Confirmed));
         // Trust is set only after the record was confirmed, never for a failed resolution.
         if (ok && alwaysUseFileAtThisLocation)
         {
@@ -169,7 +165,7 @@ public sealed class ResourceService
         // caller.
         var full = Path.GetFullPath(pickedPath.Trim().Trim('"'));
         var actual = kinds.GetKind(full);
-        if (actual == PathKind.NotFound)
+        if (actual == PathKind.None)
         {
             return new FindFileResult(FindFileStatus.NotFound, null);
         }
@@ -185,15 +181,13 @@ public sealed class ResourceService
 
         var ok = store.ApplyResolution(resourceId, new ResolutionApplication(
             State: ResourceState.Available,
-            DisplayName: null,                 // user's display name persists (§5.4.1)
-            HadStablePath: true,
-            NewPath: displayPath,
-            NewBaseline: DisplayName(displayPath),
-            StrongIdentity: id.StrongIdentity,
-            WeakIdentity: id.WeakIdentity,
-            WeakCreationFileTimeMs: id.WeakCreationFileTimeMs,
-            FolderMembershipToken: id.FolderMembershipToken,
-            HistoryEntry: ResourceHistoryKind.FoundByUser));
+            MarkVerified: true,
+            NewPath: displayPath,              // user's display name persists (§5.4.1)
+            NewVolumeId: id.VolumeId,
+            NewNativeId: id.NativeId,
+            NewIdentityVersion: id.IdentityVersion,
+            NewIdentityJson: id.IdentityJson,
+            History: ResourceHistoryKind.FoundByUser));
 
         // A false result here is treated as the identity already belonging to another row, which
         // leads to the merge below.
@@ -205,8 +199,7 @@ public sealed class ResourceService
         // Merge reuse: the file's identity now belongs to another row (§5.4.1).
         var outcome = store.AddIdentityResource(spaceId, new NewResource(
             r.Kind, DisplayName(displayPath), displayPath,
-            id.StrongIdentity, id.WeakIdentity, id.WeakCreationFileTimeMs,
-            id.FolderMembershipToken, null, null, ResourceState.Available, null));
+            id.VolumeId, id.NativeId, id.IdentityVersion, id.IdentityJson));
         store.RemoveFromSpace(spaceId, resourceId);   // drop the found row from this space
         return new FindFileResult(FindFileStatus.MergedIntoExisting, outcome.Resource);
     }

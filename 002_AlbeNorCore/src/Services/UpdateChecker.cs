@@ -23,6 +23,9 @@ public sealed class UpdateChecker
 
     private sealed record Feed(string? Version, string? Url);
 
+    /// <summary>No feed is configured, so Settings hides the check.</summary>
+    public UpdateChecker() : this("") { }
+
     public UpdateChecker(string feedUrl, HttpClient? client = null)
     {
         this.feedUrl = feedUrl;

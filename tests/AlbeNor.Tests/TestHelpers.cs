@@ -1,0 +1,44 @@
+using AlbeNor.Core.Identity;
+
+namespace AlbeNor.Tests;
+
+/// <summary>A clock the test moves by hand.</summary>
+public sealed class ManualTime(DateTimeOffset start) : TimeProvider
+{
+    public DateTimeOffset Now { get; set; } = start;
+    public override DateTimeOffset GetUtcNow() => Now;
+}
+
+/// <summary>A temp folder removed at the end of the test.</summary>
+public sealed class TempDir : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("albenor-test-").FullName;
+    public string File(string name) => System.IO.Path.Combine(Path, name);
+    public void Dispose()
+    {
+        try { Directory.Delete(Path, true); } catch (IOException) { }
+    }
+}
+
+public static class Snap
+{
+    /// <summary>A snapshot of an existing, reachable file with the given locator facts.</summary>
+    public static FileIdentitySnapshot Of(string? path, string? volume, string? fileIdHex, bool exists = true,
+        FileCapabilityState reach = FileCapabilityState.Available) => new(
+        new FileLocatorEvidence(
+            path is null ? FileEvidence<string>.Unavailable() : FileEvidence<string>.Present(path),
+            volume is null ? FileEvidence<string>.Unsupported() : FileEvidence<string>.Present(volume),
+            FileEvidence<ulong>.Unsupported(),
+            fileIdHex is null ? FileEvidence<NativeFileId>.Unsupported() : FileEvidence<NativeFileId>.Present(new NativeFileId(fileIdHex))),
+        new FileRecognitionMetadata(FileEvidence<string>.Unavailable(), FileEvidence<long>.Unavailable(), FileEvidence<DateTimeOffset>.Unavailable()),
+        new FileAcquisitionMetadata(
+            FileEvidence<string>.Present(path ?? "x"),
+            FileEvidence<FileExistenceState>.Present(exists ? FileExistenceState.Exists : FileExistenceState.Missing),
+            FileEvidence<string>.Unavailable(),
+            FileEvidence<FileLocationKind>.Present(FileLocationKind.Fixed),
+            new FileSystemCapabilities(FileCapabilityState.Available,
+                fileIdHex is null ? FileCapabilityState.Unsupported : FileCapabilityState.Available,
+                volume is null ? FileCapabilityState.Unsupported : FileCapabilityState.Available,
+                FileCapabilityState.Available, reach),
+            DateTimeOffset.UnixEpoch));
+}
