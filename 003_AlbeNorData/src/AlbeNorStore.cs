@@ -642,7 +642,7 @@ public sealed class AlbeNorStore : ISpaceStore
                 }
                 else if (stateChanged)
                 {
-                    AddHistory(c, t, resourceId, ResourceHistoryKind.StateChanged, r.Path, r.Path);
+                    AddHistory(c, t, resourceId, ResourceHistoryKind.State, r.Path, r.Path);
                 }
                 return true;
             });
@@ -678,7 +678,7 @@ public sealed class AlbeNorStore : ISpaceStore
                     "followed" => ResourceHistoryKind.Followed,
                     "confirmed" => ResourceHistoryKind.Confirmed,
                     "found_by_user" => ResourceHistoryKind.FoundByUser,
-                    _ => ResourceHistoryKind.StateChanged,
+                    _ => ResourceHistoryKind.State,
                 }, S(r.GetValue(3)), S(r.GetValue(4))));
         }
         return list;

@@ -16,7 +16,18 @@ public sealed class TempDir : IDisposable
     public string File(string name) => System.IO.Path.Combine(Path, name);
     public void Dispose()
     {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(Path, true); } catch (IOException) { }
+    }
+}
+
+public static class Db
+{
+    /// <summary>A migrated store on a database file in the temp folder.</summary>
+    public static AlbeNor.Data.AlbeNorStore Store(TempDir dir, TimeProvider? time = null)
+    {
+        AlbeNor.Data.Migrations.MigrationRunner.Migrate(dir.File("albenor.db"), dir.File("safety"));
+        return new AlbeNor.Data.AlbeNorStore(dir.File("albenor.db"), time);
     }
 }
 
