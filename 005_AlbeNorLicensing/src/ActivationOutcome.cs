@@ -13,3 +13,6 @@ public enum ActivationOutcome
     ServiceUnavailable,
     ServiceNotConfigured,
 }
+
+/// <summary>What the licence service answered; License is the licence text to keep, set only when Activated.</summary>
+public sealed record ActivationResult(ActivationOutcome Outcome, string? License = null);

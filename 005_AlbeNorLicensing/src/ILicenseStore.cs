@@ -3,10 +3,9 @@ namespace AlbeNor.Licensing;
 public interface ILicenseStore
 {
     /// <summary>
-    /// Returns a record rather than a nullable, so the store itself decides what stands for nothing
-    /// saved.
+    /// Returns null when nothing readable is saved.
     /// </summary>
-    LicenseRecord Load();
+    LicenseRecord? Load();
 
     void Save(LicenseRecord record);
 }

@@ -43,13 +43,13 @@ public interface IAppPaths
     /// <summary>
     /// Source of the analytics mode choice; how it is read is up to the implementation.
     /// </summary>
-    string AnalyticsModeSetting { get; }
+    string? AnalyticsModeSetting { get; }
 
     /// <summary>
     /// Lets the analytics endpoint be replaced; the client still only reports when the endpoint is
     /// HTTPS or loopback HTTP.
     /// </summary>
-    string AnalyticsEndpointOverride { get; }
+    string? AnalyticsEndpointOverride { get; }
 
     /// <summary>
     /// Startup-only marker retained for the existing fail-safe, which moves and

@@ -66,17 +66,17 @@ public sealed class WindowsFileContinuityRecovery : IFileContinuityRecovery
 
         var corroboration = FileIdentityPolicyEvaluator.Evaluate(storedEvidence, candidate);
 
-        // Принимаются только две самые сильные степени доказательства и совместимые классификации.
-        if (corroboration.EvidenceStrength is not (FileIdentityEvidenceStrength.Strong or FileIdentityEvidenceStrength.Moderate))
+        // Принимаются только степени доказательства Conclusive и Conditional и классификации, где совпал нативный идентификатор.
+        if (corroboration.EvidenceStrength is not (FileIdentityEvidenceStrength.Conclusive or FileIdentityEvidenceStrength.Conditional))
         {
             return null;
         }
 
         switch (corroboration.Classification)
         {
-            case FileIdentityPolicyClassification.Identical:
-            case FileIdentityPolicyClassification.PhysicalIdentityCompatible:
-            case FileIdentityPolicyClassification.ToleratedChange:
+            case FileIdentityPolicyClassification.StrongContinuity:
+            case FileIdentityPolicyClassification.NativeIdentityContinuityWithPathChange:
+            case FileIdentityPolicyClassification.NativeIdentityOnlyContinuity:
                 break;
             default:
                 return null;

@@ -29,7 +29,7 @@ public sealed class AppPaths : IAppPaths
                 : Path.Combine(DataRoot, "BackupsExternal"));
     }
 
-    public AppChannel Channel => IsPackaged ? AppChannel.Store : AppChannel.Sideload;
+    public AppChannel Channel => IsPackaged ? AppChannel.Store : AppChannel.Direct;
 
     public bool IsPackaged { get; }
 

@@ -10,13 +10,13 @@ public sealed class WindowsPathKindProbe : IPathKindProbe
         try
         {
             var attributes = File.GetAttributes(path);
-            // Any existing non-directory, including devices, is reported as File; Unknown means
-            // the attributes could not be read.
-            return attributes.HasFlag(FileAttributes.Directory) ? PathKind.Folder : PathKind.File;
+            // Any existing non-directory, including devices, is reported as File; None means
+            // nothing there, or attributes that could not be read.
+            return attributes.HasFlag(FileAttributes.Directory) ? PathKind.Directory : PathKind.File;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            return PathKind.Unknown;
+            return PathKind.None;
         }
     }
 }
