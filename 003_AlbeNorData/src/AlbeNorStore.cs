@@ -20,6 +20,9 @@ public sealed class AlbeNorStore : ISpaceStore
         _time = time ?? TimeProvider.System;
     }
 
+    /// <summary>The live database file, which backups copy.</summary>
+    public string DatabasePath => _databasePath;
+
     private DateTimeOffset Now => _time.GetUtcNow();
 
     /// <summary>

@@ -77,9 +77,9 @@ public sealed class AppPaths : IAppPaths
             // package" (for example buffer-too-small) means the process is packaged.
             return GetCurrentPackageFullName(ref length, null) != AppModelErrorNoPackage;
         }
-        catch (EntryPointNotFoundException)
+        catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
         {
-            // Older Windows without this export is treated as unpackaged.
+            // Older Windows without this export, or no kernel32 at all, is treated as unpackaged.
             return false;
         }
     }
