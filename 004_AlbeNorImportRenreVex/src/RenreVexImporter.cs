@@ -112,9 +112,9 @@ public sealed class RenreVexImporter
                 else
                 {
                     report.FilesImported++;
-                    if (outcome.Resource.State == ResourceState.NeedsAttention)
+                    if (outcome.Resource.State == ResourceState.NeedsFind)
                     { report.FilesUnavailable++; report.Unavailable.Add(name + ": " + outcome.Resource.Path); }
-                    else if (outcome.Resource.State == ResourceState.Offline)
+                    else if (outcome.Resource.State == ResourceState.Unavailable)
                     { report.FilesOffline++; report.Unavailable.Add(name + ": " + outcome.Resource.Path + " (drive not connected)"); }
                 }
                 resourceIds.Add(outcome.Resource.Id);
@@ -213,8 +213,8 @@ public sealed class RenreVexImporter
             ResourceKind.File,
             string.IsNullOrEmpty(recorded) ? trimmed : recorded,
             full,
-            State: reachable ? ResourceState.NeedsAttention : ResourceState.Offline,
-            StateReason: reachable ? "imported_unresolved" : "drive_offline"));
+            InitialState: reachable ? ResourceState.NeedsFind : ResourceState.Unavailable,
+            InitialStateReason: reachable ? "imported_unresolved" : "drive_offline"));
     }
 
     // A Snippet needs a valid language; an empty or off-list type is a plain Note.
