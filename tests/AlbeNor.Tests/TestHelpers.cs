@@ -53,3 +53,41 @@ public static class Snap
                 FileCapabilityState.Available, reach),
             DateTimeOffset.UnixEpoch));
 }
+
+/// <summary>An HTTP endpoint on 127.0.0.1 that records each request body and answers with a set status and body.</summary>
+public sealed class LocalReceiver : IDisposable
+{
+    private readonly System.Net.HttpListener _listener = new();
+
+    public LocalReceiver()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Url = $"http://127.0.0.1:{port}/";
+        _listener.Prefixes.Add(Url);
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                System.Net.HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception ex) when (ex is System.Net.HttpListenerException or ObjectDisposedException) { return; }
+                using (var reader = new StreamReader(context.Request.InputStream)) Bodies.Enqueue(await reader.ReadToEndAsync());
+                context.Response.StatusCode = Status;
+                var body = System.Text.Encoding.UTF8.GetBytes(Answer);
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+    }
+
+    public string Url { get; }
+    public int Status { get; set; } = 200;
+    public string Answer { get; set; } = "{}";
+    public System.Collections.Concurrent.ConcurrentQueue<string> Bodies { get; } = new();
+
+    public void Dispose() => _listener.Close();
+}
