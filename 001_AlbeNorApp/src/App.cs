@@ -89,7 +89,7 @@ namespace AlbeNor.App
                 new WindowsVolumeCatalog(), pathKindProbe);
             // The logger closes over _log, which is assigned above and never reset, so the
             // callback cannot see null.
-            _coordinator = new RecoveryCoordinator(store, resolver, codec, logger: m => _log.Info(m));
+            _coordinator = new RecoveryCoordinator(store, resolver, codec, log: m => _log.Info(m));
 
             // The service is the gate between OS captures (paste, drop, import) and the store, and
             // needs no live resolver setter (T8) - it validates through the store.
@@ -133,9 +133,9 @@ namespace AlbeNor.App
                 TimeProvider.System,
                 backups: backups,
                 lifecycle: new AppLifecycle(this),
-                import: new RenreVexImportManager(new RenreVexImporter(store, resources, new WindowsVolumeCatalog()), paths, TimeProvider.System),
+                imports: new RenreVexImportManager(new RenreVexImporter(store, resources, new WindowsVolumeCatalog()), paths, TimeProvider.System),
                 license: _license,
-                updateChecker: new AlbeNor.Core.Services.UpdateChecker(),
+                updates: new AlbeNor.Core.Services.UpdateChecker(),
                 analytics: analytics);
 
             var shell = new ShellViewModel(services);

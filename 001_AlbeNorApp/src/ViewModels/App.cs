@@ -4,6 +4,8 @@ using AlbeNor.Core.Abstractions;
 using AlbeNor.Core.Analytics;
 using AlbeNor.Core.Recovery;
 using AlbeNor.Core.Services;
+using AlbeNor.Data;
+using AlbeNor.Import.RenreVex;
 using AlbeNor.Licensing;
 using System;
 

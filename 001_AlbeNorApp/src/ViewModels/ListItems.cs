@@ -122,7 +122,7 @@ public sealed class ToastViewModel : ObservableObject
         private set { if (Set(ref _undo, value)) Raise(nameof(HasUndo)); }
     }
 
-    public void Show(string message, ICommand undo) { Message = message; UndoCommand = undo; IsVisible = true; }
+    public void Show(string message, ICommand? undo = null) { Message = message; UndoCommand = undo; IsVisible = true; }
     /// <summary>
     /// Clearing the command drops the undo action once the toast is gone, and HasUndo turns false
     /// with it.

@@ -5,9 +5,6 @@ using Microsoft.Win32;
 using AlbeNor.App.Mvvm;
 using AlbeNor.App.Services;
 using AlbeNor.Core.Domain;
-using AlbeNor.Core.Resources;
-using AlbeNor.Data.Repositories;
-using AlbeNor.Windows.Startup;
 
 namespace AlbeNor.App.ViewModels;
 
@@ -37,7 +34,7 @@ public sealed class ResourceRowViewModel : ObservableObject
     public Guid ResourceId => _resource.Id;
     public Resource Resource => _resource;
     public ResourceKind Kind => _resource.Kind;
-    public bool IsLink => _resource.Kind == ResourceKind.Link;
+    public bool IsLink => _resource.Kind == ResourceKind.Url;
     public bool IsFolder => _resource.Kind == ResourceKind.Folder;
 
     /// <summary>The Space's own label wins over the technical file name.</summary>
@@ -104,21 +101,21 @@ public sealed class ResourceRowViewModel : ObservableObject
     /// <summary>The friendly status word; empty when the item is healthy.</summary>
     public string StatusText => _resource.State switch
     {
-        ResourceState.Offline => "Offline",
-        ResourceState.NotFound => IsFolder ? "Folder unavailable" : "File unavailable",
+        ResourceState.Unavailable => "Offline",
+        ResourceState.NeedsFind => IsFolder ? "Folder unavailable" : "File unavailable",
         ResourceState.Changed => IsFolder ? "This folder changed" : "This file changed",
         _ => ""
     };
 
     public bool TrustPath => _resource.TrustPath;
-    public bool ShowFindFile => _resource.State == ResourceState.NotFound;
+    public bool ShowFindFile => _resource.State == ResourceState.NeedsFind;
     public bool ShowChangedActions => _resource.State == ResourceState.Changed;
     public string FindLabel => IsFolder ? "Find Folder" : "Find File";
     public string UseLabel => IsFolder ? "Use this folder" : "Use this file";
 
-    public bool HasStatus => _resource.State != ResourceState.Ok;
-    public bool IsOffline => _resource.State == ResourceState.Offline;
-    public bool NeedsAttention => _resource.State is ResourceState.NotFound or ResourceState.Changed;
+    public bool HasStatus => _resource.State != ResourceState.Available;
+    public bool IsOffline => _resource.State == ResourceState.Unavailable;
+    public bool NeedsAttention => _resource.State is ResourceState.NeedsFind or ResourceState.Changed;
 
     /// <summary>The plain-language reason behind a problem, for the status tooltip.</summary>
     public string StatusTooltip
@@ -129,14 +126,14 @@ public sealed class ResourceRowViewModel : ObservableObject
             // still show text.
             return _resource.State switch
             {
-                ResourceState.Offline => _resource.StateReason switch
+                ResourceState.Unavailable => _resource.StateReason switch
                 {
                     "drive_offline" => "This drive isn't connected. It will reconnect automatically.",
                     "network" => "This network location isn't reachable right now.",
                     "access_denied" => "AlbeNor can't read this location right now.",
                     _ => "This location isn't available right now."
                 },
-                ResourceState.NotFound => "AlbeNor couldn't find it where it used to be.",
+                ResourceState.NeedsFind => "AlbeNor couldn't find it where it used to be.",
                 ResourceState.Changed => "A different file is now at this location.",
                 _ => ""
             };

@@ -506,10 +506,10 @@ public sealed class SettingsViewModel : ObservableObject
             LicenseMessage = outcome switch
             {
                 ActivationOutcome.Activated => "Activated. AlbeNor is unlocked.",
-                ActivationOutcome.InvalidKey => "That license key wasn't recognised. Check it and try again.",
+                ActivationOutcome.InvalidLicense => "That license key wasn't recognised. Check it and try again.",
                 ActivationOutcome.WrongProduct => "That license is for a different product.",
                 ActivationOutcome.DeviceLimitReached => $"This license is already on {_s.License.MaxDevices} PCs. Release one of them first, then try again.",
-                ActivationOutcome.NotConfigured => "Activation isn't set up in this build yet.",
+                ActivationOutcome.ServiceNotConfigured => "Activation isn't set up in this build yet.",
                 _ => "Couldn't reach the license service. Check your internet connection and try again.",
             };
             // The key is cleared only on success, so a mistyped key stays in the box to be
@@ -521,7 +521,7 @@ public sealed class SettingsViewModel : ObservableObject
                 case ActivationOutcome.Activated:
                     _ = _s.Analytics?.RecordLicenseActivationSucceededAsync();
                     break;
-                case ActivationOutcome.InvalidKey:
+                case ActivationOutcome.InvalidLicense:
                     _ = _s.Analytics?.RecordLicenseActivationFailedAsync("invalid_license");
                     break;
                 case ActivationOutcome.WrongProduct:
@@ -589,7 +589,7 @@ public sealed class SettingsViewModel : ObservableObject
                 case UpdateStatus.UpToDate:
                     UpdateMessage = "You have the latest version.";
                     break;
-                case UpdateStatus.UpdateAvailable:
+                case UpdateStatus.Available:
                     // Never install silently: say what is there and let the person choose,
                     // then open the download page.
                     UpdateMessage = "Version " + result.LatestVersion + " is available.";
@@ -775,7 +775,7 @@ public sealed class SettingsViewModel : ObservableObject
         }
     }
 
-    public string ChannelText => _s.Paths.Channel == AppChannel.DirectDownload
+    public string ChannelText => _s.Paths.Channel == AppChannel.Direct
         ? "Direct download version"
         : "Microsoft Store version";
 

@@ -47,7 +47,7 @@ public sealed class ShellViewModel : ObservableObject
         RestoreCommand = new RelayCommand(p => Restore((TrashItemViewModel)p!));
         PurgeCommand = new RelayCommand(p => Purge((TrashItemViewModel)p!));
         DismissToastCommand = new RelayCommand(() => Toast.Hide());
-        RefreshCommand = new RelayCommand(() => { if (_selected != null) _s.Coordinator.ValidateSpace(_selected.Id, ValidationPriority.Manual, true); });
+        RefreshCommand = new RelayCommand(() => { if (_selected != null) _s.Coordinator.ValidateSpace(_selected.Id, ValidationPriority.High, true); });
 
         // The coordinator can raise updates from any thread, so they are marshalled to the UI
         // thread before they touch view models.
@@ -130,7 +130,7 @@ public sealed class ShellViewModel : ObservableObject
         // The selection above still happens without a resource id. Only the filter switch and
         // highlight need one.
         if (_current == null || resourceId is not { } rid) return;
-        _current.SelectedFilter = _s.Store.GetResource(rid)?.Kind == ResourceKind.Link ? SpaceFilter.Links : SpaceFilter.Files;
+        _current.SelectedFilter = _s.Store.GetResource(rid)?.Kind == ResourceKind.Url ? SpaceFilter.Links : SpaceFilter.Files;
         _current.Highlight(rid);
     }
 
@@ -199,7 +199,7 @@ public sealed class ShellViewModel : ObservableObject
         {
             _current.SelectedFilter = result.Hit.Kind == SearchEntityKind.Snippet ? SpaceFilter.Snippets
                 : result.Hit.Kind == SearchEntityKind.Resource && result.Hit.ResourceId is { } hitResource
-                  && _s.Store.GetResource(hitResource)?.Kind == ResourceKind.Link ? SpaceFilter.Links : SpaceFilter.Files;
+                  && _s.Store.GetResource(hitResource)?.Kind == ResourceKind.Url ? SpaceFilter.Links : SpaceFilter.Files;
             if (result.Hit.ResourceId is { } rid) _current.Highlight(rid);
             if (result.Hit.SnippetId is { } sid) _current.HighlightSnippet(sid);
         }
@@ -248,7 +248,7 @@ public sealed class ShellViewModel : ObservableObject
             DeleteSpaceCommand.RaiseCanExecuteChanged();
             // Choosing a space saves it as the last one, so Initialize can reopen it on the next
             // start, and asks for a non-forced manual validation of it.
-            if (value != null) { _s.Settings.LastSpaceId = value.Id.ToString(); _s.SettingsStore.Save(_s.Settings); _s.Coordinator.ValidateSpace(value.Id, ValidationPriority.Manual, false); }
+            if (value != null) { _s.Settings.LastSpaceId = value.Id.ToString(); _s.SettingsStore.Save(_s.Settings); _s.Coordinator.ValidateSpace(value.Id, ValidationPriority.High, false); }
         }
     }
 
@@ -268,7 +268,7 @@ public sealed class ShellViewModel : ObservableObject
     }
 
     // Background validation on startup.
-    public void StartBackgroundValidation() => _s.Coordinator.ValidateAll(ValidationPriority.Background, false);
+    public void StartBackgroundValidation() => _s.Coordinator.ValidateAll(ValidationPriority.Low, false);
 
     private DateTimeOffset _lastActivationCheck = DateTimeOffset.MinValue;
 
@@ -282,9 +282,9 @@ public sealed class ShellViewModel : ObservableObject
         // alt-tabbing therefore never queues repeated validation passes.
         if (now - _lastActivationCheck < TimeSpan.FromSeconds(30)) return;
         _lastActivationCheck = now;
-        _s.Coordinator.ValidateNonAvailable(ValidationPriority.Background);
+        _s.Coordinator.ValidateNonAvailable(ValidationPriority.Low);
         // And the open Space's everything, less eagerly than a manual refresh.
-        if (_selected != null) _s.Coordinator.ValidateSpace(_selected.Id, ValidationPriority.Background, false);
+        if (_selected != null) _s.Coordinator.ValidateSpace(_selected.Id, ValidationPriority.Low, false);
     }
 
     public void OnClosing()

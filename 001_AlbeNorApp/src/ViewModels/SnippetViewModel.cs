@@ -12,8 +12,8 @@ public sealed class SnippetViewModel : ObservableObject
 
     public Snippet Snippet => _snippet;
     public Guid Id => _snippet.Id;
-    public string Title => _snippet.Title;
-    public string Label => _snippet.Label;
+    public string? Title => _snippet.Title;
+    public string? Label => _snippet.Label;
     public string Body => _snippet.Body;
 
     public bool HasTitle => !string.IsNullOrWhiteSpace(_snippet.Title);
@@ -32,7 +32,7 @@ public sealed class SnippetViewModel : ObservableObject
     /// </summary>
     public override string ToString() =>
         HasTitle
-            ? _snippet.Title
+            ? _snippet.Title!
             : _snippet.Body.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
                   .FirstOrDefault()?.Trim() is { Length: > 0 } firstLine
                 ? firstLine.Length <= 60 ? firstLine : firstLine[..60] + "..."
@@ -58,6 +58,6 @@ public sealed class SnippetViewModel : ObservableObject
     }
 }
 
-public sealed record SnippetDraft(string Title, string Label, string Body, bool IsCode = false);
+public sealed record SnippetDraft(string? Title, string? Label, string Body, bool IsCode = false);
 
-public sealed record LinkDraft(string Url, string Title);
+public sealed record LinkDraft(string Url, string? Title);

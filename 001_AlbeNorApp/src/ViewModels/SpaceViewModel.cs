@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using AlbeNor.App.Mvvm;
@@ -339,7 +340,7 @@ public sealed class SpaceViewModel : ObservableObject
         Reload();
         // Reload runs first so this view is current before the shell list, and the validations
         // that follow, may report changes.
-        _shell.RefreshSpaces(select: true);
+        _shell.RefreshSpaces(keepSelection: true);
 
         // Only connections that were actually created are worth a check now.
         foreach (var outcome in Created(paths, urls))
@@ -386,7 +387,7 @@ public sealed class SpaceViewModel : ObservableObject
         if (resolved is not null)
             _s.Ui.Post(() => ApplyUpdate(resolved));
 
-        if (resource.State is ResourceState.Offline)
+        if (resource.State is ResourceState.Unavailable)
         {
             // Offline and Missing stop here, before any launch, so the shell is never asked to
             // open a path that isn't there.
@@ -394,7 +395,7 @@ public sealed class SpaceViewModel : ObservableObject
             return;
         }
 
-        if (resource.State is ResourceState.Missing)
+        if (resource.State is ResourceState.NeedsFind)
         {
             _shell.ShowToast(row.StatusText + ". AlbeNor couldn't find it where it used to be.");
             return;
@@ -434,7 +435,7 @@ public sealed class SpaceViewModel : ObservableObject
         if (snapshot is null) return;
 
         Reload();
-        _shell.RefreshSpaces(select: true);
+        _shell.RefreshSpaces(keepSelection: true);
         // The name is captured from the row, because Reload just replaced the rows in the
         // collection.
         var name = row.DisplayName;
@@ -442,7 +443,7 @@ public sealed class SpaceViewModel : ObservableObject
         {
             _s.Resources.UndoRemove(snapshot);
             Reload();
-            _shell.RefreshSpaces(select: true);
+            _shell.RefreshSpaces(keepSelection: true);
         });
     }
 
@@ -475,7 +476,7 @@ public sealed class SpaceViewModel : ObservableObject
 
         _s.Resources.AddToSpace(target.Id, row.ResourceId);
         Reload();
-        _shell.RefreshSpaces(select: true);
+        _shell.RefreshSpaces(keepSelection: true);
         _shell.ShowToast("Also added to " + target.Name);
     }
 
@@ -498,17 +499,17 @@ public sealed class SpaceViewModel : ObservableObject
                 var result = await Task.Run(() => _s.Resources.FindFile(_space.Id, row.ResourceId, choice.Path));
                 switch (result.Status)
                 {
-                    case FindFileStatus.Relinked:
+                    case FindFileStatus.Success:
                         Reload();
-                        _shell.RefreshSpaces(select: true);
+                        _shell.RefreshSpaces(keepSelection: true);
                         _shell.ShowToast($"Found it. “{row.DisplayName}” now points to its new location.");
                         break;
-                    case FindFileStatus.MergedDuplicate:
+                    case FindFileStatus.MergedIntoExisting:
                         Reload();
-                        _shell.RefreshSpaces(select: true);
+                        _shell.RefreshSpaces(keepSelection: true);
                         _shell.ShowToast("That one is already in this Space, so AlbeNor is using it.");
                         break;
-                    case FindFileStatus.WrongKind:
+                    case FindFileStatus.KindMismatch:
                         _shell.ShowToast(row.IsFolder
                             ? "That's a file. Choose the folder."
                             : "That's a folder. Choose the file.");
@@ -539,7 +540,7 @@ public sealed class SpaceViewModel : ObservableObject
         }
 
         Reload();
-        _shell.RefreshSpaces(select: true);
+        _shell.RefreshSpaces(keepSelection: true);
         // A one-off acceptance gets no toast; only "always" confirms with one.
         if (always)
             _shell.ShowToast("Okay. AlbeNor will keep using whatever is at this location.");
@@ -570,7 +571,7 @@ public sealed class SpaceViewModel : ObservableObject
         _s.Store.AddSnippet(_space.Id, draft.Title, draft.Label, draft.Body, draft.IsCode);
         Reload();
         SelectedFilter = SpaceFilter.Snippets;
-        _shell.RefreshSpaces(select: true);
+        _shell.RefreshSpaces(keepSelection: true);
     }
 
     private void EditSnippet(SnippetViewModel snippet)

@@ -36,6 +36,41 @@ public static class AppMenus
         return m;
     }
 
+    public static ContextMenu Row(SpaceViewModel space, ResourceRowViewModel row, UIElement? target = null)
+    {
+        var m = New(target);
+        m.Items.Add(Item("Open", "\uE8E5", space.OpenCommand, parameter: row));
+        if (!row.IsLink) m.Items.Add(Item("Show in folder", "\uE838", space.ShowInFolderCommand, parameter: row));
+        m.Items.Add(Item(row.IsLink ? "Copy link" : "Copy path", "\uE8C8", space.CopyPathCommand, parameter: row));
+        if (row.ShowFindFile) m.Items.Add(Item(row.FindLabel + "...", "\uE721", space.FindFileCommand, parameter: row));
+        if (row.ShowChangedActions)
+        {
+            m.Items.Add(Item(row.UseLabel, "\uE73E", space.UseThisFileCommand, parameter: row));
+            m.Items.Add(Item("Always use this location", "\uE72E", space.AlwaysUseCommand, parameter: row));
+        }
+        m.Items.Add(new Separator());
+        if (row.IsLink) m.Items.Add(Item("Rename link...", "\uE8AC", space.EditLinkTitleCommand, parameter: row));
+        m.Items.Add(Item(row.ContextMenuLabel, "\uE70B", space.EditContextCommand, parameter: row));
+        m.Items.Add(Item("Add to another Space...", "\uE710", space.AddToSpaceCommand, parameter: row));
+        m.Items.Add(new Separator());
+        var remove = Item("Remove from this Space", "\uE74D", space.RemoveCommand, parameter: row);
+        remove.SetResourceReference(Control.ForegroundProperty, "DangerText");
+        m.Items.Add(remove);
+        return m;
+    }
+
+    public static ContextMenu Snippet(SpaceViewModel space, SnippetViewModel snippet, UIElement? target = null)
+    {
+        var m = New(target);
+        m.Items.Add(Item("Copy", "\uE8C8", space.CopySnippetCommand, parameter: snippet));
+        m.Items.Add(Item("Edit...", "\uE70F", space.EditSnippetCommand, parameter: snippet));
+        m.Items.Add(new Separator());
+        var remove = Item("Remove", "\uE74D", space.RemoveSnippetCommand, parameter: snippet);
+        remove.SetResourceReference(Control.ForegroundProperty, "DangerText");
+        m.Items.Add(remove);
+        return m;
+    }
+
     private static ContextMenu New(UIElement? target) => new()
     {
         PlacementTarget = target, Placement = PlacementMode.Bottom
@@ -88,8 +123,8 @@ public static class AppMenus
     }
 
     public static MenuItem Item(string header, string glyph, System.Windows.Input.ICommand command,
-        string? gesture = null) => new()
+        string? gesture = null, object? parameter = null) => new()
     {
-        Header = header, Icon = glyph, Command = command, InputGestureText = gesture
+        Header = header, Icon = glyph, Command = command, InputGestureText = gesture, CommandParameter = parameter
     };
 }
