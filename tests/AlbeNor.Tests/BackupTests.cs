@@ -32,7 +32,7 @@ public sealed class BackupTests : IDisposable
     [Fact]
     public void Settings_round_trip_and_fall_back_to_defaults()
     {
-        Assert.Equal(("System", "Open", null), (_settings.Theme, _settings.DoubleClickFileAction, _settings.BackupDirectory));
+        Assert.Equal(("System", "OpenFile", null), (_settings.Theme, _settings.DoubleClickFileAction, _settings.BackupDirectory));
         _settings.Theme = "Dark";
         _settings.LastSpaceId = "abc";
         _settingsStore.Save(_settings);

@@ -101,10 +101,6 @@ public partial class MainWindow : Window
         if (SearchList.SelectedItem is SearchResultViewModel result) _shell.OpenSearchResultCommand.Execute(result);
     }
 
-    /// <summary>The hit's text with the match drawn, through <see cref="HighlightedText"/>.</summary>
-    private void Detail_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e) =>
-        HighlightedText.SetSegments((TextBlock)sender, (e.NewValue as SearchResultViewModel)?.DetailSegments);
-
     private void AddMenu_Click(object sender, RoutedEventArgs e)
     {
         if (_shell.Current is { } space) AppMenus.Open(AppMenus.Add(space), AddButton);

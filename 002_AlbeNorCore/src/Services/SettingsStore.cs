@@ -15,8 +15,8 @@ public sealed class AppSettings
 
     public string? LastSpaceId { get; set; }
 
-    /// <summary>Open or ShowInFolder.</summary>
-    public string DoubleClickFileAction { get; set; } = "Open";
+    /// <summary>OpenFile or ShowInFolder.</summary>
+    public string DoubleClickFileAction { get; set; } = "OpenFile";
 
     /// <summary>Null means the default backup folder.</summary>
     public string? BackupDirectory { get; set; }
