@@ -53,9 +53,7 @@ public static class AppMenus
         m.Items.Add(Item(row.ContextMenuLabel, "\uE70B", space.EditContextCommand, parameter: row));
         m.Items.Add(Item("Add to another Space...", "\uE710", space.AddToSpaceCommand, parameter: row));
         m.Items.Add(new Separator());
-        var remove = Item("Remove from this Space", "\uE74D", space.RemoveCommand, parameter: row);
-        remove.SetResourceReference(Control.ForegroundProperty, "DangerText");
-        m.Items.Add(remove);
+        m.Items.Add(Danger(Item("Remove from this Space", "\uE74D", space.RemoveCommand, parameter: row)));
         return m;
     }
 
@@ -65,10 +63,14 @@ public static class AppMenus
         m.Items.Add(Item("Copy", "\uE8C8", space.CopySnippetCommand, parameter: snippet));
         m.Items.Add(Item("Edit...", "\uE70F", space.EditSnippetCommand, parameter: snippet));
         m.Items.Add(new Separator());
-        var remove = Item("Remove", "\uE74D", space.RemoveSnippetCommand, parameter: snippet);
-        remove.SetResourceReference(Control.ForegroundProperty, "DangerText");
-        m.Items.Add(remove);
+        m.Items.Add(Danger(Item("Remove", "\uE74D", space.RemoveSnippetCommand, parameter: snippet)));
         return m;
+    }
+
+    private static MenuItem Danger(MenuItem item)
+    {
+        item.SetResourceReference(Control.ForegroundProperty, "DangerText");
+        return item;
     }
 
     private static ContextMenu New(UIElement? target) => new()
