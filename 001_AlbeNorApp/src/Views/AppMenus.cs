@@ -48,6 +48,12 @@ public static class AppMenus
             m.Items.Add(Item(row.UseLabel, "\uE73E", space.UseThisFileCommand, parameter: row));
             m.Items.Add(Item("Always use this location", "\uE72E", space.AlwaysUseCommand, parameter: row));
         }
+        if (!row.IsLink)
+        {
+            var trust = Item("Always use whatever is at this location", "\uE72E", space.ToggleTrustCommand, parameter: row);
+            trust.IsChecked = row.TrustPath;
+            m.Items.Add(trust);
+        }
         m.Items.Add(new Separator());
         if (row.IsLink) m.Items.Add(Item("Rename link...", "\uE8AC", space.EditLinkTitleCommand, parameter: row));
         m.Items.Add(Item(row.ContextMenuLabel, "\uE70B", space.EditContextCommand, parameter: row));
