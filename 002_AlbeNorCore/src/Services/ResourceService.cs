@@ -182,7 +182,8 @@ public sealed class ResourceService
         var ok = store.ApplyResolution(resourceId, new ResolutionApplication(
             State: ResourceState.Available,
             MarkVerified: true,
-            NewPath: displayPath,              // user's display name persists (§5.4.1)
+            NewName: null,                     // user's display name persists (§5.4.1)
+            NewPath: displayPath,
             NewVolumeId: id.VolumeId,
             NewNativeId: id.NativeId,
             NewIdentityVersion: id.IdentityVersion,
