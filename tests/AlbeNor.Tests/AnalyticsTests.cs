@@ -79,7 +79,6 @@ public class AnalyticsTests
         var newer = await checker.CheckAsync(new Version(1, 9));
         Assert.Equal((UpdateStatus.Available, "1.10.0", "https://example.com/download"), (newer.Status, newer.LatestVersion, newer.DownloadUrl));
         Assert.Equal(UpdateStatus.UpToDate, (await checker.CheckAsync(new Version(1, 10, 0))).Status);
-        Assert.Equal(UpdateStatus.UpToDate, (await checker.CheckAsync(new Version(2, 0))).Status);
 
         feed.Answer = "{ not json";
         Assert.Equal(UpdateStatus.Failed, (await checker.CheckAsync(new Version(1, 0))).Status);

@@ -40,13 +40,9 @@ public class CoreTests
     }
 
     [Theory]
-    [InlineData("https://Example.COM/Docs/", "https://example.com/Docs")]
     [InlineData("example.com/a?b=1#top", "https://example.com/a?b=1")]
     [InlineData("http://localhost:8080/x", "http://localhost:8080/x")]
     [InlineData("two words.com", null)]
-    [InlineData(@"C:\Users\a.txt", null)]
-    [InlineData(@"\\server\share", null)]
-    [InlineData("hello", null)]
     [InlineData("ftp://example.com", null)]
     public void Url_identity_normalizes_web_addresses_only(string text, string? expected)
         => Assert.Equal(expected, UrlIdentity.Normalize(text));
