@@ -11,9 +11,12 @@ public sealed class WpfClipboardService : IClipboardService
 {
     /// <summary>
     /// A clipboard holding both a file list and text yields the union; text paths already present
-    /// from the drop list are skipped, ignoring case.
+    /// from the drop list are skipped, ignoring case. The clipboard is read on the UI thread, which
+    /// WPF's clipboard needs, whichever thread calls.
     /// </summary>
-    public IncomingItems Read()
+    public IncomingItems Read() => System.Windows.Application.Current.Dispatcher.Invoke(ReadOnUiThread);
+
+    private static IncomingItems ReadOnUiThread()
     {
         try
         {

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using AlbeNor.App.Mvvm;
 using AlbeNor.App.ViewModels;
 
 namespace AlbeNor.App.Views;
@@ -30,9 +31,16 @@ public static class AppMenus
         m.Items.Add(Item("Color and icon...", "\uE790", shell.MarkerCommand));
         m.Items.Add(Item("Refresh", "\uE72C", shell.RefreshCommand, "F5"));
         m.Items.Add(new Separator());
-        var delete = Item("Delete Space", "\uE74D", shell.DeleteSpaceCommand);
-        delete.SetResourceReference(Control.ForegroundProperty, "DangerText");
-        m.Items.Add(delete);
+        m.Items.Add(Danger(Item("Delete Space", "\uE74D", shell.DeleteSpaceCommand)));
+        return m;
+    }
+
+    /// <summary>The other Spaces that also hold the row, each opening that Space at the row.</summary>
+    public static ContextMenu AlsoIn(SpaceViewModel space, ResourceRowViewModel row, UIElement? target = null)
+    {
+        var m = New(target);
+        foreach (var (id, name) in space.SpacesHolding(row).Where(s => s.Id != space.Id))
+            m.Items.Add(Item(name, "\uE8B7", new RelayCommand(() => space.OpenSpaceHolding(id, row))));
         return m;
     }
 

@@ -10,7 +10,7 @@ namespace AlbeNor.App.Views;
 
 /// <summary>
 /// The main window over <see cref="ShellViewModel"/>: drag to reorder on the four lists, file and
-/// link drops on the window and on a Space, row menus through <see cref="AppMenus"/>, the search
+/// link drops on the main content and on a Space, row menus through <see cref="AppMenus"/>, the search
 /// keys, activation and closing, and drive arrivals from WM_DEVICECHANGE.
 /// </summary>
 public partial class MainWindow : Window
@@ -120,18 +120,10 @@ public partial class MainWindow : Window
             AppMenus.Open(AppMenus.Snippet(space, snippet), button, alignRight: true);
     }
 
-    /// <summary>The Spaces that also hold the row, each opening that Space at the row.</summary>
     private void AlsoIn_Click(object sender, RoutedEventArgs e)
     {
-        if (_shell.Current is not { } space || sender is not Button { DataContext: ResourceRowViewModel row } button) return;
-        var menu = new ContextMenu();
-        foreach (var (id, name) in space.SpacesHolding(row).Where(s => s.Id != space.Id))
-        {
-            var item = new MenuItem { Header = name };
-            item.Click += (_, _) => space.OpenSpaceHolding(id, row);
-            menu.Items.Add(item);
-        }
-        AppMenus.Open(menu, button);
+        if (_shell.Current is { } space && sender is Button { DataContext: ResourceRowViewModel row } button)
+            AppMenus.Open(AppMenus.AlsoIn(space, row), button);
     }
 
     private void Row_DoubleClick(object sender, MouseButtonEventArgs e)
