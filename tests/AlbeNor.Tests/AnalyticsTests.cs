@@ -85,5 +85,12 @@ public class AnalyticsTests
         feed.Dispose();
         Assert.Equal(UpdateStatus.Failed, (await checker.CheckAsync(new Version(1, 0))).Status);
         Assert.False(new UpdateChecker().IsConfigured);
+
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        using var slow = new HttpClient { Timeout = TimeSpan.FromMilliseconds(200) };
+        var timedOut = await new UpdateChecker($"http://127.0.0.1:{((System.Net.IPEndPoint)silent.LocalEndpoint).Port}/", slow).CheckAsync(new Version(1, 0));
+        silent.Stop();
+        Assert.Equal(UpdateStatus.Failed, timedOut.Status);
     }
 }

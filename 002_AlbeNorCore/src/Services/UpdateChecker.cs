@@ -11,8 +11,8 @@ public sealed record UpdateCheckResult(
     string? DownloadUrl = null);
 
 /// <summary>
-/// Reads a release feed and compares its version with the running one; any error other than
-/// cancellation becomes Failed.
+/// Reads a release feed and compares its version with the running one; any error other than the
+/// caller's cancellation, a timeout included, becomes Failed.
 /// </summary>
 public sealed class UpdateChecker
 {
@@ -33,13 +33,13 @@ public sealed class UpdateChecker
         _http = client ?? new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
     }
 
-    /// <summary>False when no feed URL is configured — the check then reports Failed (§11.1).</summary>
+    /// <summary>False when no feed URL is configured — the check then reports NotConfigured (§11.1).</summary>
     public bool IsConfigured => !string.IsNullOrWhiteSpace(feedUrl);
 
     public async Task<UpdateCheckResult> CheckAsync(
         Version current, CancellationToken cancellationToken = default)
     {
-        if (!IsConfigured) { return new UpdateCheckResult(UpdateStatus.Failed); }
+        if (!IsConfigured) { return new UpdateCheckResult(UpdateStatus.NotConfigured); }
 
         try
         {
@@ -64,7 +64,7 @@ public sealed class UpdateChecker
                 ? new UpdateCheckResult(UpdateStatus.Available, trimmed, feed!.Url)
                 : new UpdateCheckResult(UpdateStatus.UpToDate, trimmed, feed!.Url);
         }
-        catch (OperationCanceledException) { throw; }   // cancellation ≠ failure
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }   // cancellation ≠ failure
         catch (Exception) { return new UpdateCheckResult(UpdateStatus.Failed); }
     }
 }
