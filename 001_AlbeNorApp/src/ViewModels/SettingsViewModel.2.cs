@@ -79,7 +79,7 @@ public sealed class SettingsViewModel : ObservableObject
             () => Directory.Exists(_s.Backups.Folder));
         CopyDiagnosticsCommand = new RelayCommand(CopyDiagnostics);
         ImportCommand = new RelayCommand(() => ImportAsync(null), () => CanImport);
-        ImportFromFileCommand = new RelayCommand(() => ImportAsync(PickVault()),
+        ImportFromFileCommand = new RelayCommand(() => { if (PickVault() is { } picked) ImportAsync(picked); },
             () => _s.Imports is not null && !_busy);
         CloseCommand = new RelayCommand(() => CloseRequested?.Invoke());
         InitLicense();

@@ -33,7 +33,7 @@ public sealed class SnippetViewModel : ObservableObject
     public override string ToString() =>
         HasTitle
             ? _snippet.Title!
-            : _snippet.Body.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+            : _snippet.Body.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                   .FirstOrDefault()?.Trim() is { Length: > 0 } firstLine
                 ? firstLine.Length <= 60 ? firstLine : firstLine[..60] + "..."
                 : "Snippet";
