@@ -24,7 +24,7 @@ public sealed class AppPaths : IAppPaths
         // out of the registry.
         IsRedirected = dataRootOverride is not null || !string.IsNullOrWhiteSpace(redirect);
         DefaultBackupDirectory = backupRootOverride
-            ?? (string.IsNullOrWhiteSpace(redirect)
+            ?? (!IsRedirected
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "AlbeNor Backups")
                 : Path.Combine(DataRoot, "BackupsExternal"));
     }

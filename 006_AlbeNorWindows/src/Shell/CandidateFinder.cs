@@ -72,7 +72,7 @@ public sealed class CandidateFinder : ICandidateFinder
                     var entryIsDirectory = IsDirectory(entry);
                     if (string.Equals(entryName, name, StringComparison.OrdinalIgnoreCase)
                         && entryIsDirectory == folder
-                        && !string.Equals(entry, lastKnownPath, StringComparison.OrdinalIgnoreCase))
+                        && !string.Equals(entry, trimmed, StringComparison.OrdinalIgnoreCase))
                     {
                         results.Add(entry);
                         if (results.Count >= MaxResults)
