@@ -54,7 +54,7 @@ namespace AlbeNor.App
             var preLoadSettings = settingsStore.Load();
             Theme.ThemeManager.Apply(preLoadSettings.Theme, preLoadSettings.Accent, preLoadSettings.CustomAccent);
 
-            // A pending restore is promoted BEFORE the database is opened (T72). Opening first would
+            // A pending restore is promoted BEFORE the database is opened. Opening first would
             // hold the file and the restore could never replace it.
             string? restoreNotice = null;
             // Rejected and Failed show the same user message and only differ in the log; a result
@@ -66,8 +66,8 @@ namespace AlbeNor.App
                 case RestoreApplyResult.Failed: restoreNotice = "The backup couldn't be restored, so nothing was changed."; _log.Info("Restore failed."); break;
             }
 
-            // A destructive migration is backed up and version-gated BEFORE a single statement runs
-            // (T17/T24). Once migrations land this is what keeps a bad release from corrupting data.
+            // A destructive migration is backed up and version-gated BEFORE a single statement runs.
+            // Once migrations land this is what keeps a bad release from corrupting data.
             try { MigrationRunner.Migrate(paths.DatabaseFile, paths.SafetyBackupDirectory); }
             catch (DatabaseTooNewException ex)
             {
@@ -92,10 +92,10 @@ namespace AlbeNor.App
             _coordinator = new RecoveryCoordinator(store, resolver, codec, log: m => _log.Info(m));
 
             // The service is the gate between OS captures (paste, drop, import) and the store, and
-            // needs no live resolver setter (T8) - it validates through the store.
+            // needs no live resolver setter - it validates through the store.
             var resources = new ResourceService(store, acquisition, pathKindProbe, codec);
 
-            // The entitlement layer is constructed before the views exist (T41): a Pro feature
+            // The entitlement layer is constructed before the views exist: a Pro feature
             // consults it at decision time, and the end-of-trial transition is handled even if the
             // window is opened afterwards. No network is used to start it.
             var licensingConfig = LicensingConfiguration.AlbeNorProduction;
@@ -106,7 +106,7 @@ namespace AlbeNor.App
                 verifier: new LemonSqueezyLicenseVerifier(licensingConfig),
                 logger: m => _log.Info(m));
 
-            // Analytics (T4): bound in, opted out by default, owned outside the removable data.
+            // Analytics: bound in, opted out by default, owned outside the removable data.
             var analyticsMode = AnalyticsModeResolver.Resolve(paths.AnalyticsModeSetting, paths.IsRedirected);
             // The version is the informational version up to the first '+', dropping any build
             // metadata suffix; "1.4.0+abc" becomes "1.4.0". A missing attribute reports "unknown".
@@ -119,8 +119,8 @@ namespace AlbeNor.App
                     ?.InformationalVersion.Split('+')[0] ?? "unknown",
                 paths.Channel);
 
-            // Automatic backups (T11): constructed before the Settings screen so its "pause" wire
-            // can close over a live instance (T26).
+            // Automatic backups: constructed before the Settings screen so its "pause" wire
+            // can close over a live instance.
             var backups = new BackupManager(paths, store, preLoadSettings, settingsStore, TimeProvider.System, logger: m => _log.Info(m));
 
             var services = new AppServices(
@@ -146,7 +146,7 @@ namespace AlbeNor.App
             var window = new MainWindow(shell, services);
             MainWindow = window;
 
-            // Analytics must never delay first paint (T4): counted once the window is up.
+            // Analytics must never delay first paint: counted once the window is up.
             bool launchCounted = false;
             // ContentRendered can fire more than once; the flag keeps the launch count to one,
             // while validation and the backup check run on every firing.
@@ -204,7 +204,7 @@ namespace AlbeNor.App
     }
 
     // Startup and diagnostics. Best-effort throughout: a full disk must not take the app down.
-    // Atomic append (T71): concurrent writers - the UI thread, the coordinator and the backup
+    // Atomic append: concurrent writers - the UI thread, the coordinator and the backup
     // manager all log - each lose a line under FileMode.Append.
     public sealed class AppLog(string directory)
     {

@@ -7,7 +7,7 @@ using AlbeNor.App.ViewModels;
 
 namespace AlbeNor.App.Views;
 
-// ONE menu item construction path for the whole app (T40). Every context menu uses these
+// ONE menu item construction path for the whole app. Every context menu uses these
 // helpers so a change to a command or a label lands in every menu, and the inconsistency that
 // came from hand-building each one in XAML cannot recur.
 public static class AppMenus

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 namespace AlbeNor.App.Views;
 
-// Fits a dialog to the VISIBLE area (T64). SizeToContent targets the primary monitor's work
+// Fits a dialog to the VISIBLE area. SizeToContent targets the primary monitor's work
 // area, and a small laptop or a scaled display leaves the bottom of a dialog off-screen. Capping
 // to SystemParameters.WorkArea keeps the whole dialog visible, and a scroll viewer around the
 // content means that even where a dialog IS extremely small, nothing is ever unreachable.

@@ -1,7 +1,7 @@
 namespace AlbeNor.Core.Recovery;
 
 /// <summary>
-/// Story 4 §3.4. Per-root circuit breaker for path checks, with escalating backoff
+/// Per-root circuit breaker for path checks, with escalating backoff
 /// after timeouts.
 /// </summary>
 public sealed class CircuitBreaker
@@ -23,7 +23,7 @@ public sealed class CircuitBreaker
 
     public CircuitBreaker(TimeProvider time) => this.time = time;
 
-    // §3.4.1 — open after a recorded timeout; reopen after backoff.
+    // Open after a recorded timeout; reopen after backoff.
     public bool IsOpen(string root)
     {
         lock (_gate)
@@ -52,13 +52,13 @@ public sealed class CircuitBreaker
         lock (_gate) { _state.Remove(root); }
     }
 
-    /// <summary>§3.4.4 — clear all per-root state.</summary>
+    /// <summary>Clear all per-root state.</summary>
     public void ResetAll()
     {
         lock (_gate) { _state.Clear(); }
     }
 
-    /// <summary>§3.4.3 — local-volume root key is the drive letter; UNC is
+    /// <summary>Local-volume root key is the drive letter; UNC is
     /// \\server.</summary>
     public static string RootKey(string path)
     {

@@ -6,15 +6,15 @@ namespace AlbeNor.Core.Recovery;
 /// </summary>
 public sealed record RecoveryOptions
 {
-    /// <summary>Bounded worker count (§3.1).</summary>
+    /// <summary>Bounded worker count.</summary>
     public int Workers { get; init; } = 2;
 
     public TimeSpan CallTimeout { get; init; } = TimeSpan.FromSeconds(3);
     public TimeSpan MinRecheck { get; init; } = TimeSpan.FromMinutes(2);
 
-    /// <summary>§3.5: Low-priority pause between resources.</summary>
+    /// <summary>Low-priority pause between resources.</summary>
     public TimeSpan LowPriorityPause { get; init; } = TimeSpan.FromMilliseconds(10);
 
-    /// <summary>Bound on abandoned hung calls (§3.3).</summary>
+    /// <summary>Bound on abandoned hung calls.</summary>
     public int MaxAbandoned { get; init; } = 4;
 }

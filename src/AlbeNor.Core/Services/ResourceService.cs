@@ -26,8 +26,8 @@ public sealed class ResourceService
         this.codec = codec;
     }
 
-    /// <summary>Add one dropped/picked path: inspect the kind (§4.4), acquire identity
-    /// (Story 4 §4.3 core), then commit through the storage layer (§4.5 core).</summary>
+    /// <summary>Add one dropped/picked path: inspect the kind, acquire identity,
+    /// then commit through the storage layer.</summary>
     public AddPathResult AddPath(Guid spaceId, string rawPath)
     {
         // Strips surrounding whitespace and quotes so a quoted path from a shell drop still
@@ -85,8 +85,8 @@ public sealed class ResourceService
         return paths.Select(p => AddPath(spaceId, p)).ToList();
     }
 
-    /// <summary>Add a URL (Story 4 §8, Core share): trim, normalize to the identity-key
-    /// string. Invalid → UrlInvalid with no row (§8.5).</summary>
+    /// <summary>Add a URL: trim, normalize to the identity-key
+    /// string. Invalid → UrlInvalid with no row.</summary>
     public AddUrlResult AddUrl(Guid spaceId, string text, string? title = null)
     {
         var trimmed = text.Trim();
@@ -112,18 +112,18 @@ public sealed class ResourceService
         return new AddUrlResult(text, outcome, Invalid: false);
     }
 
-    /// <summary>Story 4 §3.7.2 remove from the space, returning the snapshot for undo.</summary>
+    /// <summary>Remove from the space, returning the snapshot for undo.</summary>
     public RemovedItemSnapshot? Remove(Guid spaceId, Guid resourceId) =>
         store.RemoveFromSpace(spaceId, resourceId);
 
-    /// <summary>Story 4 §3.7.3.4 undo the remove via the snapshot.</summary>
+    /// <summary>Undo the remove via the snapshot.</summary>
     public void UndoRemove(RemovedItemSnapshot snapshot) => store.UndoRemove(snapshot);
 
-    /// <summary>Story 4 §10 close #3 (core) — link an existing saved resource
+    /// <summary>Link an existing saved resource
     /// into another space.</summary>
     public void AddToSpace(Guid spaceId, Guid resourceId) => store.AddExistingToSpace(spaceId, resourceId);
 
-    /// <summary>Story 4 §5.3 / close #4 — Use This File: re-acquire identity, confirm record.
+    /// <summary>Use This File: re-acquire identity, confirm record.
     /// True if the record now holds and still exists.</summary>
     public bool UseThisFile(Guid resourceId, bool alwaysUseFileAtThisLocation = false)
     {
@@ -132,7 +132,7 @@ public sealed class ResourceService
         if (r?.Path == null) { return false; }
         var expected = r.Kind == ResourceKind.Folder ? PathKind.Directory : PathKind.File;
         // A file and a folder are never swapped for each other, even when found at the same path.
-        if (kinds.GetKind(r.Path) != expected) { return false; }   // Story 4 §5.3.4 gating
+        if (kinds.GetKind(r.Path) != expected) { return false; }
 
         var id = IdentityFields.From(acquire.Acquire(r.Path), codec);
         var ok = store.ApplyResolution(resourceId, new ResolutionApplication(
@@ -143,13 +143,13 @@ public sealed class ResourceService
         // Trust is set only after the record was confirmed, never for a failed resolution.
         if (ok && alwaysUseFileAtThisLocation)
         {
-            // Story 4 §5.5.2 always-trust.
+            // Always trust this location.
             store.SetTrustPath(resourceId, true);
         }
         return ok;
     }
 
-    /// <summary>Story 4 §5.4 / close #5 — Find File: user supplies the file/folder
+    /// <summary>Find File: user supplies the file/folder
     /// explicitly. Kind gating, re-identify, replace identity, Found By User; merge reuse
     /// when the new identity already belongs to another row.</summary>
     public FindFileResult FindFile(Guid spaceId, Guid resourceId, string pickedPath)
@@ -182,7 +182,7 @@ public sealed class ResourceService
         var ok = store.ApplyResolution(resourceId, new ResolutionApplication(
             State: ResourceState.Available,
             MarkVerified: true,
-            NewName: null,                     // user's display name persists (§5.4.1)
+            NewName: null,                     // user's display name persists
             NewPath: displayPath,
             NewVolumeId: id.VolumeId,
             NewNativeId: id.NativeId,
@@ -197,7 +197,7 @@ public sealed class ResourceService
             return new FindFileResult(FindFileStatus.Success, store.GetResource(resourceId));
         }
 
-        // Merge reuse: the file's identity now belongs to another row (§5.4.1).
+        // Merge reuse: the file's identity now belongs to another row.
         var outcome = store.AddIdentityResource(spaceId, new NewResource(
             r.Kind, DisplayName(displayPath), displayPath,
             id.VolumeId, id.NativeId, id.IdentityVersion, id.IdentityJson));

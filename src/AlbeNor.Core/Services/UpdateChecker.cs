@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace AlbeNor.Core.Services;
 
-/// <summary>Story 4 spec §11: latest version from a release feed.</summary>
+/// <summary>The latest version from a release feed.</summary>
 public sealed record UpdateCheckResult(
     UpdateStatus Status,
     string? LatestVersion = null,
@@ -33,7 +33,7 @@ public sealed class UpdateChecker
         _http = client ?? new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
     }
 
-    /// <summary>False when no feed URL is configured — the check then reports NotConfigured (§11.1).</summary>
+    /// <summary>False when no feed URL is configured — the check then reports NotConfigured.</summary>
     public bool IsConfigured => !string.IsNullOrWhiteSpace(feedUrl);
 
     public async Task<UpdateCheckResult> CheckAsync(
