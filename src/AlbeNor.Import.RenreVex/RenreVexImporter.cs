@@ -214,7 +214,7 @@ public sealed class RenreVexImporter
             string.IsNullOrEmpty(recorded) ? trimmed : recorded,
             full,
             InitialState: reachable ? ResourceState.NeedsFind : ResourceState.Unavailable,
-            InitialStateReason: reachable ? "imported_unresolved" : "drive_offline"));
+            InitialStateReason: reachable ? StateReasons.ImportedUnresolved : StateReasons.DriveOffline));
     }
 
     // A Snippet needs a valid language; an empty or off-list type is a plain Note.

@@ -128,9 +128,9 @@ public sealed class ResourceRowViewModel : ObservableObject
             {
                 ResourceState.Unavailable => _resource.StateReason switch
                 {
-                    "drive_offline" => "This drive isn't connected. It will reconnect automatically.",
-                    "network" => "This network location isn't reachable right now.",
-                    "access_denied" => "AlbeNor can't read this location right now.",
+                    StateReasons.DriveOffline => "This drive isn't connected. It will reconnect automatically.",
+                    StateReasons.Network => "This network location isn't reachable right now.",
+                    StateReasons.AccessDenied => "AlbeNor can't read this location right now.",
                     _ => "This location isn't available right now."
                 },
                 ResourceState.NeedsFind => "AlbeNor couldn't find it where it used to be.",

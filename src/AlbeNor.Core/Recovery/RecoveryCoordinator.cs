@@ -290,7 +290,7 @@ public sealed class RecoveryCoordinator : IDisposable
         if (_breaker.IsOpen(root))
         {
             result = new ResolutionResult(ResolutionKind.Unavailable,
-                Reason: IsNetwork(resource.Path) ? "network" : "drive_offline");
+                Reason: IsNetwork(resource.Path) ? StateReasons.Network : StateReasons.DriveOffline);
         }
         else if (AbandonedCount >= _options.MaxAbandoned)
         {
@@ -324,7 +324,7 @@ public sealed class RecoveryCoordinator : IDisposable
                 _inFlightRoots.TryRemove(root, out _);
                 _log?.Invoke("Filesystem call stalled; root " + root + " cooled.");
                 result = new ResolutionResult(ResolutionKind.Unavailable,
-                    Reason: IsNetwork(resource.Path) ? "network" : "drive_offline");
+                    Reason: IsNetwork(resource.Path) ? StateReasons.Network : StateReasons.DriveOffline);
             }
             else
             {

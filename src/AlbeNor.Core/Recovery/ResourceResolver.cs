@@ -34,14 +34,14 @@ public sealed class ResourceResolver(
         {
             if (!volumes.IsMounted(volumeId))
             {
-                return new ResolutionResult(ResolutionKind.Unavailable, Reason: "drive_offline");
+                return new ResolutionResult(ResolutionKind.Unavailable, Reason: StateReasons.DriveOffline);
             }
         }
         else if (!volumes.IsRootReachable(tracked.Path))
         {
             // A path starting with two backslashes is a network share, so an unreachable one
             // reports "network" rather than an offline drive.
-            var offline = tracked.Path.StartsWith(@"\\", StringComparison.Ordinal) ? "network" : "drive_offline";
+            var offline = tracked.Path.StartsWith(@"\\", StringComparison.Ordinal) ? StateReasons.Network : StateReasons.DriveOffline;
             return new ResolutionResult(ResolutionKind.Unavailable, Reason: offline);
         }
 
@@ -50,7 +50,7 @@ public sealed class ResourceResolver(
         {
             // A recycle-bin path is never verified in place; only a confirmed identity elsewhere
             // can rescue it.
-            return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Reason: "not_found");
+            return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Reason: StateReasons.NotFound);
         }
 
         var obs = acquire.Acquire(tracked.Path);
@@ -73,7 +73,7 @@ public sealed class ResourceResolver(
         // identity evidence would match.
         if (actualKind != wantFolder)
         {
-            return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Reason: "kind_changed");
+            return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Reason: StateReasons.KindChanged);
         }
 
         // With no stored snapshot there is nothing to compare, so an existing item of the right
@@ -92,7 +92,7 @@ public sealed class ResourceResolver(
             case FileIdentityPolicyClassification.PathOnlyContinuity:
                 // The native ID is not recorded, so there is nothing to contradict: this is the same file.
                 return stored.Identity.NativeFileId.IsPresent
-                    ? new ResolutionResult(ResolutionKind.Changed, Reason: "id_changed")
+                    ? new ResolutionResult(ResolutionKind.Changed, Reason: StateReasons.IdChanged)
                     : new ResolutionResult(ResolutionKind.Verified, NewSnapshot: obs);
 
             case FileIdentityPolicyClassification.ConditionalAtomicSaveContinuity:
@@ -107,23 +107,23 @@ public sealed class ResourceResolver(
                 // Trust the original path when asked to. Otherwise it really is a changed file.
                 return tracked.TrustPath
                     ? new ResolutionResult(ResolutionKind.Adopted, NewSnapshot: obs)
-                    : new ResolutionResult(ResolutionKind.Changed, Reason: "id_changed");
+                    : new ResolutionResult(ResolutionKind.Changed, Reason: StateReasons.IdChanged);
 
             case FileIdentityPolicyClassification.ConflictingStrongEvidence:
                 // Another volume may still hold the original: look there.
-                return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Reason: "volume_conflict");
+                return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.NeedsFind, Reason: StateReasons.VolumeConflict);
 
             case FileIdentityPolicyClassification.EvidenceUnavailable:
             case FileIdentityPolicyClassification.EvidenceUnsupported:
             case FileIdentityPolicyClassification.EvidenceAcquisitionFailed:
                 // All three evidence failures are reported as "access_denied", whatever the actual
                 // cause.
-                return new ResolutionResult(ResolutionKind.Unavailable, Reason: "access_denied");
+                return new ResolutionResult(ResolutionKind.Unavailable, Reason: StateReasons.AccessDenied);
 
             // Unlisted classifications fall back to following the old identity, else a changed
             // file.
             default:
-                return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.Changed, Reason: "id_changed");
+                return TryFollow(stored) ?? new ResolutionResult(ResolutionKind.Changed, Reason: StateReasons.IdChanged);
         }
     }
 
@@ -133,7 +133,7 @@ public sealed class ResourceResolver(
         {
             // Native error 5 maps to "access_denied"; every other error code is reported as
             // "network".
-            var detail = obs.Acquisition.Existence.NativeErrorCode == 5 ? "access_denied" : "network";
+            var detail = obs.Acquisition.Existence.NativeErrorCode == 5 ? StateReasons.AccessDenied : StateReasons.Network;
             return new ResolutionResult(ResolutionKind.Unavailable, Reason: detail);
         }
 
@@ -147,10 +147,10 @@ public sealed class ResourceResolver(
         if ((stored is null || !stored.Identity.NativeFileId.IsPresent) &&
             obs.Acquisition.Capabilities.LocationReachability == FileCapabilityState.Unavailable)
         {
-            return new ResolutionResult(ResolutionKind.Unavailable, Reason: "drive_offline");
+            return new ResolutionResult(ResolutionKind.Unavailable, Reason: StateReasons.DriveOffline);
         }
 
-        return new ResolutionResult(ResolutionKind.NeedsFind, Reason: "not_found");
+        return new ResolutionResult(ResolutionKind.NeedsFind, Reason: StateReasons.NotFound);
     }
 
     /// <summary>
