@@ -29,7 +29,7 @@ public sealed class AlbeNorStore : ISpaceStore
     /// Each call opens its own connection and one transaction. Commit is reached only if the work
     /// returns, so an exception leaves nothing written.
     /// </summary>
-    private T Run<T>(System.Func<SqliteConnection, SqliteTransaction, T> work)
+    private T Run<T>(Func<SqliteConnection, SqliteTransaction, T> work)
     {
         using var cnn = AlbeNorDatabase.Open(_databasePath);
         using var tx = cnn.BeginTransaction();
@@ -38,10 +38,10 @@ public sealed class AlbeNorStore : ISpaceStore
         return result;
     }
 
-    private void Run(System.Action<SqliteConnection, SqliteTransaction> work)
+    private void Run(Action<SqliteConnection, SqliteTransaction> work)
         => Run<object?>((c, t) => { work(c, t); return null; });
 
-    private T Read<T>(System.Func<SqliteConnection, T> work)
+    private T Read<T>(Func<SqliteConnection, T> work)
     {
         using var cnn = AlbeNorDatabase.Open(_databasePath);
         return work(cnn);
@@ -54,7 +54,7 @@ public sealed class AlbeNorStore : ISpaceStore
         cmd.CommandText = sql;
         foreach (var (name, value) in args)
         {
-            cmd.Parameters.AddWithValue(name, value ?? System.DBNull.Value);
+            cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
         }
         return cmd;
     }
@@ -63,12 +63,12 @@ public sealed class AlbeNorStore : ISpaceStore
     /// Times are stored as round-trip ISO 8601 text in UTC. String comparisons in SQL, such as
     /// "&lt; $cut", then follow chronological order.
     /// </summary>
-    private static string T(DateTimeOffset value) => value.ToString("O", CultureInfo.InvariantCulture);
+    private static string TimeText(DateTimeOffset value) => value.ToString("O", CultureInfo.InvariantCulture);
 
-    private static DateTimeOffset? P(object value)
-        => value is System.DBNull ? null : System.DateTimeOffset.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+    private static DateTimeOffset? TimeOrNull(object value)
+        => value is DBNull ? null : DateTimeOffset.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 
-    private static string? S(object value) => value is System.DBNull ? null : (string)value;
+    private static string? TextOrNull(object value) => value is DBNull ? null : (string)value;
 
     private static string KindText(ResourceKind kind) => kind switch
     {
@@ -116,31 +116,31 @@ public sealed class AlbeNorStore : ISpaceStore
         Guid.Parse(r.GetString(o)),
         KindFrom(r.GetString(o + 1)),
         r.GetString(o + 2),
-        S(r.GetValue(o + 3)),
-        S(r.GetValue(o + 4)),
-        S(r.GetValue(o + 5)),
-        S(r.GetValue(o + 6)),
+        TextOrNull(r.GetValue(o + 3)),
+        TextOrNull(r.GetValue(o + 4)),
+        TextOrNull(r.GetValue(o + 5)),
+        TextOrNull(r.GetValue(o + 6)),
         r.IsDBNull(o + 7) ? null : r.GetInt32(o + 7),
-        S(r.GetValue(o + 8)),
-        S(r.GetValue(o + 9)),
-        S(r.GetValue(o + 10)),
+        TextOrNull(r.GetValue(o + 8)),
+        TextOrNull(r.GetValue(o + 9)),
+        TextOrNull(r.GetValue(o + 10)),
         StateFrom(r.GetString(o + 11)),
-        S(r.GetValue(o + 12)),
+        TextOrNull(r.GetValue(o + 12)),
         r.GetInt32(o + 13) != 0,
-        P(r.GetValue(o + 14)),
-        P(r.GetValue(o + 15)),
-        P(r.GetValue(o + 16))!.Value,
-        S(r.GetValue(o + 17)));
+        TimeOrNull(r.GetValue(o + 14)),
+        TimeOrNull(r.GetValue(o + 15)),
+        TimeOrNull(r.GetValue(o + 16))!.Value,
+        TextOrNull(r.GetValue(o + 17)));
 
     private static Space ReadSpace(SqliteDataReader r) => new(
         Guid.Parse(r.GetString(0)),
         r.GetString(1),
-        S(r.GetValue(2)),
-        S(r.GetValue(3)),
+        TextOrNull(r.GetValue(2)),
+        TextOrNull(r.GetValue(3)),
         r.GetInt32(4),
-        P(r.GetValue(5))!.Value,
-        P(r.GetValue(6))!.Value,
-        P(r.GetValue(7)));
+        TimeOrNull(r.GetValue(5))!.Value,
+        TimeOrNull(r.GetValue(6))!.Value,
+        TimeOrNull(r.GetValue(7)));
 
     /// <summary>
     /// Error code 19 is SQLITE_CONSTRAINT, which covers unique and not-null violations among
@@ -161,7 +161,7 @@ public sealed class AlbeNorStore : ISpaceStore
             try
             {
                 Cmd(c, t, "INSERT INTO Spaces(Id, Name, Color, Icon, SortOrder, CreatedUtc, UpdatedUtc) VALUES ($i,$n,$c,$ic,$o,$t,$t);",
-                    ("$i", space.Id.ToString()), ("$n", name), ("$c", color), ("$ic", icon), ("$o", max), ("$t", T(space.CreatedUtc))).ExecuteNonQuery();
+                    ("$i", space.Id.ToString()), ("$n", name), ("$c", color), ("$ic", icon), ("$o", max), ("$t", TimeText(space.CreatedUtc))).ExecuteNonQuery();
             }
             catch (SqliteException e) when (IsConstraint(e))
             {
@@ -178,7 +178,7 @@ public sealed class AlbeNorStore : ISpaceStore
         {
             try
             {
-                Cmd(c, t, "UPDATE Spaces SET Name=$n, UpdatedUtc=$t WHERE Id=$i;", ("$n", name), ("$t", T(Now)), ("$i", id.ToString())).ExecuteNonQuery();
+                Cmd(c, t, "UPDATE Spaces SET Name=$n, UpdatedUtc=$t WHERE Id=$i;", ("$n", name), ("$t", TimeText(Now)), ("$i", id.ToString())).ExecuteNonQuery();
             }
             catch (SqliteException e) when (IsConstraint(e))
             {
@@ -187,7 +187,7 @@ public sealed class AlbeNorStore : ISpaceStore
         });
     }
 
-    public void SetSpaceMarker(Guid id, string? color, string? icon) => Run((c, t) => Cmd(c, t, "UPDATE Spaces SET Color=$c, Icon=$ic, UpdatedUtc=$t WHERE Id=$i;", ("$c", color), ("$ic", icon), ("$t", T(Now)), ("$i", id.ToString())).ExecuteNonQuery());
+    public void SetSpaceMarker(Guid id, string? color, string? icon) => Run((c, t) => Cmd(c, t, "UPDATE Spaces SET Color=$c, Icon=$ic, UpdatedUtc=$t WHERE Id=$i;", ("$c", color), ("$ic", icon), ("$t", TimeText(Now)), ("$i", id.ToString())).ExecuteNonQuery());
 
     public void SetSpaceOrder(IReadOnlyList<Guid> orderedIds) => Run((c, t) =>
     {
@@ -222,14 +222,13 @@ public sealed class AlbeNorStore : ISpaceStore
     });
 
     public void SoftDeleteSpace(Guid id) => Run((c, t) =>
-        Cmd(c, t, "UPDATE Spaces SET DeletedUtc=$t, UpdatedUtc=$t WHERE Id=$i AND DeletedUtc IS NULL;", ("$t", T(Now)), ("$i", id.ToString())).ExecuteNonQuery());
+        Cmd(c, t, "UPDATE Spaces SET DeletedUtc=$t, UpdatedUtc=$t WHERE Id=$i AND DeletedUtc IS NULL;", ("$t", TimeText(Now)), ("$i", id.ToString())).ExecuteNonQuery());
 
     public string RestoreSpace(Guid id)
     {
         return Run((c, t) =>
         {
-            var nameObj = Cmd(c, t, "SELECT Name FROM Spaces WHERE Id=$i;", ("$i", id.ToString())).ExecuteScalar();
-            var name = (string)nameObj!;
+            var name = (string)Cmd(c, t, "SELECT Name FROM Spaces WHERE Id=$i;", ("$i", id.ToString())).ExecuteScalar()!;
             var candidate = name;
             var suffix = 1;
             // Loops until no active space has the candidate name, compared case-insensitively, so
@@ -244,7 +243,7 @@ public sealed class AlbeNorStore : ISpaceStore
             // The restored space goes to the end of the active order. Its own row is still deleted
             // while the subquery runs, so it does not count toward the maximum.
             Cmd(c, t, "UPDATE Spaces SET Name=$n, DeletedUtc=NULL, UpdatedUtc=$t, SortOrder=(SELECT COALESCE(MAX(SortOrder),-1)+1 FROM Spaces WHERE DeletedUtc IS NULL) WHERE Id=$i;",
-                ("$n", candidate), ("$t", T(Now)), ("$i", id.ToString())).ExecuteNonQuery();
+                ("$n", candidate), ("$t", TimeText(Now)), ("$i", id.ToString())).ExecuteNonQuery();
             return candidate;
         });
     }
@@ -256,7 +255,7 @@ public sealed class AlbeNorStore : ISpaceStore
         var ids = new List<Guid>();
         // Ids are collected before purging because the reader must be closed before deletes run on
         // the same connection.
-        using (var r = Cmd(c, t, "SELECT Id FROM Spaces WHERE DeletedUtc IS NOT NULL AND DeletedUtc < $cut;", ("$cut", T(deletedBefore))).ExecuteReader())
+        using (var r = Cmd(c, t, "SELECT Id FROM Spaces WHERE DeletedUtc IS NOT NULL AND DeletedUtc < $cut;", ("$cut", TimeText(deletedBefore))).ExecuteReader())
         {
             while (r.Read()) ids.Add(Guid.Parse(r.GetString(0)));
         }
@@ -295,12 +294,12 @@ public sealed class AlbeNorStore : ISpaceStore
     private static Snippet ReadSnippet(SqliteDataReader r) => new(
         Guid.Parse(r.GetString(0)),
         Guid.Parse(r.GetString(1)),
-        S(r.GetValue(2)),
-        S(r.GetValue(3)),
+        TextOrNull(r.GetValue(2)),
+        TextOrNull(r.GetValue(3)),
         r.GetString(4),
         r.GetInt32(5),
-        P(r.GetValue(6))!.Value,
-        P(r.GetValue(7))!.Value,
+        TimeOrNull(r.GetValue(6))!.Value,
+        TimeOrNull(r.GetValue(7))!.Value,
         r.GetInt32(8) != 0);
 
     /// <summary>Plain-text notes are trimmed; code is kept byte-for-byte.</summary>
@@ -325,7 +324,7 @@ public sealed class AlbeNorStore : ISpaceStore
         // SortOrder is computed inside the INSERT as the next value in this space, so the returned
         // snippet is read back to get it.
         Cmd(c, t, "INSERT INTO Snippets(Id, SpaceId, Title, Label, Body, SortOrder, CreatedUtc, UpdatedUtc, IsCode) VALUES ($i,$s,$ti,$la,$b,(SELECT COALESCE(MAX(SortOrder),-1)+1 FROM Snippets WHERE SpaceId=$s),$t,$t,$ic);",
-            ("$i", snippet.Id.ToString()), ("$s", spaceId.ToString()), ("$ti", snippet.Title), ("$la", snippet.Label), ("$b", body), ("$t", T(Now)), ("$ic", isCode ? 1 : 0)).ExecuteNonQuery();
+            ("$i", snippet.Id.ToString()), ("$s", spaceId.ToString()), ("$ti", snippet.Title), ("$la", snippet.Label), ("$b", body), ("$t", TimeText(Now)), ("$ic", isCode ? 1 : 0)).ExecuteNonQuery();
         Touch(c, t, spaceId);
         using var r = Cmd(c, t, "SELECT Id, SpaceId, Title, Label, Body, SortOrder, CreatedUtc, UpdatedUtc, IsCode FROM Snippets WHERE Id=$i;", ("$i", snippet.Id.ToString())).ExecuteReader();
         r.Read();
@@ -335,12 +334,12 @@ public sealed class AlbeNorStore : ISpaceStore
     public bool UpdateSnippet(Guid snippetId, string? title, string? label, string body, bool isCode = false) => Run((c, t) =>
     {
         if (Cmd(c, t, "UPDATE Snippets SET Title=$ti, Label=$la, Body=$b, IsCode=$ic, UpdatedUtc=$t WHERE Id=$i;",
-            ("$ti", Clean(title)), ("$la", Clean(label)), ("$b", body), ("$ic", isCode ? 1 : 0), ("$t", T(Now)), ("$i", snippetId.ToString())).ExecuteNonQuery() == 0)
+            ("$ti", Clean(title)), ("$la", Clean(label)), ("$b", body), ("$ic", isCode ? 1 : 0), ("$t", TimeText(Now)), ("$i", snippetId.ToString())).ExecuteNonQuery() == 0)
         {
             return false;
         }
         Cmd(c, t, "UPDATE Spaces SET UpdatedUtc=$t WHERE Id=(SELECT SpaceId FROM Snippets WHERE Id=$i);",
-            ("$t", T(Now)), ("$i", snippetId.ToString())).ExecuteNonQuery();
+            ("$t", TimeText(Now)), ("$i", snippetId.ToString())).ExecuteNonQuery();
         return true;
     });
 
@@ -362,7 +361,7 @@ public sealed class AlbeNorStore : ISpaceStore
         // Snippets are restored with their original id, order and timestamps. An id already
         // present is left as it is.
         Cmd(c, t, "INSERT OR IGNORE INTO Snippets(Id, SpaceId, Title, Label, Body, SortOrder, CreatedUtc, UpdatedUtc, IsCode) VALUES ($i,$s,$ti,$la,$b,$o,$cr,$up,$ic);",
-            ("$i", s.Id.ToString()), ("$s", s.SpaceId.ToString()), ("$ti", s.Title), ("$la", s.Label), ("$b", s.Body), ("$o", s.SortOrder), ("$cr", T(s.CreatedUtc)), ("$up", T(s.UpdatedUtc)), ("$ic", s.IsCode ? 1 : 0)).ExecuteNonQuery();
+            ("$i", s.Id.ToString()), ("$s", s.SpaceId.ToString()), ("$ti", s.Title), ("$la", s.Label), ("$b", s.Body), ("$o", s.SortOrder), ("$cr", TimeText(s.CreatedUtc)), ("$up", TimeText(s.UpdatedUtc)), ("$ic", s.IsCode ? 1 : 0)).ExecuteNonQuery();
         Touch(c, t, s.SpaceId);
     });
 
@@ -421,7 +420,7 @@ public sealed class AlbeNorStore : ISpaceStore
             ("$i", spaceId.ToString())).ExecuteReader();
         while (r.Read())
         {
-            list.Add(new SpaceItem(Guid.Parse(r.GetString(0)), ReadResource(r, 5), S(r.GetValue(1)), r.GetInt32(2), P(r.GetValue(3))!.Value, r.GetInt32(4)));
+            list.Add(new SpaceItem(Guid.Parse(r.GetString(0)), ReadResource(r, 5), TextOrNull(r.GetValue(1)), r.GetInt32(2), TimeOrNull(r.GetValue(3))!.Value, r.GetInt32(4)));
         }
         return list;
     });
@@ -478,7 +477,7 @@ public sealed class AlbeNorStore : ISpaceStore
         {
             // Follow the item wherever it is: refresh the path and mark it available.
             Cmd(c, t, "UPDATE Resources SET Name=$nm, Path=$p, PathKey=$pk, VolumeId=$v, NativeId=$n, IdentityVersion=$iv, IdentityJson=$ij, State='available', StateReason=NULL, StateChangedUtc=$t, LastVerifiedUtc=$t WHERE Id=$i;",
-                ("$nm", n.Name), ("$p", n.Path), ("$pk", pathKey), ("$v", n.VolumeId), ("$n", n.NativeId), ("$iv", n.IdentityVersion), ("$ij", n.IdentityJson), ("$t", T(Now)), ("$i", existing.Id.ToString())).ExecuteNonQuery();
+                ("$nm", n.Name), ("$p", n.Path), ("$pk", pathKey), ("$v", n.VolumeId), ("$n", n.NativeId), ("$iv", n.IdentityVersion), ("$ij", n.IdentityJson), ("$t", TimeText(Now)), ("$i", existing.Id.ToString())).ExecuteNonQuery();
             res = GetResourceCore(c, t, existing.Id.ToString())!;
         }
 
@@ -502,10 +501,10 @@ public sealed class AlbeNorStore : ISpaceStore
 
     private static void InsertResource(SqliteConnection c, SqliteTransaction t, Resource r)
         => Cmd(c, t, "INSERT INTO Resources(Id, Kind, Name, Path, PathKey, VolumeId, NativeId, IdentityVersion, IdentityJson, Url, UrlKey, State, StateReason, TrustPath, StateChangedUtc, LastVerifiedUtc, CreatedUtc, Context) VALUES ($id,$k,$n,$p,$pk,$v,$nid,$iv,$ij,$u,$uk,$s,$sr,$tp,$sc,$lv,$cr,$cx);",
-            ("$id", r.Id.ToString()), ("$k", KindText(r.Kind)), ("$n", r.Name), ("$p", r.Path), ("$pk", r.PathKey), ("$v", r.VolumeId), ("$nid", r.NativeId), ("$iv", r.IdentityVersion), ("$ij", r.IdentityJson), ("$u", r.Url), ("$uk", r.UrlKey), ("$s", StateText(r.State)), ("$sr", r.StateReason), ("$tp", r.TrustPath ? 1 : 0), ("$sc", r.StateChangedUtc is { } sc ? T(sc) : null), ("$lv", r.LastVerifiedUtc is { } lv ? T(lv) : null), ("$cr", T(r.CreatedUtc)), ("$cx", r.Context)).ExecuteNonQuery();
+            ("$id", r.Id.ToString()), ("$k", KindText(r.Kind)), ("$n", r.Name), ("$p", r.Path), ("$pk", r.PathKey), ("$v", r.VolumeId), ("$nid", r.NativeId), ("$iv", r.IdentityVersion), ("$ij", r.IdentityJson), ("$u", r.Url), ("$uk", r.UrlKey), ("$s", StateText(r.State)), ("$sr", r.StateReason), ("$tp", r.TrustPath ? 1 : 0), ("$sc", r.StateChangedUtc is { } sc ? TimeText(sc) : null), ("$lv", r.LastVerifiedUtc is { } lv ? TimeText(lv) : null), ("$cr", TimeText(r.CreatedUtc)), ("$cx", r.Context)).ExecuteNonQuery();
 
     private void Touch(SqliteConnection c, SqliteTransaction t, Guid spaceId)
-        => Cmd(c, t, "UPDATE Spaces SET UpdatedUtc=$t WHERE Id=$i;", ("$t", T(Now)), ("$i", spaceId.ToString())).ExecuteNonQuery();
+        => Cmd(c, t, "UPDATE Spaces SET UpdatedUtc=$t WHERE Id=$i;", ("$t", TimeText(Now)), ("$i", spaceId.ToString())).ExecuteNonQuery();
 
     private bool Link(SqliteConnection c, SqliteTransaction t, Guid spaceId, Guid resourceId)
     {
@@ -519,7 +518,7 @@ public sealed class AlbeNorStore : ISpaceStore
         // The new item takes the next SortOrder after the space's current maximum, or 0 for an
         // empty space.
         Cmd(c, t, "INSERT INTO SpaceItems(SpaceId, ResourceId, SortOrder, AddedUtc) VALUES ($s,$r,(SELECT COALESCE(MAX(SortOrder),-1)+1 FROM SpaceItems WHERE SpaceId=$s),$t);",
-            ("$s", spaceId.ToString()), ("$r", resourceId.ToString()), ("$t", T(Now))).ExecuteNonQuery();
+            ("$s", spaceId.ToString()), ("$r", resourceId.ToString()), ("$t", TimeText(Now))).ExecuteNonQuery();
         Touch(c, t, spaceId);
         return false;
     }
@@ -543,9 +542,9 @@ public sealed class AlbeNorStore : ISpaceStore
         {
             return null;
         }
-        var label = S(r.GetValue(0));
+        var label = TextOrNull(r.GetValue(0));
         var sortOrder = r.GetInt32(1);
-        var added = P(r.GetValue(2))!.Value;
+        var added = TimeOrNull(r.GetValue(2))!.Value;
         // The reader is closed before the DELETE on the same connection and transaction.
         r.Close();
 
@@ -587,7 +586,7 @@ public sealed class AlbeNorStore : ISpaceStore
         // INSERT OR IGNORE leaves an existing link untouched, so repeating the undo changes
         // nothing.
         Cmd(c, t, "INSERT OR IGNORE INTO SpaceItems(SpaceId, ResourceId, Label, SortOrder, AddedUtc) VALUES ($s,$r,$l,$o,$a);",
-            ("$s", snapshot.SpaceId.ToString()), ("$r", resourceId.ToString()), ("$l", snapshot.Label), ("$o", snapshot.SortOrder), ("$a", T(snapshot.AddedUtc))).ExecuteNonQuery();
+            ("$s", snapshot.SpaceId.ToString()), ("$r", resourceId.ToString()), ("$l", snapshot.Label), ("$o", snapshot.SortOrder), ("$a", TimeText(snapshot.AddedUtc))).ExecuteNonQuery();
     });
 
     public void SetTrustPath(Guid resourceId, bool trust) => Run((c, t) => Cmd(c, t, "UPDATE Resources SET TrustPath=$v WHERE Id=$i;", ("$v", trust ? 1 : 0), ("$i", resourceId.ToString())).ExecuteNonQuery());
@@ -614,7 +613,7 @@ public sealed class AlbeNorStore : ISpaceStore
                 var sets = new List<string> { "State=$s", "StateReason=$sr" };
                 var args = new List<(string, object?)>
                 {
-                    ("$s", StateText(a.State)), ("$sr", a.Reason), ("$t", T(Now)), ("$i", resourceId.ToString()),
+                    ("$s", StateText(a.State)), ("$sr", a.Reason), ("$t", TimeText(Now)), ("$i", resourceId.ToString()),
                 };
                 if (stateChanged) sets.Add("StateChangedUtc=$t");
                 if (a.MarkVerified) sets.Add("LastVerifiedUtc=$t");
@@ -661,7 +660,7 @@ public sealed class AlbeNorStore : ISpaceStore
     private void AddHistory(SqliteConnection c, SqliteTransaction t, Guid resourceId, ResourceHistoryKind kind, string? oldPath, string? newPath)
     {
         Cmd(c, t, "INSERT INTO ResourceHistory(ResourceId, AtUtc, Kind, OldPath, NewPath) VALUES ($r,$t,$k,$o,$n);",
-            ("$r", resourceId.ToString()), ("$t", T(Now)), ("$k", HistoryText(kind)), ("$o", oldPath), ("$n", newPath)).ExecuteNonQuery();
+            ("$r", resourceId.ToString()), ("$t", TimeText(Now)), ("$k", HistoryText(kind)), ("$o", oldPath), ("$n", newPath)).ExecuteNonQuery();
         // Keeps only the newest HistoryLimit rows for this resource, ordered by Id, so the 21st
         // entry drops the oldest. Pruning must follow the insert in the same transaction.
         Cmd(c, t, "DELETE FROM ResourceHistory WHERE ResourceId=$r AND Id NOT IN (SELECT Id FROM ResourceHistory WHERE ResourceId=$r ORDER BY Id DESC LIMIT $l);",
@@ -675,14 +674,14 @@ public sealed class AlbeNorStore : ISpaceStore
             ("$r", resourceId.ToString())).ExecuteReader();
         while (r.Read())
         {
-            list.Add(new ResourceHistoryEntry(r.GetInt64(0), resourceId, P(r.GetValue(1))!.Value,
+            list.Add(new ResourceHistoryEntry(r.GetInt64(0), resourceId, TimeOrNull(r.GetValue(1))!.Value,
                 r.GetString(2) switch
                 {
                     "followed" => ResourceHistoryKind.Followed,
                     "confirmed" => ResourceHistoryKind.Confirmed,
                     "found_by_user" => ResourceHistoryKind.FoundByUser,
                     _ => ResourceHistoryKind.State,
-                }, S(r.GetValue(3)), S(r.GetValue(4))));
+                }, TextOrNull(r.GetValue(3)), TextOrNull(r.GetValue(4))));
         }
         return list;
     });
@@ -698,7 +697,7 @@ public sealed class AlbeNorStore : ISpaceStore
             : "(r.LastVerifiedUtc IS NULL OR r.LastVerifiedUtc < $vb" + (includeNonAvailable ? " OR r.State<>'available'" : "") + ")";
         var args = new List<(string, object?)>();
         if (spaceId is not null) args.Add(("$sp", spaceId.Value.ToString()));
-        if (verifiedBefore is not null) args.Add(("$vb", T(verifiedBefore.Value)));
+        if (verifiedBefore is not null) args.Add(("$vb", TimeText(verifiedBefore.Value)));
 
         using var r = Cmd(c, null, $"SELECT {ResourceColumns} FROM Resources r WHERE r.Kind<>'url' AND {where} AND {cutoff};", args.ToArray()).ExecuteReader();
         while (r.Read())
