@@ -6,20 +6,20 @@ using AlbeNor.Core.Services;
 
 namespace AlbeNor.Windows.Analytics;
 
-/// <summary>Выбор хранилища аналитики: файл в области данных, с копией в реестре для живого режима в неперенесённой области.</summary>
+/// <summary>Chooses the analytics store: a file in the data area, with a registry copy for live mode in a data area that was not moved.</summary>
 public static class WindowsAnalyticsStoreFactory
 {
     public static IAnalyticsStore Create(IAppPaths paths, AnalyticsMode mode)
     {
         var primary = new FileAnalyticsStore(paths.AnalyticsFile);
-        // Тестовый режим и перенесённая область данных не трогают реестр настоящего профиля.
+        // Test mode and a moved data area leave the real profile's registry alone.
         return mode == AnalyticsMode.Live && !paths.IsRedirected
             ? new RedundantAnalyticsStore(primary, new RegistryAnalyticsStore())
             : primary;
     }
 }
 
-/// <summary>Основной слой: JSON-файл <c>analytics.json</c>; нечитаемый файл — ничего не сохранено.</summary>
+/// <summary>The primary layer: the JSON file <c>analytics.json</c>; an unreadable file means nothing is stored.</summary>
 public sealed class FileAnalyticsStore(string path) : IAnalyticsStore
 {
     public AnalyticsState? Load()
@@ -38,7 +38,7 @@ public sealed class FileAnalyticsStore(string path) : IAnalyticsStore
     public void Save(AnalyticsState state) => AppDataWriter.AtomicWriteAllText(path, JsonSerializer.Serialize(state));
 }
 
-/// <summary>Резервная копия: <c>HKCU\Software\AlbeNor\State</c>, строковое значение с JSON.</summary>
+/// <summary>The backup copy: <c>HKCU\Software\AlbeNor\State</c>, a string value holding the JSON.</summary>
 public sealed class RegistryAnalyticsStore(string subKey = @"Software\AlbeNor\State", string valueName = "Analytics") : IAnalyticsStore
 {
     public AnalyticsState? Load()

@@ -3,10 +3,10 @@ using AlbeNor.Core.Identity;
 namespace AlbeNor.Windows.Identity;
 
 /// <summary>
-/// Восстановление связи с файлом по сохранённому нативному идентификатору: текущий путь разрешается
-/// заново, у найденного файла снимаются признаки идентичности и сравниваются с сохранёнными.
-/// Без нативного идентификатора, при ошибке разрешения или снятия признаков, а также при
-/// недостаточном совпадении возвращается null.
+/// Recovers the link to a file by its stored native id: the current path is resolved again,
+/// and the identity evidence of the file found there is acquired and compared with the stored one.
+/// Without a native id, when resolving or acquiring fails, or when the evidence does not match
+/// well enough, the result is null.
 /// </summary>
 public sealed class WindowsFileContinuityRecovery : IFileContinuityRecovery
 {
@@ -30,7 +30,7 @@ public sealed class WindowsFileContinuityRecovery : IFileContinuityRecovery
     {
         ArgumentNullException.ThrowIfNull(storedEvidence);
 
-        // Без сохранённого нативного идентификатора идентичность не доказать.
+        // Without a stored native id the identity cannot be proven.
         if (!storedEvidence.Identity.NativeFileId.IsPresent)
         {
             return null;
@@ -48,7 +48,7 @@ public sealed class WindowsFileContinuityRecovery : IFileContinuityRecovery
             return null;
         }
 
-        // Путь не разрешён — сравнивать нечего.
+        // No path was resolved, so there is nothing to compare.
         if (string.IsNullOrWhiteSpace(resolved))
         {
             return null;
@@ -66,7 +66,7 @@ public sealed class WindowsFileContinuityRecovery : IFileContinuityRecovery
 
         var corroboration = FileIdentityPolicyEvaluator.Evaluate(storedEvidence, candidate);
 
-        // Принимаются только степени доказательства Conclusive и Conditional и классификации, где совпал нативный идентификатор.
+        // Only Conclusive and Conditional strengths are accepted, and only classifications where the native id matched.
         if (corroboration.EvidenceStrength is not (FileIdentityEvidenceStrength.Conclusive or FileIdentityEvidenceStrength.Conditional))
         {
             return null;

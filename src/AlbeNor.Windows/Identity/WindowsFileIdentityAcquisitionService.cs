@@ -7,10 +7,10 @@ using AlbeNor.Core.Identity;
 namespace AlbeNor.Windows.Identity;
 
 /// <summary>
-/// Снимает признаки идентичности файла или папки: нормализованный путь, существование, имя, размер,
-/// время записи, файловую систему и вид размещения через .NET, а в Windows — GUID-путь тома,
-/// серийный номер тома и 128-битный идентификатор файла. Отсутствующий вызов Windows записывается
-/// как Unsupported, остальное снимается как обычно.
+/// Acquires the identity evidence of a file or folder: normalized path, existence, name, size,
+/// write time, file system and location kind through .NET, and on Windows the volume GUID path,
+/// volume serial number and 128-bit file id. A Windows call that is not there is recorded
+/// as Unsupported, and the rest is acquired as usual.
 /// </summary>
 public sealed class WindowsFileIdentityAcquisitionService : IFileIdentityAcquisitionService
 {
@@ -104,7 +104,7 @@ public sealed class WindowsFileIdentityAcquisitionService : IFileIdentityAcquisi
         }
     }
 
-    /// <summary>GUID-путь тома, например <c>\\?\Volume{…}\</c>.</summary>
+    /// <summary>The volume GUID path, for example <c>\\?\Volume{…}\</c>.</summary>
     private static FileEvidence<string> VolumeGuidPath(string root)
     {
         try
@@ -121,7 +121,7 @@ public sealed class WindowsFileIdentityAcquisitionService : IFileIdentityAcquisi
         }
     }
 
-    /// <summary>Серийный номер тома и 128-битный идентификатор файла или папки.</summary>
+    /// <summary>The volume serial number and the 128-bit id of the file or folder.</summary>
     private static (FileEvidence<ulong>, FileEvidence<NativeFileId>) NativeIds(string path)
     {
         try
@@ -168,7 +168,7 @@ public sealed class WindowsFileIdentityAcquisitionService : IFileIdentityAcquisi
     private static extern bool GetFileInformationByHandleEx(SafeFileHandle handle, int informationClass, out FileIdInformation info, uint size);
 }
 
-/// <summary>Открытие файла или папки только для чтения атрибутов.</summary>
+/// <summary>Opens a file or folder for reading its attributes only.</summary>
 internal static class WindowsHandles
 {
     private const uint ReadAttributes = 0x80;

@@ -6,8 +6,8 @@ using AlbeNor.Core.Identity;
 namespace AlbeNor.Windows.Identity;
 
 /// <summary>
-/// Находит текущий путь файла по сохранённым тому и 128-битному идентификатору: файл открывается
-/// по идентификатору на своём томе, и система называет его нынешний путь. Null, если это невозможно.
+/// Finds a file's current path from its stored volume and 128-bit id: the file is opened
+/// by id on its volume, and the system names its present path. Null when that is not possible.
 /// </summary>
 public sealed class WindowsFileIdentityPathResolver : IFileIdentityPathResolver
 {

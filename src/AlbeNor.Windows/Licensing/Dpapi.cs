@@ -3,7 +3,7 @@ using System.Text;
 
 namespace AlbeNor.Windows.Licensing;
 
-/// <summary>Минимальная DLLImport-обёртка DPAPI в области текущего пользователя (без внешних NuGet-зависимостей; entropy-метка связывает данные с выпуском).</summary>
+/// <summary>A minimal DllImport wrapper for DPAPI in the current user's scope (no outside NuGet dependencies; the entropy label ties the data to this release).</summary>
 internal static class Dpapi
 {
     /// <summary>

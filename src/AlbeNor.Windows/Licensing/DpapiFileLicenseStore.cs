@@ -3,7 +3,7 @@ using AlbeNor.Licensing;
 
 namespace AlbeNor.Windows.Licensing;
 
-/// <summary>Основной слой: файл license.dat в папке лицензии, DPAPI в области пользователя, Base64.</summary>
+/// <summary>The primary layer: the file license.dat in the licence folder, DPAPI in the user's scope, Base64.</summary>
 public sealed class DpapiFileLicenseStore : ILicenseStore
 {
     private string _directory;

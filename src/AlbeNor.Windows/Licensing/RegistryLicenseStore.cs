@@ -4,7 +4,7 @@ using AlbeNor.Licensing;
 
 namespace AlbeNor.Windows.Licensing;
 
-/// <summary>Резервная копия лицензии: <c>HKCU\Software\AlbeNor\State</c>, REG_BINARY под DPAPI.</summary>
+/// <summary>The licence backup copy: <c>HKCU\Software\AlbeNor\State</c>, REG_BINARY under DPAPI.</summary>
 public sealed class RegistryLicenseStore : ILicenseStore
 {
     private string _subKey;
@@ -51,14 +51,14 @@ public sealed class RegistryLicenseStore : ILicenseStore
     }
 }
 
-/// <summary>Выбор хранилища лицензии: файл DPAPI в папке лицензии, с копией в реестре, если область данных не перенесена.</summary>
+/// <summary>Chooses the licence store: a DPAPI file in the licence folder, with a registry copy when the data area was not moved.</summary>
 public static class WindowsLicenseStoreFactory
 {
-    /// <summary>Основной слой — файл DPAPI в папке лицензии; копия в HKCU добавляется только для неперенесённой области данных, чтобы перенесённая область не трогала реестр пользователя.</summary>
+    /// <summary>The primary layer is the DPAPI file in the licence folder; the HKCU copy is added only for a data area that was not moved, so a moved area leaves the user's registry alone.</summary>
     public static ILicenseStore Create(IAppPaths paths)
     {
         var primary = new DpapiFileLicenseStore(paths.LicenseDirectory);
-        // Перенесённая область данных — только файловый слой, без копии в реестре настоящего профиля.
+        // A moved data area gets the file layer only, with no copy in the real profile's registry.
         return paths.IsRedirected
             ? primary
             : new RedundantLicenseStore(primary, new RegistryLicenseStore());

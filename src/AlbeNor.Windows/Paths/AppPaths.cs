@@ -4,7 +4,7 @@ using AlbeNor.Core.Abstractions;
 
 namespace AlbeNor.Windows.Paths;
 
-/// <summary>Физические пути и канал выпуска: данные в %LocalAppData%\AlbeNor, резервные копии по умолчанию в Documents; упакованный запуск определяется по имени пакета.</summary>
+/// <summary>Physical paths and the release channel: data in %LocalAppData%\AlbeNor, backups in Documents by default; a packaged run is told by its package name.</summary>
 public sealed class AppPaths : IAppPaths
 {
     private const int AppModelErrorNoPackage = 15700;
@@ -12,7 +12,7 @@ public sealed class AppPaths : IAppPaths
     public AppPaths(string? dataRootOverride = null, string? backupRootOverride = null)
     {
         IsPackaged = DetectPackaged();
-        // Переменная ALBENOR_DATA_DIRECTORY переносит область данных; явный параметр её перекрывает. Папка резервных копий по умолчанию переезжает вместе с областью данных.
+        // The ALBENOR_DATA_DIRECTORY variable moves the data area; an explicit argument overrides it. The default backup folder moves with the data area.
         var redirect = Environment.GetEnvironmentVariable("ALBENOR_DATA_DIRECTORY");
         // Precedence: explicit parameter, then the environment variable (made absolute), then
         // %LocalAppData%\AlbeNor.
@@ -39,35 +39,35 @@ public sealed class AppPaths : IAppPaths
 
     public string LogsDirectory => Path.Combine(DataRoot, "Logs");
 
-    /// <summary>Область данных перенесена параметром или переменной ALBENOR_DATA_DIRECTORY.</summary>
+    /// <summary>The data area was moved by the argument or the ALBENOR_DATA_DIRECTORY variable.</summary>
     public bool IsRedirected { get; }
 
     public string LicenseDirectory => Path.Combine(DataRoot, "license");
 
     public string AnalyticsFile => Path.Combine(DataRoot, "analytics.json");
 
-    /// <summary>Режим аналитики из переменной окружения ALBENOR_ANALYTICS_MODE.</summary>
+    /// <summary>The analytics mode from the ALBENOR_ANALYTICS_MODE environment variable.</summary>
     public string? AnalyticsModeSetting => Environment.GetEnvironmentVariable("ALBENOR_ANALYTICS_MODE");
 
-    /// <summary>Адрес аналитики из переменной окружения ALBENOR_ANALYTICS_ENDPOINT.</summary>
+    /// <summary>The analytics address from the ALBENOR_ANALYTICS_ENDPOINT environment variable.</summary>
     public string? AnalyticsEndpointOverride => Environment.GetEnvironmentVariable("ALBENOR_ANALYTICS_ENDPOINT");
 
     public string SettingsFile => Path.Combine(DataRoot, "settings.json");
 
     public string TempDirectory => Path.Combine(DataRoot, "Temp");
 
-    /// <summary>Файл отложенного восстановления <c>restore-pending.db</c>.</summary>
+    /// <summary>The pending restore file <c>restore-pending.db</c>.</summary>
     public string PendingRestoreFile => Path.Combine(DataRoot, "restore-pending.db");
 
-    /// <summary>Папка страховочных резервных копий внутри области данных.</summary>
+    /// <summary>The safety backup folder inside the data area.</summary>
     public string SafetyBackupDirectory => Path.Combine(DataRoot, "Backups");
 
-    /// <summary>Папка резервных копий по умолчанию: Documents или, при перенесённой области данных, папка внутри неё.</summary>
+    /// <summary>The default backup folder: Documents or, when the data area was moved, a folder inside it.</summary>
     public string DefaultBackupDirectory { get; }
 
     public string Describe() => $"channel={Channel}; packaged={IsPackaged}; data={DataRoot}; backups={DefaultBackupDirectory}";
 
-    /// <summary>Упакованный запуск — по наличию полного имени пакета текущего процесса (без загрузки Windows.ApplicationModel).</summary>
+    /// <summary>A packaged run is one whose process has a full package name (told without loading Windows.ApplicationModel).</summary>
     private static bool DetectPackaged()
     {
         try

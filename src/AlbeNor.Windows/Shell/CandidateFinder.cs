@@ -3,10 +3,10 @@ using AlbeNor.Core.Abstractions;
 namespace AlbeNor.Windows.Shell;
 
 /// <summary>
-/// Поиск перемещённого файла/папки в дереве ближайшего существующего предка исходного пути.
-/// Поиск ограничен глубиной (4 уровня, от корня тома — 2), числом просмотренных записей (20 000),
-/// временем (2 секунды) и числом результатов (8); совпадение — по имени без учёта регистра и по виду
-/// (файл или папка). Точки повторного анализа не обходятся.
+/// Looks for a moved file or folder in the tree of the nearest existing ancestor of its original path.
+/// The search is bounded by depth (4 levels, 2 from a volume root), by the entries visited (20,000),
+/// by time (2 seconds) and by the number of results (8); a match is by name, ignoring case, and by kind
+/// (file or folder). Reparse points are not walked.
 /// </summary>
 public sealed class CandidateFinder : ICandidateFinder
 {
@@ -16,8 +16,8 @@ public sealed class CandidateFinder : ICandidateFinder
     public const int MaxResults = 8;
 
     /// <summary>
-    /// Кандидаты перемещённого `lastKnownPath`: не больше `MaxResults`, без исходного пути, в пределах
-    /// диапазона и времени. Пустой список — если нет имени или существующего предка.
+    /// Candidates for a moved `lastKnownPath`: at most `MaxResults`, without the original path, within
+    /// the range and time. An empty list when there is no name or no existing ancestor.
     /// </summary>
     public IReadOnlyList<string> Find(string lastKnownPath, bool folder, CancellationToken cancellation)
     {
@@ -34,7 +34,7 @@ public sealed class CandidateFinder : ICandidateFinder
                 return results;
             }
 
-            // Предок — корень тома: обзор ограничен 2 уровнями, иначе — 4.
+            // An ancestor that is a volume root is searched 2 levels deep, any other 4.
             var maxDepth = Path.GetPathRoot(ancestor)?.TrimEnd('\\') == ancestor.TrimEnd('\\') ? 2 : MaxDepth;
             var deadline = DateTime.UtcNow + TimeBudget;
             var queue = new Queue<(string Path, int Depth)>();
@@ -92,17 +92,17 @@ public sealed class CandidateFinder : ICandidateFinder
         }
         catch (OperationCanceledException)
         {
-            // Отмена — возвращаются уже найденные кандидаты.
+            // On cancellation the candidates found so far are returned.
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            // Ошибка файловой системы — возвращаются уже найденные кандидаты.
+            // On a file system error the candidates found so far are returned.
         }
 
         return results;
     }
 
-    /// <summary>Ближайший существующий предок пути или null.</summary>
+    /// <summary>The nearest existing ancestor of the path, or null.</summary>
     public static string? NearestExistingAncestor(string path)
     {
         try
@@ -140,7 +140,7 @@ public sealed class CandidateFinder : ICandidateFinder
         }
     }
 
-    /// <summary>Каталог — точка повторного анализа (кроме облачных заглушек): в него не спускаемся; при ошибке чтения атрибутов — тоже.</summary>
+    /// <summary>A folder that is a reparse point (other than a cloud placeholder) is not entered; neither is one whose attributes cannot be read.</summary>
     private static bool IsReparsePointDirectory(string path)
     {
         try

@@ -1,7 +1,7 @@
 namespace AlbeNor.Windows.Shell;
 
-/// <summary><c>WM_DEVICECHANGE</c> с событием подключения, отключения устройства или изменения узлов
-/// устройств — сигнал пересчитать набор томов.</summary>
+/// <summary><c>WM_DEVICECHANGE</c> with a device arrival, removal or device-node change event
+/// is the signal to count the volumes again.</summary>
 public static class DeviceChange
 {
     public const int WmDeviceChange = 0x0219;
@@ -10,7 +10,7 @@ public static class DeviceChange
     private const int DbtDeviceRemoveComplete = 0x8004;
     private const int DbtDevNodesChanged = 0x0007;
 
-    /// <summary>Сообщение `WM_DEVICECHANGE` с событием устройства — пересчитать тома.</summary>
+    /// <summary>A `WM_DEVICECHANGE` message with a device event: count the volumes again.</summary>
     public static bool IsVolumeChange(int message, long wParam) =>
         message == WmDeviceChange
         && (wParam == DbtDevNodesChanged || wParam == DbtDeviceArrival || wParam == DbtDeviceRemoveComplete);

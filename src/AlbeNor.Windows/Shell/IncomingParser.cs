@@ -2,10 +2,10 @@ using AlbeNor.Core.Urls;
 
 namespace AlbeNor.Windows.Shell;
 
-/// <summary>Классификация входящего текста на существующие пути и интернет-ссылки.</summary>
+/// <summary>Sorts incoming text into existing paths and web addresses.</summary>
 public static class IncomingParser
 {
-    /// <summary>Строки текста — существующие пути попадают в список путей, URL — в список ссылок; прочее отбрасывается.</summary>
+    /// <summary>Lines of text: existing paths go to the path list, URLs to the link list; the rest is dropped.</summary>
     public static (IReadOnlyList<string> Paths, IReadOnlyList<string> Urls) ClassifyText(string text, Func<string, bool>? pathExists = null)
     {
         // The existence check can be swapped for tests; by default it accepts both files and
@@ -51,6 +51,6 @@ public static class IncomingParser
         (s.Length >= 3 && char.IsLetter(s[0]) && s[1] == ':' && (s[2] == '\\' || s[2] == '/'))
         || s.StartsWith("\\\\", StringComparison.Ordinal);
 
-    /// <summary>Текст может быть интернет-ссылкой: без пробелов, не путь и нормализуется как URL.</summary>
+    /// <summary>The text can be a web address: no spaces, not a path, and it normalizes as a URL.</summary>
     public static bool LooksLikeUrl(string s) => !s.Contains(' ') && !LooksLikePath(s) && UrlIdentity.Normalize(s) is not null;
 }

@@ -3,7 +3,7 @@ using AlbeNor.Core.Abstractions;
 
 namespace AlbeNor.Windows.Shell;
 
-/// <summary>Операции оболочки: открыть путь, показать в Проводнике, открыть ссылку http(s)/mailto.</summary>
+/// <summary>Shell operations: open a path, show it in Explorer, open an http(s) or mailto link.</summary>
 public sealed class ShellLauncher : IShellLauncher
 {
     /// <summary>
@@ -12,7 +12,7 @@ public sealed class ShellLauncher : IShellLauncher
     /// </summary>
     private static readonly HashSet<string> AllowedSchemes = new(StringComparer.OrdinalIgnoreCase) { "http", "https", "mailto" };
 
-    /// <summary>Абсолютный URL со схемой из разрешённого набора.</summary>
+    /// <summary>An absolute URL whose scheme is in the allowed set.</summary>
     public static bool IsAllowedUrl(string url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var uri) && AllowedSchemes.Contains(uri.Scheme);
 

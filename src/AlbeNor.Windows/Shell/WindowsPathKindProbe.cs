@@ -2,7 +2,7 @@ using AlbeNor.Core.Abstractions;
 
 namespace AlbeNor.Windows.Shell;
 
-/// <summary>Тип цели на диске: файл, папка или неизвестно.</summary>
+/// <summary>What a path is on disk: a file, a folder or nothing known.</summary>
 public sealed class WindowsPathKindProbe : IPathKindProbe
 {
     public PathKind GetKind(string path)

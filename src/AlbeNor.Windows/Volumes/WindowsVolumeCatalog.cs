@@ -5,7 +5,7 @@ using AlbeNor.Core.Abstractions;
 namespace AlbeNor.Windows.Volumes;
 
 /// <summary>
-/// Сканер состояния томов Windows: смонтирован ли том и достижим ли корень пути.
+/// Reads the state of Windows volumes: whether a volume is mounted and whether a path's root is reachable.
 /// </summary>
 public sealed class WindowsVolumeCatalog : IVolumeCatalog
 {
@@ -18,7 +18,7 @@ public sealed class WindowsVolumeCatalog : IVolumeCatalog
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool FindVolumeClose(nint findHandle);
 
-    /// <summary>Смонтирован ли том с этим устройственным GUID — через перечисление томов ОС (без побочных эффектов).</summary>
+    /// <summary>Whether the volume with this device GUID is mounted, through the OS volume enumeration (no side effects).</summary>
     public bool IsMounted(string volumeId)
     {
         // Both sides are normalized so that "\\?\Volume{...}\" and the same id without the
@@ -35,7 +35,7 @@ public sealed class WindowsVolumeCatalog : IVolumeCatalog
         return false;
     }
 
-    /// <summary>Достижим ли корень пути.</summary>
+    /// <summary>Whether the path's root is reachable.</summary>
     public bool IsRootReachable(string path)
     {
         try
@@ -51,7 +51,7 @@ public sealed class WindowsVolumeCatalog : IVolumeCatalog
         }
     }
 
-    /// <summary>Все устройственные GUID-пути томов системы.</summary>
+    /// <summary>Every volume GUID path on the system.</summary>
     public static IReadOnlyList<string> EnumerateVolumeGuidPaths()
     {
         var result = new List<string>();
@@ -85,6 +85,6 @@ public sealed class WindowsVolumeCatalog : IVolumeCatalog
         return result;
     }
 
-    /// <summary>Сравнение идентичности тома игнорирует хвостовой обратный слеш.</summary>
+    /// <summary>Volume identities are compared ignoring a trailing backslash.</summary>
     private static string Normalize(string volumeId) => volumeId.TrimEnd('\\');
 }
