@@ -199,7 +199,7 @@ public sealed class AlbeNorStore : ISpaceStore
 
     public Space? GetSpace(Guid id) => Read(c =>
     {
-        using var r = Cmd(c, null, "SELECT s.Id, s.Name, s.Color, s.Icon, s.SortOrder, s.CreatedUtc, s.UpdatedUtc, s.DeletedUtc FROM Spaces s WHERE s.Id=$i;", ("$i", id.ToString())).ExecuteReader();
+        using var r = Cmd(c, null, $"SELECT {SpaceColumns} FROM Spaces s WHERE s.Id=$i;", ("$i", id.ToString())).ExecuteReader();
         return r.Read() ? ReadSpace(r) : null;
     });
 
@@ -309,7 +309,7 @@ public sealed class AlbeNorStore : ISpaceStore
     {
         var list = new List<Snippet>();
         using var r = Cmd(c, null,
-            "SELECT Id, SpaceId, Title, Label, Body, SortOrder, CreatedUtc, UpdatedUtc, IsCode FROM Snippets WHERE SpaceId=$s ORDER BY SortOrder, CreatedUtc;",
+            $"SELECT {SnippetColumns} FROM Snippets WHERE SpaceId=$s ORDER BY SortOrder, CreatedUtc;",
             ("$s", spaceId.ToString())).ExecuteReader();
         while (r.Read())
         {
@@ -326,7 +326,7 @@ public sealed class AlbeNorStore : ISpaceStore
         Cmd(c, t, "INSERT INTO Snippets(Id, SpaceId, Title, Label, Body, SortOrder, CreatedUtc, UpdatedUtc, IsCode) VALUES ($i,$s,$ti,$la,$b,(SELECT COALESCE(MAX(SortOrder),-1)+1 FROM Snippets WHERE SpaceId=$s),$t,$t,$ic);",
             ("$i", snippet.Id.ToString()), ("$s", spaceId.ToString()), ("$ti", snippet.Title), ("$la", snippet.Label), ("$b", body), ("$t", TimeText(Now)), ("$ic", isCode ? 1 : 0)).ExecuteNonQuery();
         Touch(c, t, spaceId);
-        using var r = Cmd(c, t, "SELECT Id, SpaceId, Title, Label, Body, SortOrder, CreatedUtc, UpdatedUtc, IsCode FROM Snippets WHERE Id=$i;", ("$i", snippet.Id.ToString())).ExecuteReader();
+        using var r = Cmd(c, t, $"SELECT {SnippetColumns} FROM Snippets WHERE Id=$i;", ("$i", snippet.Id.ToString())).ExecuteReader();
         r.Read();
         return ReadSnippet(r);
     });
@@ -346,7 +346,7 @@ public sealed class AlbeNorStore : ISpaceStore
     public Snippet? RemoveSnippet(Guid snippetId) => Run((c, t) =>
     {
         Snippet? snippet;
-        using (var r = Cmd(c, t, "SELECT Id, SpaceId, Title, Label, Body, SortOrder, CreatedUtc, UpdatedUtc, IsCode FROM Snippets WHERE Id=$i;", ("$i", snippetId.ToString())).ExecuteReader())
+        using (var r = Cmd(c, t, $"SELECT {SnippetColumns} FROM Snippets WHERE Id=$i;", ("$i", snippetId.ToString())).ExecuteReader())
         {
             if (!r.Read()) return null;
             snippet = ReadSnippet(r);
@@ -429,7 +429,7 @@ public sealed class AlbeNorStore : ISpaceStore
 
     private static Resource? GetResourceCore(SqliteConnection c, SqliteTransaction? t, string id)
     {
-        using var r = Cmd(c, t, "SELECT r.Id, r.Kind, r.Name, r.Path, r.PathKey, r.VolumeId, r.NativeId, r.IdentityVersion, r.IdentityJson, r.Url, r.UrlKey, r.State, r.StateReason, r.TrustPath, r.StateChangedUtc, r.LastVerifiedUtc, r.CreatedUtc, r.Context FROM Resources r WHERE r.Id=$i;",
+        using var r = Cmd(c, t, $"SELECT {ResourceColumns} FROM Resources r WHERE r.Id=$i;",
             ("$i", id)).ExecuteReader();
         return r.Read() ? ReadResource(r) : null;
     }
