@@ -77,7 +77,7 @@ public sealed class DragReorder
         // Only a press on the row's own face may drag.
         if (e.OriginalSource is not DependencyObject source || IsInsideButton(source)) return;
         // A press outside any row leaves _pressed null, and OnMove then never starts a drag.
-        _pressed = (ItemUnder(source) as ListBoxItem)?.DataContext;
+        _pressed = ItemUnder(source)?.DataContext;
         // The position is relative to the window root (null), the same frame OnMove measures in,
         // so the distance check compares like with like.
         _start = e.GetPosition(null);
