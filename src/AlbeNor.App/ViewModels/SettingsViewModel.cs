@@ -41,7 +41,7 @@ public sealed class SettingsViewModel : ObservableObject
 
     public const string SupportEmail = "support@product-site.example";
 
-    private readonly AppServices _s;
+    private readonly AppServices _services;
     private string? _licenseMessage;
     private string _licenseKey = "";
     private string? _updateMessage;
@@ -68,19 +68,19 @@ public sealed class SettingsViewModel : ObservableObject
 
     public SettingsViewModel(AppServices services)
     {
-        _s = services;
+        _services = services;
         // Commands that start long-running work are disabled while IsBusy is set, and
         // RaiseCommands re-evaluates them.
         BackupNowCommand = new RelayCommand(() => BackupNowAsync(), () => !_busy);
         RestoreCommand = new RelayCommand(RestoreSelected, () => _selected is not null && !_busy);
         ChangeFolderCommand = new RelayCommand(ChangeFolder);
-        UseDefaultFolderCommand = new RelayCommand(UseDefaultFolder, () => !_s.Backups.IsDefaultFolder);
-        OpenFolderCommand = new RelayCommand(() => _s.Launcher.OpenPath(_s.Backups.Folder),
-            () => Directory.Exists(_s.Backups.Folder));
+        UseDefaultFolderCommand = new RelayCommand(UseDefaultFolder, () => !_services.Backups.IsDefaultFolder);
+        OpenFolderCommand = new RelayCommand(() => _services.Launcher.OpenPath(_services.Backups.Folder),
+            () => Directory.Exists(_services.Backups.Folder));
         CopyDiagnosticsCommand = new RelayCommand(CopyDiagnostics);
         ImportCommand = new RelayCommand(() => ImportAsync(null), () => CanImport);
         ImportFromFileCommand = new RelayCommand(() => { if (PickVault() is { } picked) ImportAsync(picked); },
-            () => _s.Imports is not null && !_busy);
+            () => _services.Imports is not null && !_busy);
         CloseCommand = new RelayCommand(() => CloseRequested?.Invoke());
         InitLicense();
         InitAccents();
@@ -111,15 +111,15 @@ public sealed class SettingsViewModel : ObservableObject
         set { if (value) SetTheme("Dark"); }
     }
 
-    private string Theme => _s.Settings.Theme;
+    private string Theme => _services.Settings.Theme;
 
     private void SetTheme(string mode)
     {
         // Choosing the current mode again skips the save and the theme re-apply.
-        if (_s.Settings.Theme == mode) return;
-        _s.Settings.Theme = mode;
-        _s.SettingsStore.Save(_s.Settings);
-        _s.Lifecycle.ApplyTheme(mode);
+        if (_services.Settings.Theme == mode) return;
+        _services.Settings.Theme = mode;
+        _services.SettingsStore.Save(_services.Settings);
+        _services.Lifecycle.ApplyTheme(mode);
         Raise(nameof(IsThemeSystem));
         Raise(nameof(IsThemeLight));
         Raise(nameof(IsThemeDark));
@@ -140,13 +140,13 @@ public sealed class SettingsViewModel : ObservableObject
 
         // The wheel starts wherever the stored custom pick sits. Seeding it from the CURRENT accent
         // instead would jump the moment you pick Custom: the accent is not the colour Custom stores.
-        LoadCustomPicker(AccentPalette.TryParseHex(_s.Settings.CustomAccent, out var stored) ? stored : StartingCustomColor());
+        LoadCustomPicker(AccentPalette.TryParseHex(_services.Settings.CustomAccent, out var stored) ? stored : StartingCustomColor());
     }
 
     // Only reached when no custom colour has ever been stored, so it is the right default start
     // and never a colour the user actually chose.
     private Color StartingCustomColor() =>
-        AccentPalette.Resolve(_s.Settings.Accent, _s.Settings.CustomAccent, ThemeManager.IsDark).Accent;
+        AccentPalette.Resolve(_services.Settings.Accent, _services.Settings.CustomAccent, ThemeManager.IsDark).Accent;
 
     private void LoadCustomPicker(Color c)
     {
@@ -166,15 +166,15 @@ public sealed class SettingsViewModel : ObservableObject
         {
             // Custom is reported only when its stored hex parses. Otherwise the key is resolved
             // through Find like any other name.
-            if (string.Equals(_s.Settings.Accent, "Custom", StringComparison.OrdinalIgnoreCase)
-                && AccentPalette.TryParseHex(_s.Settings.CustomAccent, out _)) return "Custom";
-            return AccentPalette.Find(_s.Settings.Accent).Key;
+            if (string.Equals(_services.Settings.Accent, "Custom", StringComparison.OrdinalIgnoreCase)
+                && AccentPalette.TryParseHex(_services.Settings.CustomAccent, out _)) return "Custom";
+            return AccentPalette.Find(_services.Settings.Accent).Key;
         }
     }
 
     public string SelectedAccentName => SelectedAccent == "Custom"
         ? "Custom"
-        : AccentPalette.Find(_s.Settings.Accent).Name;
+        : AccentPalette.Find(_services.Settings.Accent).Name;
 
     public bool IsCustomAccent => SelectedAccent == "Custom";
 
@@ -184,25 +184,25 @@ public sealed class SettingsViewModel : ObservableObject
         {
             // A stored custom colour is reloaded into the picker. With none stored, the picker's
             // current colour is stored first, so Commit always has a parsable hex to apply.
-            if (AccentPalette.TryParseHex(_s.Settings.CustomAccent, out var stored)) LoadCustomPicker(stored);
-            else _s.Settings.CustomAccent = AccentPalette.ToHex(CurrentPickerColor());
+            if (AccentPalette.TryParseHex(_services.Settings.CustomAccent, out var stored)) LoadCustomPicker(stored);
+            else _services.Settings.CustomAccent = AccentPalette.ToHex(CurrentPickerColor());
             Commit("Custom");
             return;
         }
 
         var found = AccentPalette.Find(key).Key;
         // Re-picking the accent already in use skips the save and the re-skin.
-        if (string.Equals(_s.Settings.Accent, found, StringComparison.Ordinal)) return;
+        if (string.Equals(_services.Settings.Accent, found, StringComparison.Ordinal)) return;
         Commit(found);
     }
 
     private void Commit(string accentKey)
     {
-        _s.Settings.Accent = accentKey;
+        _services.Settings.Accent = accentKey;
         _customDirty = false;
-        _s.SettingsStore.Save(_s.Settings);
+        _services.SettingsStore.Save(_services.Settings);
         // Re-skin this already-open window live rather than waiting for a restart.
-        _s.Lifecycle.ApplyAccent(accentKey, _s.Settings.CustomAccent);
+        _services.Lifecycle.ApplyAccent(accentKey, _services.Settings.CustomAccent);
         RaiseAccentState();
     }
 
@@ -256,13 +256,13 @@ public sealed class SettingsViewModel : ObservableObject
     // release rather than many times a second.
     private void ApplyPicker(bool save)
     {
-        _s.Settings.CustomAccent = AccentPalette.ToHex(CurrentPickerColor());
-        _s.Settings.Accent = "Custom";
+        _services.Settings.CustomAccent = AccentPalette.ToHex(CurrentPickerColor());
+        _services.Settings.Accent = "Custom";
         // While dragging, the change is marked unsaved so CommitCustomAccent can write it once on
         // release. A saved apply clears the flag.
         _customDirty = !save;
-        if (save) _s.SettingsStore.Save(_s.Settings);
-        _s.Lifecycle.ApplyAccent("Custom", _s.Settings.CustomAccent);
+        if (save) _services.SettingsStore.Save(_services.Settings);
+        _services.Lifecycle.ApplyAccent("Custom", _services.Settings.CustomAccent);
         RaiseAccentState();
     }
 
@@ -274,7 +274,7 @@ public sealed class SettingsViewModel : ObservableObject
     {
         if (!_customDirty) return;
         _customDirty = false;
-        _s.SettingsStore.Save(_s.Settings);
+        _services.SettingsStore.Save(_services.Settings);
     }
 
     public string CustomHex
@@ -344,21 +344,21 @@ public sealed class SettingsViewModel : ObservableObject
     {
         // Any value other than "ShowInFolder", including an unset one, counts as open. That keeps
         // exactly one of the two options true.
-        get => _s.Settings.DoubleClickFileAction != "ShowInFolder";
+        get => _services.Settings.DoubleClickFileAction != "ShowInFolder";
         set { if (value) SetDoubleClick("OpenFile"); }
     }
 
     public bool ShowInFolderOnDoubleClick
     {
-        get => _s.Settings.DoubleClickFileAction == "ShowInFolder";
+        get => _services.Settings.DoubleClickFileAction == "ShowInFolder";
         set { if (value) SetDoubleClick("ShowInFolder"); }
     }
 
     private void SetDoubleClick(string action)
     {
-        if (_s.Settings.DoubleClickFileAction == action) return;
-        _s.Settings.DoubleClickFileAction = action;
-        _s.SettingsStore.Save(_s.Settings);
+        if (_services.Settings.DoubleClickFileAction == action) return;
+        _services.Settings.DoubleClickFileAction = action;
+        _services.SettingsStore.Save(_services.Settings);
         Raise(nameof(OpenOnDoubleClick));
         Raise(nameof(ShowInFolderOnDoubleClick));
     }
@@ -367,12 +367,12 @@ public sealed class SettingsViewModel : ObservableObject
     // Lets the person pick a vault file by hand when none is found in its usual place.
     public ICommand ImportFromFileCommand { get; }
 
-    public bool ShowImport => _s.Imports is not null;
+    public bool ShowImport => _services.Imports is not null;
 
     // The button with no file picked only works when a vault is found on its own.
-    public bool CanImport => _s.Imports?.FindVault() is not null && !_busy;
+    public bool CanImport => _services.Imports?.FindVault() is not null && !_busy;
 
-    public string ImportHint => _s.Imports?.FindVault() is null
+    public string ImportHint => _services.Imports?.FindVault() is null
         ? "No RenreVex vault was found in its usual place. Choose a vault file to import from."
         : "A RenreVex vault was found on this computer. It is only read, never changed.";
 
@@ -385,15 +385,15 @@ public sealed class SettingsViewModel : ObservableObject
     public bool HasImportResult => ImportResult is not null;
 
     private string? PickVault()
-        => _s.Dialogs.PickFiles("Choose a RenreVex vault file").FirstOrDefault();
+        => _services.Dialogs.PickFiles("Choose a RenreVex vault file").FirstOrDefault();
 
     // A null path imports the vault found in its usual place.
     public async Task ImportAsync(string? vaultPath)
     {
-        if (_s.Imports is null) return;
+        if (_services.Imports is null) return;
         // With no path given, the vault found in its usual place is used. If none is found,
         // nothing happens.
-        vaultPath ??= _s.Imports.FindVault();
+        vaultPath ??= _services.Imports.FindVault();
         if (vaultPath is null) return;
 
         IsBusy = true;
@@ -406,7 +406,7 @@ public sealed class SettingsViewModel : ObservableObject
             {
                 // Only Sqlite, I/O and access errors are treated as an unreadable vault. Any other
                 // exception propagates to the caller.
-                preview = await Task.Run(() => _s.Imports.Preview(vaultPath));
+                preview = await Task.Run(() => _services.Imports.Preview(vaultPath));
             }
             catch (Exception ex) when (ex is Microsoft.Data.Sqlite.SqliteException or IOException
                 or UnauthorizedAccessException)
@@ -418,7 +418,7 @@ public sealed class SettingsViewModel : ObservableObject
             // Notes and snippets are reported as one total, with singular wording when the total
             // is exactly 1.
             var notes = preview.Notes + preview.Snippets;
-            if (!_s.Dialogs.Confirm(
+            if (!_services.Dialogs.Confirm(
                     "Import from RenreVex",
                     $"Found {preview.Keys} Keys with {preview.Files} files, {preview.Links} links and " +
                     $"{(notes == 1 ? "1 note or snippet" : $"{notes} notes and snippets")}.\n\n" +
@@ -430,14 +430,14 @@ public sealed class SettingsViewModel : ObservableObject
                 return;
             }
 
-            var (report, reportPath) = await Task.Run(() => _s.Imports.Import(vaultPath));
+            var (report, reportPath) = await Task.Run(() => _services.Imports.Import(vaultPath));
             // Listeners of Imported are invoked through the UI dispatcher.
-            _s.Ui.Post(() => Imported?.Invoke());
+            _services.Ui.Post(() => Imported?.Invoke());
             // Trailing whitespace is trimmed so the report path follows on the next line without a
             // blank line in between.
             ImportResult = report.RenderCounts().TrimEnd() + "\nFull report: " + reportPath;
-            if (_s.Dialogs.Confirm("Import finished", report.RenderCounts() + "\nOpen the full report?", "Open report"))
-                _s.Launcher.OpenPath(reportPath);
+            if (_services.Dialogs.Confirm("Import finished", report.RenderCounts() + "\nOpen the full report?", "Open report"))
+                _services.Launcher.OpenPath(reportPath);
         }
         finally
         {
@@ -445,16 +445,16 @@ public sealed class SettingsViewModel : ObservableObject
         }
     }
 
-    public bool ShowLicense => _s.License is not null;
+    public bool ShowLicense => _services.License is not null;
 
-    public string LicenseSummary => _s.License is null ? "" : _s.License.Current.Mode switch
+    public string LicenseSummary => _services.License is null ? "" : _services.License.Current.Mode switch
     {
-        LicenseMode.Trial => _s.License.Current.TrialDaysRemaining is 1 ? "Trial: 1 day left. Everything is unlocked." : $"Trial: {_s.License.Current.TrialDaysRemaining} days left. Everything is unlocked.",
+        LicenseMode.Trial => _services.License.Current.TrialDaysRemaining is 1 ? "Trial: 1 day left. Everything is unlocked." : $"Trial: {_services.License.Current.TrialDaysRemaining} days left. Everything is unlocked.",
         LicenseMode.Licensed => "Licensed. Thank you! AlbeNor is unlocked for good.",
         _ => "Your trial has ended. Your Spaces are safe. Buy AlbeNor or enter a license to keep using it.",
     };
 
-    public bool IsLicensed => _s.License?.Current.Mode is LicenseMode.Licensed;
+    public bool IsLicensed => _services.License?.Current.Mode is LicenseMode.Licensed;
 
     public string? LicenseMessage
     {
@@ -473,20 +473,20 @@ public sealed class SettingsViewModel : ObservableObject
     public ICommand ActivateCommand { get; private set; } = null!;
     public ICommand DeactivateCommand { get; private set; } = null!;
     public ICommand BuyCommand => new RelayCommand(
-        () => { var url = _s.License?.PurchaseUrl; if (url is not null) _s.Launcher.OpenUrl(url); },
+        () => { var url = _services.License?.PurchaseUrl; if (url is not null) _services.Launcher.OpenUrl(url); },
         () => CanBuy);
 
     // Opens the website's live page, not a bundled one.
     public ICommand OpenLegalCommand => new RelayCommand(page =>
     {
-        if (page is string name && LegalPages.TryGetValue(name, out var url)) _s.Launcher.OpenUrl(url);
+        if (page is string name && LegalPages.TryGetValue(name, out var url)) _services.Launcher.OpenUrl(url);
     });
 
-    public bool CanBuy => !string.IsNullOrWhiteSpace(_s.License?.PurchaseUrl);
+    public bool CanBuy => !string.IsNullOrWhiteSpace(_services.License?.PurchaseUrl);
 
     // Surfaced before the user buys, so the device limit isn't a surprise at the second PC.
     public string LicenseDeviceNote
-        => $"One license works on up to {_s.License?.MaxDevices ?? 3} of your PCs.";
+        => $"One license works on up to {_services.License?.MaxDevices ?? 3} of your PCs.";
 
     private void InitLicense()
     {
@@ -498,17 +498,17 @@ public sealed class SettingsViewModel : ObservableObject
 
     public async Task ActivateAsync()
     {
-        if (_s.License is null) return;
+        if (_services.License is null) return;
         IsBusy = true;
         try
         {
-            var outcome = await _s.License.ActivateAsync(LicenseKey);
+            var outcome = await _services.License.ActivateAsync(LicenseKey);
             LicenseMessage = outcome switch
             {
                 ActivationOutcome.Activated => "Activated. AlbeNor is unlocked.",
                 ActivationOutcome.InvalidLicense => "That license key wasn't recognised. Check it and try again.",
                 ActivationOutcome.WrongProduct => "That license is for a different product.",
-                ActivationOutcome.DeviceLimitReached => $"This license is already on {_s.License.MaxDevices} PCs. Release one of them first, then try again.",
+                ActivationOutcome.DeviceLimitReached => $"This license is already on {_services.License.MaxDevices} PCs. Release one of them first, then try again.",
                 ActivationOutcome.ServiceNotConfigured => "Activation isn't set up in this build yet.",
                 _ => "Couldn't reach the license service. Check your internet connection and try again.",
             };
@@ -519,16 +519,16 @@ public sealed class SettingsViewModel : ObservableObject
             switch (outcome)
             {
                 case ActivationOutcome.Activated:
-                    _ = _s.Analytics?.RecordLicenseActivationSucceededAsync();
+                    _ = _services.Analytics?.RecordLicenseActivationSucceededAsync();
                     break;
                 case ActivationOutcome.InvalidLicense:
-                    _ = _s.Analytics?.RecordLicenseActivationFailedAsync("invalid_license");
+                    _ = _services.Analytics?.RecordLicenseActivationFailedAsync("invalid_license");
                     break;
                 case ActivationOutcome.WrongProduct:
-                    _ = _s.Analytics?.RecordLicenseActivationFailedAsync("wrong_product");
+                    _ = _services.Analytics?.RecordLicenseActivationFailedAsync("wrong_product");
                     break;
                 case ActivationOutcome.DeviceLimitReached:
-                    _ = _s.Analytics?.RecordLicenseActivationFailedAsync("device_limit_reached");
+                    _ = _services.Analytics?.RecordLicenseActivationFailedAsync("device_limit_reached");
                     break;
             }
             RaiseLicense();
@@ -538,8 +538,8 @@ public sealed class SettingsViewModel : ObservableObject
 
     public async Task DeactivateAsync()
     {
-        if (_s.License is null) return;
-        if (!_s.Dialogs.Confirm(
+        if (_services.License is null) return;
+        if (!_services.Dialogs.Confirm(
             "Release this PC",
             "This frees one of your license's PCs so you can use it elsewhere. AlbeNor on this PC will be locked until you enter a license again. Your data is not changed.",
             "Release"))
@@ -549,9 +549,9 @@ public sealed class SettingsViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            var ok = await _s.License.DeactivateAsync();
+            var ok = await _services.License.DeactivateAsync();
             LicenseMessage = ok ? "This PC was released." : "Couldn't release this PC (no connection?). Nothing was changed.";
-            if (ok) { LicenseChanged?.Invoke(); _s.Analytics?.RecordLicenseDeactivatedAsync(); }
+            if (ok) { LicenseChanged?.Invoke(); _services.Analytics?.RecordLicenseDeactivatedAsync(); }
             RaiseLicense();
         }
         finally { IsBusy = false; }
@@ -562,7 +562,7 @@ public sealed class SettingsViewModel : ObservableObject
         Raise(nameof(LicenseSummary)); Raise(nameof(IsLicensed)); Raise(nameof(CanBuy)); RaiseCommands();
     }
 
-    public bool ShowUpdates => _s.Updates is { IsConfigured: true };
+    public bool ShowUpdates => _services.Updates is { IsConfigured: true };
 
     public string? UpdateMessage
     {
@@ -577,13 +577,13 @@ public sealed class SettingsViewModel : ObservableObject
 
     public async Task CheckUpdatesAsync()
     {
-        if (_s.Updates is null) return;
+        if (_services.Updates is null) return;
         IsBusy = true;
         try
         {
             // A missing assembly version is sent as 0.0, so the check still runs.
             var current = typeof(SettingsViewModel).Assembly.GetName().Version ?? new Version(0, 0);
-            var result = await _s.Updates.CheckAsync(current);
+            var result = await _services.Updates.CheckAsync(current);
             switch (result.Status)
             {
                 case UpdateStatus.UpToDate:
@@ -594,9 +594,9 @@ public sealed class SettingsViewModel : ObservableObject
                     // then open the download page.
                     UpdateMessage = "Version " + result.LatestVersion + " is available.";
                     // The download page opens only if the person agrees in the dialog.
-                    if (_s.Dialogs.Confirm("Update available",
+                    if (_services.Dialogs.Confirm("Update available",
                         "AlbeNor " + result.LatestVersion + " is available. Open the download page?", "Open"))
-                        _s.Launcher.OpenUrl(result.DownloadUrl);
+                        _services.Launcher.OpenUrl(result.DownloadUrl);
                     break;
                 default:
                     UpdateMessage = "Couldn't check for updates right now.";
@@ -607,7 +607,7 @@ public sealed class SettingsViewModel : ObservableObject
     }
 
     public bool HasBackups => Backups.Count > 0;
-    public string BackupFolder => _s.Backups.Folder;
+    public string BackupFolder => _services.Backups.Folder;
 
     public bool IsBusy
     {
@@ -632,7 +632,7 @@ public sealed class SettingsViewModel : ObservableObject
     {
         get
         {
-            var last = _s.Backups.LastBackupUtc;
+            var last = _services.Backups.LastBackupUtc;
             if (last is null) return "No backup yet. AlbeNor makes one automatically about once a day.";
             return "Last backup: " + Describe(last.Value);
         }
@@ -641,7 +641,7 @@ public sealed class SettingsViewModel : ObservableObject
     private string Describe(DateTimeOffset utc)
     {
         var local = utc.ToLocalTime();
-        var now = _s.Time.GetLocalNow();
+        var now = _services.Time.GetLocalNow();
         var time = local.ToString("h:mm tt", System.Globalization.CultureInfo.CurrentCulture);
         // A backup from earlier today reads "today at 9:05 AM", one from yesterday reads
         // "yesterday at ...", and anything older reads "Mar 3 at ...". Both dates are compared in
@@ -651,7 +651,7 @@ public sealed class SettingsViewModel : ObservableObject
         return local.ToString("MMM d", System.Globalization.CultureInfo.CurrentCulture) + " at " + time;
     }
 
-    public string? BackupProblem => _s.Backups.LastProblem;
+    public string? BackupProblem => _services.Backups.LastProblem;
     public bool HasBackupProblem => BackupProblem is not null;
 
     public ICommand BackupNowCommand { get; }
@@ -666,10 +666,10 @@ public sealed class SettingsViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            await Task.Run(() => _s.Backups.BackupNow());
+            await Task.Run(() => _services.Backups.BackupNow());
             // The list is refreshed through the UI dispatcher because it rebuilds the bound
             // Backups collection.
-            _s.Ui.Post(RefreshBackups);
+            _services.Ui.Post(RefreshBackups);
         }
         finally { IsBusy = false; }
     }
@@ -679,7 +679,7 @@ public sealed class SettingsViewModel : ObservableObject
         // The list is rebuilt from scratch each time, and the dependent labels and command states
         // are raised afterwards.
         Backups.Clear();
-        foreach (var info in _s.Backups.List()) Backups.Add(new BackupItemViewModel(info));
+        foreach (var info in _services.Backups.List()) Backups.Add(new BackupItemViewModel(info));
         Raise(nameof(HasBackups));
         Raise(nameof(BackupFolder));
         Raise(nameof(LastBackupText));
@@ -690,17 +690,17 @@ public sealed class SettingsViewModel : ObservableObject
 
     private void ChangeFolder()
     {
-        var picked = _s.Dialogs.PickFolder("Choose where AlbeNor keeps backups");
+        var picked = _services.Dialogs.PickFolder("Choose where AlbeNor keeps backups");
         // A cancelled picker leaves the backup folder unchanged.
         if (string.IsNullOrWhiteSpace(picked)) return;
-        _s.Backups.SetFolder(picked);
+        _services.Backups.SetFolder(picked);
         RefreshBackups();
     }
 
     private void UseDefaultFolder()
     {
         // Passing null selects the default backup folder, which IsDefaultFolder then reports.
-        _s.Backups.SetFolder(null);
+        _services.Backups.SetFolder(null);
         RefreshBackups();
     }
 
@@ -709,7 +709,7 @@ public sealed class SettingsViewModel : ObservableObject
         if (_selected is null) return;
 
         // Nothing is staged unless the person confirms.
-        if (!_s.Dialogs.Confirm(
+        if (!_services.Dialogs.Confirm(
             "Restore this backup?",
             $"AlbeNor will go back to how your Spaces were on {_selected.When}, and restart to finish. "
             + "Your current data is saved first as a safety copy. Your files are not touched.",
@@ -720,26 +720,26 @@ public sealed class SettingsViewModel : ObservableObject
 
         // The restore is only staged here; the actual swap happens at the next launch, before
         // anything opens the database, so restarting keeps it in the normal startup path.
-        switch (_s.Backups.StageRestore(_selected.Info))
+        switch (_services.Backups.StageRestore(_selected.Info))
         {
             case RestoreStageResult.Staged:
                 // Restart is called only when staging succeeded. Every other result shows a
                 // message and leaves the app running.
-                _s.Lifecycle.Restart();
+                _services.Lifecycle.Restart();
                 break;
 
             case RestoreStageResult.Damaged:
-                _s.Dialogs.ShowMessage("Can't restore that",
+                _services.Dialogs.ShowMessage("Can't restore that",
                     "That backup can't be read. It may be damaged. Nothing was changed.");
                 break;
 
             case RestoreStageResult.NewerVersion:
-                _s.Dialogs.ShowMessage("Can't restore that",
+                _services.Dialogs.ShowMessage("Can't restore that",
                     "That backup was made by a newer version of AlbeNor. Update AlbeNor to restore it. Nothing was changed.");
                 break;
 
             default:
-                _s.Dialogs.ShowMessage("Can't restore that",
+                _services.Dialogs.ShowMessage("Can't restore that",
                     "AlbeNor couldn't prepare the restore. Nothing was changed.");
                 break;
         }
@@ -775,11 +775,11 @@ public sealed class SettingsViewModel : ObservableObject
         }
     }
 
-    public string ChannelText => _s.Paths.Channel == AppChannel.Direct
+    public string ChannelText => _services.Paths.Channel == AppChannel.Direct
         ? "Direct download version"
         : "Microsoft Store version";
 
-    public string DataLocation => _s.Paths.DataRoot;
+    public string DataLocation => _services.Paths.DataRoot;
 
     public bool DiagnosticsCopied
     {
@@ -793,7 +793,7 @@ public sealed class SettingsViewModel : ObservableObject
     private void CopyDiagnostics()
     {
         // Only whether a backup problem exists is passed in, not the problem text itself.
-        _s.Clipboard.SetText(DiagnosticsReport.Build(Version, _s.Paths, _s.Store.GetDiagnostics(), _s.Settings, _s.Backups.LastProblem is not null));
+        _services.Clipboard.SetText(DiagnosticsReport.Build(Version, _services.Paths, _services.Store.GetDiagnostics(), _services.Settings, _services.Backups.LastProblem is not null));
         DiagnosticsCopied = true;
     }
 }

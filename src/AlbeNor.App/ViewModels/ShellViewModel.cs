@@ -10,14 +10,14 @@ namespace AlbeNor.App.ViewModels;
 /// <summary>
 /// Main window state: the space list and its text filter, the open space, search, recently deleted
 /// spaces, toasts and licence lock. Everything that touches bound collections runs on the UI
-/// thread, either directly or through _s.Ui.Post.
+/// thread, either directly or through _services.Ui.Post.
 /// </summary>
 public sealed class ShellViewModel : ObservableObject
 {
     private static readonly TimeSpan ToastLifetime = TimeSpan.FromSeconds(8);
     private static readonly TimeSpan TrashRetention = TimeSpan.FromDays(30);
 
-    private readonly AppServices _s;
+    private readonly AppServices _services;
     private readonly List<SpaceListItemViewModel> _all = new();
 
     private string _filterText = "";
@@ -37,7 +37,7 @@ public sealed class ShellViewModel : ObservableObject
 
     public ShellViewModel(AppServices services)
     {
-        _s = services;
+        _services = services;
         Toast = new ToastViewModel();
 
         NewSpaceCommand = new RelayCommand(NewSpace);
@@ -47,11 +47,11 @@ public sealed class ShellViewModel : ObservableObject
         RestoreCommand = new RelayCommand(p => Restore((TrashItemViewModel)p!));
         PurgeCommand = new RelayCommand(p => Purge((TrashItemViewModel)p!));
         DismissToastCommand = new RelayCommand(() => Toast.Hide());
-        RefreshCommand = new RelayCommand(() => { if (_selected != null) _s.Coordinator.ValidateSpace(_selected.Id, ValidationPriority.High, true); });
+        RefreshCommand = new RelayCommand(() => { if (_selected != null) _services.Coordinator.ValidateSpace(_selected.Id, ValidationPriority.High, true); });
 
         // The coordinator can raise updates from any thread, so they are marshalled to the UI
         // thread before they touch view models.
-        _s.Coordinator.ResourceUpdated += r => _s.Ui.Post(() => OnResourceUpdated(r));
+        _services.Coordinator.ResourceUpdated += r => _services.Ui.Post(() => OnResourceUpdated(r));
     }
 
     public ToastViewModel Toast { get; }
@@ -130,7 +130,7 @@ public sealed class ShellViewModel : ObservableObject
         // The selection above still happens without a resource id. Only the filter switch and
         // highlight need one.
         if (_current == null || resourceId is not { } rid) return;
-        _current.SelectedFilter = _s.Store.GetResource(rid)?.Kind == ResourceKind.Url ? SpaceFilter.Links : SpaceFilter.Files;
+        _current.SelectedFilter = _services.Store.GetResource(rid)?.Kind == ResourceKind.Url ? SpaceFilter.Links : SpaceFilter.Files;
         _current.Highlight(rid);
     }
 
@@ -146,16 +146,16 @@ public sealed class ShellViewModel : ObservableObject
         // before the target.
         _all.Insert(to, dragged);
         // The whole order is saved, so SortOrder holds each space's position.
-        _s.Store.SetSpaceOrder(_all.Select(x => x.Id).ToList());
+        _services.Store.SetSpaceOrder(_all.Select(x => x.Id).ToList());
         RefreshSpaces(keepSelection: true);
     }
 
     public ICommand OpenSettingsCommand => new RelayCommand(() =>
     {
-        var settings = new SettingsViewModel(_s);
+        var settings = new SettingsViewModel(_services);
         settings.LicenseChanged += () => { RefreshLicense(); Raise(nameof(IsLocked)); };
         settings.Imported += () => RefreshSpaces(keepSelection: true);
-        _s.Dialogs.ShowSettings(settings);
+        _services.Dialogs.ShowSettings(settings);
     });
 
     public ICommand OpenSearchResultCommand => new RelayCommand(p => OpenSearchResult((SearchResultViewModel)p!));
@@ -172,9 +172,9 @@ public sealed class ShellViewModel : ObservableObject
         Guid? scope = _searchThisSpace ? _selected?.Id : null;
         // Blank text skips the store entirely and posts an empty list, which clears old results
         // and closes the popup. At most 40 hits are asked for.
-        var hits = string.IsNullOrWhiteSpace(query) ? Array.Empty<SearchHit>() : await Task.Run(() => _s.Store.Search(query, scope, 40));
+        var hits = string.IsNullOrWhiteSpace(query) ? Array.Empty<SearchHit>() : await Task.Run(() => _services.Store.Search(query, scope, 40));
         if (seq != _searchSeq) return;
-        _s.Ui.Post(() =>
+        _services.Ui.Post(() =>
         {
             SearchResults.Clear();
             foreach (var hit in hits)
@@ -199,7 +199,7 @@ public sealed class ShellViewModel : ObservableObject
         {
             _current.SelectedFilter = result.Hit.Kind == SearchEntityKind.Snippet ? SpaceFilter.Snippets
                 : result.Hit.Kind == SearchEntityKind.Resource && result.Hit.ResourceId is { } hitResource
-                  && _s.Store.GetResource(hitResource)?.Kind == ResourceKind.Url ? SpaceFilter.Links : SpaceFilter.Files;
+                  && _services.Store.GetResource(hitResource)?.Kind == ResourceKind.Url ? SpaceFilter.Links : SpaceFilter.Files;
             if (result.Hit.ResourceId is { } rid) _current.Highlight(rid);
             if (result.Hit.SnippetId is { } sid) _current.HighlightSnippet(sid);
         }
@@ -241,14 +241,14 @@ public sealed class ShellViewModel : ObservableObject
             Set(ref _selected, value);
             // Every selection change builds a fresh SpaceViewModel, so state held in the previous
             // one (filter, highlight) does not carry over.
-            _current = value == null ? null : new SpaceViewModel(value.Space, _s, this);
+            _current = value == null ? null : new SpaceViewModel(value.Space, _services, this);
             Raise(nameof(Current));
             RenameSpaceCommand.RaiseCanExecuteChanged();
             MarkerCommand.RaiseCanExecuteChanged();
             DeleteSpaceCommand.RaiseCanExecuteChanged();
             // Choosing a space saves it as the last one, so Initialize can reopen it on the next
             // start, and asks for a non-forced manual validation of it.
-            if (value != null) { _s.Settings.LastSpaceId = value.Id.ToString(); _s.SettingsStore.Save(_s.Settings); _s.Coordinator.ValidateSpace(value.Id, ValidationPriority.High, false); }
+            if (value != null) { _services.Settings.LastSpaceId = value.Id.ToString(); _services.SettingsStore.Save(_services.Settings); _services.Coordinator.ValidateSpace(value.Id, ValidationPriority.High, false); }
         }
     }
 
@@ -258,9 +258,9 @@ public sealed class ShellViewModel : ObservableObject
     {
         // Expired trash is purged before the first list load, so spaces deleted more than 30 days
         // ago never show in Recently deleted.
-        _s.Store.PurgeExpiredSpaces(_s.Time.GetUtcNow() - TrashRetention);
+        _services.Store.PurgeExpiredSpaces(_services.Time.GetUtcNow() - TrashRetention);
         RefreshSpaces(keepSelection: false);
-        var last = Guid.TryParse(_s.Settings.LastSpaceId, out var id) ? _all.FirstOrDefault(x => x.Id == id) : null;
+        var last = Guid.TryParse(_services.Settings.LastSpaceId, out var id) ? _all.FirstOrDefault(x => x.Id == id) : null;
         SelectedSpace = last ?? _all.FirstOrDefault();
         // Records the starting lock state, so RefreshLicense only raises IsLocked on a real
         // change.
@@ -268,7 +268,7 @@ public sealed class ShellViewModel : ObservableObject
     }
 
     // Background validation on startup.
-    public void StartBackgroundValidation() => _s.Coordinator.ValidateAll(ValidationPriority.Low, false);
+    public void StartBackgroundValidation() => _services.Coordinator.ValidateAll(ValidationPriority.Low, false);
 
     private DateTimeOffset _lastActivationCheck = DateTimeOffset.MinValue;
 
@@ -277,41 +277,41 @@ public sealed class ShellViewModel : ObservableObject
     public void OnWindowActivated()
     {
         RefreshLicense();
-        var now = _s.Time.GetUtcNow();
+        var now = _services.Time.GetUtcNow();
         // Activations within 30 seconds of the last check only refresh the licence. Quick
         // alt-tabbing therefore never queues repeated validation passes.
         if (now - _lastActivationCheck < TimeSpan.FromSeconds(30)) return;
         _lastActivationCheck = now;
-        _s.Coordinator.ValidateNonAvailable(ValidationPriority.Low);
+        _services.Coordinator.ValidateNonAvailable(ValidationPriority.Low);
         // And the open Space's everything, less eagerly than a manual refresh.
-        if (_selected != null) _s.Coordinator.ValidateSpace(_selected.Id, ValidationPriority.Low, false);
+        if (_selected != null) _services.Coordinator.ValidateSpace(_selected.Id, ValidationPriority.Low, false);
     }
 
     public void OnClosing()
     {
-        _s.Saver.FlushAll();
-        _s.License?.Checkpoint();
+        _services.Saver.FlushAll();
+        _services.License?.Checkpoint();
     }
 
     private bool _locked;
     private bool _syncingList;
 
-    public bool IsLocked => _s.License is { } l && !l.Current.IsUnlocked;
-    public bool CanBuy => !string.IsNullOrWhiteSpace(_s.License?.PurchaseUrl);
+    public bool IsLocked => _services.License is { } l && !l.Current.IsUnlocked;
+    public bool CanBuy => !string.IsNullOrWhiteSpace(_services.License?.PurchaseUrl);
     public string LockedHint => CanBuy ? "" : "Purchasing isn't set up in this build yet.";
 
     public ICommand BuyCommand => new RelayCommand(() =>
     {
-        if (_s.License?.PurchaseUrl is { } url) _s.Launcher.OpenUrl(url);
+        if (_services.License?.PurchaseUrl is { } url) _services.Launcher.OpenUrl(url);
     }, () => CanBuy);
 
     public void RefreshLicense()
     {
-        if (_s.License == null) return;
+        if (_services.License == null) return;
         // Compares the state before and after the checkpoint so that bindings are only told about
         // an actual lock or unlock.
         var was = _locked;
-        _s.License.Checkpoint();
+        _services.License.Checkpoint();
         _locked = IsLocked;
         if (was != _locked) Raise(nameof(IsLocked));
     }
@@ -320,7 +320,7 @@ public sealed class ShellViewModel : ObservableObject
     {
         var keepId = keepSelection ? _selected?.Id : null;
 
-        var active = _s.Store.ListActiveSpaces();
+        var active = _services.Store.ListActiveSpaces();
         foreach (var summary in active)
         {
             var existing = _all.FirstOrDefault(x => x.Id == summary.Space.Id);
@@ -338,7 +338,7 @@ public sealed class ShellViewModel : ObservableObject
         RebuildVisible();
 
         TrashItems.Clear();
-        foreach (var s in _s.Store.ListDeletedSpaces()) TrashItems.Add(new TrashItemViewModel(s, _s.Time));
+        foreach (var s in _services.Store.ListDeletedSpaces()) TrashItems.Add(new TrashItemViewModel(s, _services.Time));
         Raise(nameof(HasTrash)); Raise(nameof(HasSpaces)); Raise(nameof(ShowEmptyState));
 
         RefreshAttention();
@@ -391,7 +391,7 @@ public sealed class ShellViewModel : ObservableObject
     // Recounted after every update and space change.
     public void RefreshAttention()
     {
-        var counts = _s.Store.CountNeedingAttentionBySpace();
+        var counts = _services.Store.CountNeedingAttentionBySpace();
         foreach (var space in _all) space.SetAttention(counts.ContainsKey(space.Id));
     }
 
@@ -409,51 +409,51 @@ public sealed class ShellViewModel : ObservableObject
         var cts = _volumeCts = new CancellationTokenSource();
         _ = Task.Delay(VolumeChangeDebounce, cts.Token).ContinueWith(t =>
         {
-            if (!t.IsCanceled) _s.Coordinator.OnVolumesChanged();
+            if (!t.IsCanceled) _services.Coordinator.OnVolumesChanged();
         }, TaskScheduler.Default);
     }
 
     private void NewSpace()
     {
-        var name = _s.Dialogs.PromptText("New Space", "Name your Space", "", "Create");
+        var name = _services.Dialogs.PromptText("New Space", "Name your Space", "", "Create");
         if (string.IsNullOrWhiteSpace(name)) return;
         try
         {
-            var created = _s.Store.CreateSpace(name, null, null);
+            var created = _services.Store.CreateSpace(name, null, null);
             RefreshSpaces(keepSelection: true);
             SelectedSpace = _all.FirstOrDefault(x => x.Id == created.Id);
             FilterText = "";
         }
         catch (DuplicateSpaceNameException)
         {
-            _s.Dialogs.ShowMessage("Name already used", $"You already have a Space called “{name.Trim()}”.");
+            _services.Dialogs.ShowMessage("Name already used", $"You already have a Space called “{name.Trim()}”.");
         }
     }
 
     private void RenameCurrent()
     {
         if (Current == null) return;
-        var name = _s.Dialogs.PromptText("Rename Space", "Space name", Current.Name, "Rename");
+        var name = _services.Dialogs.PromptText("Rename Space", "Space name", Current.Name, "Rename");
         // A blank or unchanged name (after trimming) makes no store call.
         if (string.IsNullOrWhiteSpace(name) || name.Trim() == Current.Name) return;
         try
         {
-            _s.Store.RenameSpace(Current.Id, name);
+            _services.Store.RenameSpace(Current.Id, name);
             RefreshSpaces(keepSelection: true);
             Current.Reload();
         }
         catch (DuplicateSpaceNameException)
         {
-            _s.Dialogs.ShowMessage("Name already used", $"You already have a Space called “{name.Trim()}”.");
+            _services.Dialogs.ShowMessage("Name already used", $"You already have a Space called “{name.Trim()}”.");
         }
     }
 
     private void ChangeMarker()
     {
         if (Current == null) return;
-        var marker = _s.Dialogs.PickMarker(Current.Space.Color, Current.Space.Icon);
+        var marker = _services.Dialogs.PickMarker(Current.Space.Color, Current.Space.Icon);
         if (marker is not { } picked) return;
-        _s.Store.SetSpaceMarker(Current.Id, picked.Item1, picked.Item2);
+        _services.Store.SetSpaceMarker(Current.Id, picked.Item1, picked.Item2);
         RefreshSpaces(keepSelection: true);
         Current.Reload();
     }
@@ -463,14 +463,14 @@ public sealed class ShellViewModel : ObservableObject
         if (Current == null) return;
         var id = Current.Id;
         var name = Current.Name;
-        _s.Store.SoftDeleteSpace(id);
+        _services.Store.SoftDeleteSpace(id);
         RefreshSpaces(keepSelection: false);
         // Deletion moves the selection to the first remaining space. Undo restores the space and
         // reselects it by id.
         SelectedSpace = _all.FirstOrDefault();
         ShowToast($"“{name}” moved to Recently deleted. Your files and folders were not touched.", () =>
         {
-            _s.Store.RestoreSpace(id);
+            _services.Store.RestoreSpace(id);
             RefreshSpaces(keepSelection: false);
             SelectedSpace = _all.FirstOrDefault(x => x.Id == id);
         });
@@ -478,7 +478,7 @@ public sealed class ShellViewModel : ObservableObject
 
     private void Restore(TrashItemViewModel item)
     {
-        var restoredName = _s.Store.RestoreSpace(item.Id);
+        var restoredName = _services.Store.RestoreSpace(item.Id);
         RefreshSpaces(keepSelection: false);
         SelectedSpace = _all.FirstOrDefault(x => x.Id == item.Id);
         // The store can restore a space under a different name when the old one is taken. The
@@ -488,10 +488,10 @@ public sealed class ShellViewModel : ObservableObject
 
     private void Purge(TrashItemViewModel item)
     {
-        if (!_s.Dialogs.Confirm("Delete forever?",
+        if (!_services.Dialogs.Confirm("Delete forever?",
                 $"“{item.Name}” and its notes and links will be removed permanently.\n\nYour files and folders are never touched.",
                 "Delete forever")) return;
-        _s.Store.PurgeSpace(item.Id);
+        _services.Store.PurgeSpace(item.Id);
         RefreshSpaces(keepSelection: true);
     }
 
@@ -500,7 +500,7 @@ public sealed class ShellViewModel : ObservableObject
         // A drop on a space that is not the open one goes through a temporary view model for that
         // space, so the open space is left as it is.
         if (!ReferenceEquals(target, _selected) || _current == null)
-            return new SpaceViewModel(target.Space, _s, this).AddIncomingAsync(items, null);
+            return new SpaceViewModel(target.Space, _services, this).AddIncomingAsync(items, null);
         return _current.AddIncomingAsync(items, null);
     }
 
@@ -509,12 +509,12 @@ public sealed class ShellViewModel : ObservableObject
         // Adding a resource to the space it is being dragged from is refused, the same rule
         // CanDropResourceOn reports.
         if (_current == null || target.Id == _current.Id) return SpaceDropOutcome.NotAllowed;
-        if (_s.Store.SpacesContaining(row.ResourceId).Contains(target.Id))
+        if (_services.Store.SpacesContaining(row.ResourceId).Contains(target.Id))
         {
             ShowToast($"Already in {target.Name}");
             return SpaceDropOutcome.AlreadyThere;
         }
-        _s.Resources.AddToSpace(target.Id, row.ResourceId);
+        _services.Resources.AddToSpace(target.Id, row.ResourceId);
         _current.Reload();
         RefreshSpaces(keepSelection: true);
         ShowToast($"Added to {target.Name}");
@@ -532,10 +532,10 @@ public sealed class ShellViewModel : ObservableObject
         // Undo hides the toast before running, so the undo action can only be used from the toast
         // that is showing.
         ICommand? command = undo == null ? null : new RelayCommand(() => { Toast.Hide(); undo(); });
-        _s.Ui.Post(() => Toast.Show(message, command));
+        _services.Ui.Post(() => Toast.Show(message, command));
         _ = Task.Delay(ToastLifetime, cts.Token).ContinueWith(t =>
         {
-            if (!t.IsCanceled) _s.Ui.Post(Toast.Hide);
+            if (!t.IsCanceled) _services.Ui.Post(Toast.Hide);
         }, TaskScheduler.Default);
     }
 }

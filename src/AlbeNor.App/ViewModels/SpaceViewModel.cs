@@ -15,7 +15,7 @@ namespace AlbeNor.App.ViewModels;
 /// </summary>
 public sealed class SpaceViewModel : ObservableObject
 {
-    private readonly AppServices _s;
+    private readonly AppServices _services;
     private readonly ShellViewModel _shell;
     private SpaceFilter _filter;
     private FileSort _fileSort;
@@ -33,7 +33,7 @@ public sealed class SpaceViewModel : ObservableObject
     public SpaceViewModel(Space space, AppServices services, ShellViewModel shell)
     {
         _space = space;
-        _s = services;
+        _services = services;
         _shell = shell;
 
         AddFilesCommand = new RelayCommand(() => _ = AddFilesAsync());
@@ -46,7 +46,7 @@ public sealed class SpaceViewModel : ObservableObject
         OpenCommand = new RelayCommand(p => _ = OpenAsync((ResourceRowViewModel)p!, false));
         // Double-click reveals the item only when the setting is exactly "ShowInFolder"; any other
         // value, including a missing one, opens it.
-        DefaultActionCommand = new RelayCommand(p => _ = OpenAsync((ResourceRowViewModel)p!, _s.Settings.DoubleClickFileAction == "ShowInFolder"));
+        DefaultActionCommand = new RelayCommand(p => _ = OpenAsync((ResourceRowViewModel)p!, _services.Settings.DoubleClickFileAction == "ShowInFolder"));
         ShowInFolderCommand = new RelayCommand(p => _ = OpenAsync((ResourceRowViewModel)p!, true));
         CopyPathCommand = new RelayCommand(p => CopyPath((ResourceRowViewModel)p!));
         RemoveCommand = new RelayCommand(p => Remove((ResourceRowViewModel)p!));
@@ -169,13 +169,13 @@ public sealed class SpaceViewModel : ObservableObject
     {
         // Keeps the last known Space when the store no longer returns it, so the header still has
         // a name and colour.
-        var fresh = _s.Store.GetSpace(_space.Id);
+        var fresh = _services.Store.GetSpace(_space.Id);
         if (fresh is not null) _space = fresh;
 
         FileRows.Clear();
         LinkRows.Clear();
         var files = new List<ResourceRowViewModel>();
-        foreach (var item in _s.Store.ListItems(_space.Id))
+        foreach (var item in _services.Store.ListItems(_space.Id))
         {
             var row = new ResourceRowViewModel(item);
             // Links keep store order. Only files go through Sorted, because column sorting applies
@@ -187,7 +187,7 @@ public sealed class SpaceViewModel : ObservableObject
             FileRows.Add(row);
 
         Snippets.Clear();
-        foreach (var s in _s.Store.ListSnippets(_space.Id))
+        foreach (var s in _services.Store.ListSnippets(_space.Id))
             Snippets.Add(new SnippetViewModel(s));
 
         // The collections were cleared and refilled without notifying the derived properties, so
@@ -281,7 +281,7 @@ public sealed class SpaceViewModel : ObservableObject
 
     private async Task AddFilesAsync()
     {
-        var paths = _s.Dialogs.PickFiles("Add files to " + Name);
+        var paths = _services.Dialogs.PickFiles("Add files to " + Name);
         if (paths.Count == 0) return;
         // An empty pick means the dialog was cancelled, so there is nothing to report.
         await AddIncomingAsync(new IncomingItems(paths, []));
@@ -289,14 +289,14 @@ public sealed class SpaceViewModel : ObservableObject
 
     private async Task AddFolderAsync()
     {
-        var folder = _s.Dialogs.PickFolder("Add a folder to " + Name);
+        var folder = _services.Dialogs.PickFolder("Add a folder to " + Name);
         if (folder is null) return;
         await AddIncomingAsync(new IncomingItems([folder], []));
     }
 
     private async Task AddLinkAsync()
     {
-        var draft = _s.Dialogs.PromptLink();
+        var draft = _services.Dialogs.PromptLink();
         if (draft is null || string.IsNullOrWhiteSpace(draft.Url)) return;
         // The title applies to every URL in this batch, and here there is exactly one.
         await AddIncomingAsync(new IncomingItems([], [draft.Url]), draft.Title);
@@ -306,7 +306,7 @@ public sealed class SpaceViewModel : ObservableObject
     {
         // The clipboard read runs on a worker thread. What that read does with clipboard threading
         // is left to the Clipboard service.
-        var items = await Task.Run(_s.Clipboard.Read);
+        var items = await Task.Run(_services.Clipboard.Read);
         if (items.IsEmpty)
         {
             _shell.ShowToast("Nothing to paste. Copy files, a folder, a path or a web address first.");
@@ -325,8 +325,8 @@ public sealed class SpaceViewModel : ObservableObject
 
         // Adding can touch the disk across a big folder, so it always runs off the UI thread.
         var (paths, urls) = await Task.Run(() =>
-            (_s.Resources.AddPaths(spaceId, items.Paths),
-             items.Urls.Select(u => _s.Resources.AddUrl(spaceId, u, linkTitle)).ToList()));
+            (_services.Resources.AddPaths(spaceId, items.Paths),
+             items.Urls.Select(u => _services.Resources.AddUrl(spaceId, u, linkTitle)).ToList()));
 
         // Outcome is null for failed entries, so those count only under missing or invalid, never
         // under added or already.
@@ -344,7 +344,7 @@ public sealed class SpaceViewModel : ObservableObject
 
         // Only connections that were actually created are worth a check now.
         foreach (var outcome in Created(paths, urls))
-            _s.Coordinator.ValidateResource(outcome.Id);
+            _services.Coordinator.ValidateResource(outcome.Id);
 
         var message = new List<string>();
         if (added > 0) message.Add($"Added {added} item{(added == 1 ? "" : "s")}");
@@ -374,18 +374,18 @@ public sealed class SpaceViewModel : ObservableObject
         {
             // A null URL becomes "" and is handed to the launcher, whose false result shows the
             // toast.
-            if (!_s.Launcher.OpenUrl(row.Resource.Url ?? ""))
+            if (!_services.Launcher.OpenUrl(row.Resource.Url ?? ""))
                 _shell.ShowToast("AlbeNor only opens web and email links.");
             return;
         }
 
         // Try to heal a mismatched connection before resorting to an error.
-        var resolved = await _s.Coordinator.ResolveNowAsync(row.ResourceId);
+        var resolved = await _services.Coordinator.ResolveNowAsync(row.ResourceId);
         // Falls back to the row's cached resource when resolving returns nothing. The resolved
         // state is posted back to the UI thread because this may continue off it.
         var resource = resolved ?? row.Resource;
         if (resolved is not null)
-            _s.Ui.Post(() => ApplyUpdate(resolved));
+            _services.Ui.Post(() => ApplyUpdate(resolved));
 
         if (resource.State is ResourceState.Unavailable)
         {
@@ -410,8 +410,8 @@ public sealed class SpaceViewModel : ObservableObject
             // listed exception types become a toast; any other exception escapes.
             await Task.Run(() =>
             {
-                if (reveal) _s.Launcher.RevealInExplorer(path);
-                else _s.Launcher.OpenPath(path);
+                if (reveal) _services.Launcher.RevealInExplorer(path);
+                else _services.Launcher.OpenPath(path);
             });
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or IOException)
@@ -423,7 +423,7 @@ public sealed class SpaceViewModel : ObservableObject
     private void CopyPath(ResourceRowViewModel row)
     {
         var text = row.IsLink ? row.Resource.Url ?? "" : row.Resource.Path ?? "";
-        _s.Clipboard.SetText(text);
+        _services.Clipboard.SetText(text);
         _shell.ShowToast(row.IsLink ? "Link copied" : "Path copied");
     }
 
@@ -431,7 +431,7 @@ public sealed class SpaceViewModel : ObservableObject
     {
         // A null snapshot means nothing was removed, so there is no toast and no undo. The undo
         // closure holds on to this snapshot.
-        var snapshot = _s.Resources.Remove(_space.Id, row.ResourceId);
+        var snapshot = _services.Resources.Remove(_space.Id, row.ResourceId);
         if (snapshot is null) return;
 
         Reload();
@@ -441,7 +441,7 @@ public sealed class SpaceViewModel : ObservableObject
         var name = row.DisplayName;
         _shell.ShowToast($"Removed “{name}” from {Name}", () =>
         {
-            _s.Resources.UndoRemove(snapshot);
+            _services.Resources.UndoRemove(snapshot);
             Reload();
             _shell.RefreshSpaces(keepSelection: true);
         });
@@ -451,8 +451,8 @@ public sealed class SpaceViewModel : ObservableObject
     {
         // Only active Spaces other than this one are offered. Ones that already hold the item stay
         // in the list, marked through AlreadyHas.
-        var already = _s.Store.SpacesContaining(row.ResourceId).ToHashSet();
-        var choices = _s.Store.ListActiveSpaces()
+        var already = _services.Store.SpacesContaining(row.ResourceId).ToHashSet();
+        var choices = _services.Store.ListActiveSpaces()
             .Select(x => x.Space)
             .Where(x => x.Id != _space.Id)
             .Select(x => new SpaceChoice(x, already.Contains(x.Id)))
@@ -471,10 +471,10 @@ public sealed class SpaceViewModel : ObservableObject
             return;
         }
 
-        var target = _s.Dialogs.PickSpace("Add to another Space", choices);
+        var target = _services.Dialogs.PickSpace("Add to another Space", choices);
         if (target is null) return;
 
-        _s.Resources.AddToSpace(target.Id, row.ResourceId);
+        _services.Resources.AddToSpace(target.Id, row.ResourceId);
         Reload();
         _shell.RefreshSpaces(keepSelection: true);
         _shell.ShowToast("Also added to " + target.Name);
@@ -486,7 +486,7 @@ public sealed class SpaceViewModel : ObservableObject
         var request = new FindFileRequest(row.Resource.Name, row.Resource.Path ?? "", row.IsFolder);
 
         // The dialog asks first. Anything that needs the disk waits until a location is actually chosen.
-        var choice = _s.Dialogs.ShowFindFile(request);
+        var choice = _services.Dialogs.ShowFindFile(request);
 
         switch (choice.Action)
         {
@@ -496,7 +496,7 @@ public sealed class SpaceViewModel : ObservableObject
 
             // A Pick with no path, or any other action, falls through and does nothing.
             case FindFileAction.Pick when choice.Path is not null:
-                var result = await Task.Run(() => _s.Resources.FindFile(_space.Id, row.ResourceId, choice.Path));
+                var result = await Task.Run(() => _services.Resources.FindFile(_space.Id, row.ResourceId, choice.Path));
                 switch (result.Status)
                 {
                     case FindFileStatus.Success:
@@ -526,11 +526,11 @@ public sealed class SpaceViewModel : ObservableObject
     {
         // A rejection means the file has vanished, so the row is resolved again and attention
         // counts are refreshed instead of reloading.
-        var accepted = await Task.Run(() => _s.Resources.UseThisFile(row.ResourceId, always));
+        var accepted = await Task.Run(() => _services.Resources.UseThisFile(row.ResourceId, always));
         if (!accepted)
         {
-            var now = await _s.Coordinator.ResolveNowAsync(row.ResourceId);
-            if (now is not null) _s.Ui.Post(() => ApplyUpdate(now));
+            var now = await _services.Coordinator.ResolveNowAsync(row.ResourceId);
+            if (now is not null) _services.Ui.Post(() => ApplyUpdate(now));
 
             _shell.ShowToast(row.IsFolder
                 ? "That folder isn't there any more."
@@ -550,8 +550,8 @@ public sealed class SpaceViewModel : ObservableObject
     {
         // The flag is flipped from the row's cached value, and then the row reloads from the store
         // so it shows what was actually saved.
-        _s.Store.SetTrustPath(row.ResourceId, !row.TrustPath);
-        var fresh = _s.Store.GetResource(row.ResourceId);
+        _services.Store.SetTrustPath(row.ResourceId, !row.TrustPath);
+        var fresh = _services.Store.GetResource(row.ResourceId);
         if (fresh is not null) row.Update(fresh);
     }
 
@@ -565,10 +565,10 @@ public sealed class SpaceViewModel : ObservableObject
 
     private void AddSnippet()
     {
-        var draft = _s.Dialogs.EditSnippet(new SnippetDraft(null, null, "", false), isNew: true);
+        var draft = _services.Dialogs.EditSnippet(new SnippetDraft(null, null, "", false), isNew: true);
         if (draft is null || string.IsNullOrWhiteSpace(draft.Body)) return;
 
-        _s.Store.AddSnippet(_space.Id, draft.Title, draft.Label, draft.Body, draft.IsCode);
+        _services.Store.AddSnippet(_space.Id, draft.Title, draft.Label, draft.Body, draft.IsCode);
         Reload();
         SelectedFilter = SpaceFilter.Snippets;
         _shell.RefreshSpaces(keepSelection: true);
@@ -576,28 +576,28 @@ public sealed class SpaceViewModel : ObservableObject
 
     private void EditSnippet(SnippetViewModel snippet)
     {
-        var draft = _s.Dialogs.EditSnippet(snippet.Draft, isNew: false);
+        var draft = _services.Dialogs.EditSnippet(snippet.Draft, isNew: false);
         if (draft is null || string.IsNullOrWhiteSpace(draft.Body)) return;
 
-        _s.Store.UpdateSnippet(snippet.Id, draft.Title, draft.Label, draft.Body, draft.IsCode);
+        _services.Store.UpdateSnippet(snippet.Id, draft.Title, draft.Label, draft.Body, draft.IsCode);
         Reload();
     }
 
     private void CopySnippet(SnippetViewModel snippet)
     {
-        _s.Clipboard.SetText(snippet.Body);
+        _services.Clipboard.SetText(snippet.Body);
         _shell.ShowToast("Copied");
     }
 
     private void RemoveSnippet(SnippetViewModel snippet)
     {
-        var removed = _s.Store.RemoveSnippet(snippet.Id);
+        var removed = _services.Store.RemoveSnippet(snippet.Id);
         if (removed is null) return;
 
         Reload();
         _shell.ShowToast("Snippet removed", () =>
         {
-            _s.Store.RestoreSnippet(removed);
+            _services.Store.RestoreSnippet(removed);
             Reload();
         });
     }
@@ -609,7 +609,7 @@ public sealed class SpaceViewModel : ObservableObject
         if (from < 0 || to < 0 || from == to) return;
 
         Snippets.Move(from, to);
-        _s.Store.SetSnippetOrder(_space.Id, Snippets.Select(x => x.Id).ToList());
+        _services.Store.SetSnippetOrder(_space.Id, Snippets.Select(x => x.Id).ToList());
     }
 
     public void MoveFile(ResourceRowViewModel dragged, ResourceRowViewModel target)
@@ -628,7 +628,7 @@ public sealed class SpaceViewModel : ObservableObject
         FileRows.Move(from, to);
         // Saves only the file ids in their new order. MoveLink saves only the link ids through the
         // same call, so each call covers one kind.
-        _s.Store.SetItemOrder(_space.Id, FileRows.Select(x => x.ResourceId).ToList());
+        _services.Store.SetItemOrder(_space.Id, FileRows.Select(x => x.ResourceId).ToList());
     }
 
     public void MoveLink(ResourceRowViewModel dragged, ResourceRowViewModel target)
@@ -637,31 +637,31 @@ public sealed class SpaceViewModel : ObservableObject
         if (from < 0 || to < 0 || from == to) return;
 
         LinkRows.Move(from, to);
-        _s.Store.SetItemOrder(_space.Id, LinkRows.Select(x => x.ResourceId).ToList());
+        _services.Store.SetItemOrder(_space.Id, LinkRows.Select(x => x.ResourceId).ToList());
     }
 
     private void EditLinkTitle(ResourceRowViewModel row)
     {
-        var title = _s.Dialogs.PromptText("Link title", "Title for this link", row.DisplayName, "Save");
+        var title = _services.Dialogs.PromptText("Link title", "Title for this link", row.DisplayName, "Save");
         // A blank title, or a cancelled dialog, leaves the link name unchanged.
         if (string.IsNullOrWhiteSpace(title)) return;
-        _s.Store.RenameLink(row.ResourceId, title);
+        _services.Store.RenameLink(row.ResourceId, title);
         RefreshRow(row);
     }
 
     private void EditContext(ResourceRowViewModel row)
     {
-        var text = _s.Dialogs.EditContext(row.DisplayName, row.Context);
+        var text = _services.Dialogs.EditContext(row.DisplayName, row.Context);
         // An empty string is still saved, which lets the user clear the note. Only null means the
         // dialog was cancelled.
         if (text is null) return; // cancelled
-        _s.Store.SetContext(row.ResourceId, text);
+        _services.Store.SetContext(row.ResourceId, text);
         RefreshRow(row);
     }
 
     private void RefreshRow(ResourceRowViewModel row)
     {
-        var fresh = _s.Store.GetResource(row.ResourceId);
+        var fresh = _services.Store.GetResource(row.ResourceId);
         if (fresh is not null) row.Update(fresh);
     }
 
@@ -669,8 +669,8 @@ public sealed class SpaceViewModel : ObservableObject
     public IReadOnlyList<(Guid Id, string Name)> SpacesHolding(ResourceRowViewModel row)
     {
         // Inactive Spaces are filtered out even when the store reports them as holding the item.
-        var ids = _s.Store.SpacesContaining(row.ResourceId).ToHashSet();
-        return _s.Store.ListActiveSpaces()
+        var ids = _services.Store.SpacesContaining(row.ResourceId).ToHashSet();
+        return _services.Store.ListActiveSpaces()
             .Where(x => ids.Contains(x.Space.Id))
             .Select(x => (x.Space.Id, x.Space.Name))
             .ToList();
