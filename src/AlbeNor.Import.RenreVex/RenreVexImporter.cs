@@ -12,13 +12,13 @@ public sealed class RenreVexImporter
 {
     private readonly ISpaceStore store;
     private readonly ResourceService resources;
-    private readonly IVolumeCatalog drives;
+    private readonly IVolumeCatalog volumes;
 
     public RenreVexImporter(ISpaceStore store, ResourceService resources, IVolumeCatalog volumes)
     {
         this.store = store;
         this.resources = resources;
-        drives = volumes;
+        this.volumes = volumes;
     }
 
     // RenreVex's vault: RENREVEX_VAULT_DIRECTORY, else %AppData%\Savr; null when no vault is there.
@@ -204,7 +204,7 @@ public sealed class RenreVexImporter
         bool reachable;
         // Any failure of the drive check is read as an unreachable drive, so the file is recorded
         // as Offline rather than stopping the import.
-        try { reachable = drives.IsRootReachable(full); } catch { reachable = false; }
+        try { reachable = volumes.IsRootReachable(full); } catch { reachable = false; }
         // Only paths longer than three characters lose trailing separators, so a drive root such
         // as "C:\" keeps its slash and is never turned into the drive-relative "C:".
         var trimmed = full.Length > 3 ? full.TrimEnd('\\', '/') : full;

@@ -16,12 +16,12 @@ public sealed class CircuitBreaker
         TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(10),
     };
 
-    private readonly TimeProvider time;
+    private readonly TimeProvider _time;
     private readonly object _gate = new();
     private readonly Dictionary<string, (int Strikes, DateTimeOffset ReopenAt)> _state
         = new(StringComparer.OrdinalIgnoreCase);
 
-    public CircuitBreaker(TimeProvider time) => this.time = time;
+    public CircuitBreaker(TimeProvider time) => _time = time;
 
     // Open after a recorded timeout; reopen after backoff.
     public bool IsOpen(string root)
@@ -30,7 +30,7 @@ public sealed class CircuitBreaker
         {
             // A root with no entry, or whose wait has passed, counts as closed, so it is checked
             // again without a separate reset step.
-            return _state.TryGetValue(root, out var s) && time.GetUtcNow() < s.ReopenAt;
+            return _state.TryGetValue(root, out var s) && _time.GetUtcNow() < s.ReopenAt;
         }
     }
 
@@ -42,7 +42,7 @@ public sealed class CircuitBreaker
             // Strikes past the table end stay on its last entry, e.g. a seventh timeout still
             // waits 10 minutes.
             var backoff = Backoff[Math.Min(strikes - 1, Backoff.Length - 1)];
-            _state[root] = (strikes, time.GetUtcNow() + backoff);
+            _state[root] = (strikes, _time.GetUtcNow() + backoff);
         }
     }
 

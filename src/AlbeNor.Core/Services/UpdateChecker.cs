@@ -16,7 +16,7 @@ public sealed record UpdateCheckResult(
 /// </summary>
 public sealed class UpdateChecker
 {
-    private readonly string feedUrl;
+    private readonly string _feedUrl;
     private readonly HttpClient _http;
     private static readonly JsonSerializerOptions Options =
         new(JsonSerializerDefaults.Web);   // case-insensitive property matching
@@ -28,13 +28,13 @@ public sealed class UpdateChecker
 
     public UpdateChecker(string feedUrl, HttpClient? client = null)
     {
-        this.feedUrl = feedUrl;
+        _feedUrl = feedUrl;
         // An owned client gets a 10-second timeout; a client passed in keeps its own settings.
         _http = client ?? new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
     }
 
     /// <summary>False when no feed URL is configured — the check then reports NotConfigured.</summary>
-    public bool IsConfigured => !string.IsNullOrWhiteSpace(feedUrl);
+    public bool IsConfigured => !string.IsNullOrWhiteSpace(_feedUrl);
 
     public async Task<UpdateCheckResult> CheckAsync(
         Version current, CancellationToken cancellationToken = default)
@@ -43,7 +43,7 @@ public sealed class UpdateChecker
 
         try
         {
-            var json = await _http.GetStringAsync(feedUrl, cancellationToken)
+            var json = await _http.GetStringAsync(_feedUrl, cancellationToken)
                 .ConfigureAwait(false);
             var feed = JsonSerializer.Deserialize<Feed>(json, Options);
             var raw = feed?.Version;
