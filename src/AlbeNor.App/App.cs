@@ -21,7 +21,6 @@ using AlbeNor.Windows.Identity;
 using AlbeNor.Windows.Licensing;
 using AlbeNor.Windows.Shell;
 using AlbeNor.Windows.Volumes;
-using Mvvm = AlbeNor.App.Mvvm;
 
 namespace AlbeNor.App
 {
@@ -48,7 +47,7 @@ namespace AlbeNor.App
 
             // The theme has to be applied before the first window exists, or a dark user sees a
             // white flash and the window frame (which WPF draws, not us) stays light all session.
-            var settingsStore = new AlbeNor.Core.Services.SettingsStore(paths.SettingsFile);
+            var settingsStore = new SettingsStore(paths.SettingsFile);
             // Loaded once here and handed to the backup manager and services as the starting
             // settings, so every consumer begins from the same snapshot.
             var preLoadSettings = settingsStore.Load();
@@ -59,7 +58,7 @@ namespace AlbeNor.App
             string? restoreNotice = null;
             // Rejected and Failed show the same user message and only differ in the log; a result
             // with no case leaves restoreNotice null and no toast is shown.
-            switch (AlbeNor.Data.BackupService.ApplyPendingRestore(paths.DatabaseFile, paths.PendingRestoreFile, paths.SafetyBackupDirectory))
+            switch (BackupService.ApplyPendingRestore(paths.DatabaseFile, paths.PendingRestoreFile, paths.SafetyBackupDirectory))
             {
                 case RestoreApplyResult.Applied: restoreNotice = "Your backup was restored. Your previous data was saved as a safety copy."; _log.Info("Restore applied."); break;
                 case RestoreApplyResult.Rejected: restoreNotice = "The backup couldn't be restored, so nothing was changed."; _log.Info("Restore rejected."); break;
@@ -115,7 +114,7 @@ namespace AlbeNor.App
                 analyticsMode,
                 WindowsAnalyticsStoreFactory.Create(paths, analyticsMode),
                 new HttpAnalyticsTransport(),
-                typeof(App).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+                typeof(App).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                     ?.InformationalVersion.Split('+')[0] ?? "unknown",
                 paths.Channel);
 
@@ -135,7 +134,7 @@ namespace AlbeNor.App
                 lifecycle: new AppLifecycle(this),
                 imports: new RenreVexImportManager(new RenreVexImporter(store, resources, new WindowsVolumeCatalog()), paths, TimeProvider.System),
                 license: _license,
-                updates: new AlbeNor.Core.Services.UpdateChecker(),
+                updates: new UpdateChecker(),
                 analytics: analytics);
 
             var shell = new ShellViewModel(services);
@@ -190,10 +189,10 @@ namespace AlbeNor.App
 
     // Restart goes through the running executable when there is one, so a relaunch still works if
     // the app is later run from a different location.
-    public sealed class AppLifecycle(App app) : AlbeNor.App.Services.IAppLifecycle
+    public sealed class AppLifecycle(App app) : IAppLifecycle
     {
-        public void ApplyTheme(string mode) => AlbeNor.App.Theme.ThemeManager.Apply(mode);
-        public void ApplyAccent(string accent, string customAccent) => AlbeNor.App.Theme.ThemeManager.ApplyAccent(accent, customAccent);
+        public void ApplyTheme(string mode) => Theme.ThemeManager.Apply(mode);
+        public void ApplyAccent(string accent, string customAccent) => Theme.ThemeManager.ApplyAccent(accent, customAccent);
         public void Restart()
         {
             var exe = Environment.ProcessPath;
@@ -222,7 +221,7 @@ namespace AlbeNor.App
             {
                 // The shared service touches ONE file, so per-day file names are kept.
                 var file = Path.Combine(directory, $"albenor-{DateTime.Now:yyyyMMdd}.log");
-                AlbeNor.Core.Services.AppDataWriter.AppendLine(file, $"{DateTime.Now:HH:mm:ss.fff} {level} {message}");
+                AppDataWriter.AppendLine(file, $"{DateTime.Now:HH:mm:ss.fff} {level} {message}");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }

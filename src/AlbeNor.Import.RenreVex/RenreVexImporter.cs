@@ -1,7 +1,6 @@
 using System.Data;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
-using AlbeNor.Core;
 using AlbeNor.Core.Abstractions;
 using AlbeNor.Core.Domain;
 using AlbeNor.Core.Services;

@@ -1,5 +1,4 @@
 using System.Globalization;
-using AlbeNor.Core;
 using AlbeNor.Core.Abstractions;
 using AlbeNor.Core.Domain;
 using AlbeNor.Core.Services;

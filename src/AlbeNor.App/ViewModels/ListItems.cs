@@ -1,6 +1,5 @@
 using System.Windows.Input;
 using AlbeNor.App.Mvvm;
-using AlbeNor.Core;
 using AlbeNor.Core.Domain;
 
 namespace AlbeNor.App.ViewModels;
@@ -64,7 +63,7 @@ public sealed class TrashItemViewModel : ObservableObject
         Space = _summary.Space;
     }
 
-    public AlbeNor.Core.Domain.Space Space { get; }
+    public Space Space { get; }
     public Guid Id => Space.Id;
     public string Name => Space.Name;
     // e.g. “2 items · removed permanently in 29 days”.
