@@ -31,7 +31,7 @@ public readonly record struct FileIdentityCandidateSetResult(
 
 /// <summary>
 /// Pure deterministic evaluator for stored identity candidates. It completes before side effects
-/// and performs no lookup, filesystem, native, FFI, Rust, IPC, WebView, CLI, or shell calls.
+/// and performs no lookup, filesystem, native or shell calls.
 /// </summary>
 public static class FileIdentityCandidateEvaluator
 {

@@ -40,13 +40,13 @@ public static class FileIdentityEvidenceComparer
         pathComparer ??= StringComparer.OrdinalIgnoreCase;
         var path = CompareValue(left.Identity.NormalizedPath, right.Identity.NormalizedPath, pathComparer);
         var volume = CompareValue(left.Identity.VolumeIdentity, right.Identity.VolumeIdentity, StringComparer.OrdinalIgnoreCase);
-        var serial = CompareValue<ulong>(left.Identity.NativeVolumeSerialNumber, right.Identity.NativeVolumeSerialNumber, EqualityComparer<ulong>.Default);
+        var serial = CompareValue(left.Identity.NativeVolumeSerialNumber, right.Identity.NativeVolumeSerialNumber, EqualityComparer<ulong>.Default);
         var fileId = CompareValue(left.Identity.NativeFileId, right.Identity.NativeFileId, EqualityComparer<NativeFileId>.Default);
 
         var recognition = new FileRecognitionComparison(
             CompareValue(left.Recognition.FileName, right.Recognition.FileName, StringComparer.OrdinalIgnoreCase),
             CompareValue(left.Recognition.SizeBytes, right.Recognition.SizeBytes, EqualityComparer<long>.Default),
-            CompareValue(left.Recognition.LastWriteTimeUtc, right.Recognition.LastWriteTimeUtc, EqualityComparer<System.DateTimeOffset>.Default));
+            CompareValue(left.Recognition.LastWriteTimeUtc, right.Recognition.LastWriteTimeUtc, EqualityComparer<DateTimeOffset>.Default));
 
         // Only the four locator facts count here; recognition metadata never sets the match,
         // difference or conflict flags.
