@@ -35,10 +35,10 @@ public sealed class AccentChoiceViewModel : ObservableObject
     public bool IsSelected => _owner.SelectedAccent == _option.Key;
 
     /// <summary>Tones stay fixed per palette. Custom follows the picked colour everywhere it can be shown.</summary>
-    public System.Windows.Media.Brush Swatch =>
+    public Brush Swatch =>
         IsCustom
             ? _owner.CustomSwatch
-            : new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString(_option.For(ThemeManager.IsDark))!);
+            : new SolidColorBrush((Color)ColorConverter.ConvertFromString(_option.For(ThemeManager.IsDark))!);
 
     /// <summary>
     /// Selection lives on the owner, so the owner must call this on every choice after the accent

@@ -18,18 +18,18 @@ internal static class DialogFit
     {
         // Floors of 320 by 240 apply even when the work area is smaller, so a tiny screen can
         // still get a dialog larger than the area.
-        var maxWidth = System.Math.Max(320, area.Width - Margin);
-        var maxHeight = System.Math.Max(240, area.Height - Margin);
+        var maxWidth = Math.Max(320, area.Width - Margin);
+        var maxHeight = Math.Max(240, area.Height - Margin);
 
-        window.MaxWidth = System.Math.Min(window.MaxWidth, maxWidth);
-        window.MaxHeight = System.Math.Min(window.MaxHeight, maxHeight);
+        window.MaxWidth = Math.Min(window.MaxWidth, maxWidth);
+        window.MaxHeight = Math.Min(window.MaxHeight, maxHeight);
         // Min sizes are lowered to the new caps so WPF never receives a minimum above the maximum.
-        window.MinWidth = System.Math.Min(window.MinWidth, window.MaxWidth);
-        window.MinHeight = System.Math.Min(window.MinHeight, window.MaxHeight);
+        window.MinWidth = Math.Min(window.MinWidth, window.MaxWidth);
+        window.MinHeight = Math.Min(window.MinHeight, window.MaxHeight);
 
         // NaN means auto size and is left untouched; only explicit sizes are clamped.
-        if (!double.IsNaN(window.Width)) window.Width = System.Math.Min(window.Width, window.MaxWidth);
-        if (!double.IsNaN(window.Height)) window.Height = System.Math.Min(window.Height, window.MaxHeight);
+        if (!double.IsNaN(window.Width)) window.Width = Math.Min(window.Width, window.MaxWidth);
+        if (!double.IsNaN(window.Height)) window.Height = Math.Min(window.Height, window.MaxHeight);
 
         // A SizeToContent window lays out at ALL available size, so a dialog taller than the
         // screen would clip off the bottom even with MaxHeight set. Scroll whatever overflows.
